@@ -1,0 +1,35 @@
+using System.Text.Json.Serialization;
+
+namespace Zenrerio.Client.Contracts;
+
+/// <summary>
+/// Member names are the JSON text, so renaming or reordering-by-name changes the wire format;
+/// numeric values are never written, and an unknown name fails deserialization.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum RuntimeState
+{
+    NEW, CREATED, DRAFT, PENDING, RECEIVED, PLANNING, STREAMING, VALIDATED,
+    AWAITING_APPROVAL, APPROVED, READY, AVAILABLE, DISPATCHED, WAITING_RESULT,
+    WAITING_TOOL_RESULT, EXECUTING, ACCEPTED, REPAIR_PENDING, RETRY_READY,
+    ROLLING_BACK, SUCCEEDED, COMPLETED, COMMITTED, ROLLED_BACK, FAILED,
+    COMPILE_FAILED, ROLLBACK_FAILED, BLOCKED, REJECTED, CANCELLED, EXPIRED, DELETED
+}
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum RuntimeAuthority { CLOUD, PROVIDER, CLIENT, USER, SYSTEM }
+
+/// <summary>
+/// Lowercase members serialize as lowercase text, unlike the other enums.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ToolResultStatus { success, failed, cancelled }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ToolResultNextAction { CONTINUE_MODEL, REQUEST_REPAIR, REQUIRE_USER_REVIEW, TASK_CANCELLED }
+
+/// <summary>
+/// Each name is written verbatim as the artifact kind string.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ToolResultArtifactType { SCL, LAD_XML, AWL_SOURCE, SIMATICML, TAG_IMPORT, BLOCK_PATCH, COMPILE_REPAIR_PATCH }

@@ -1,0 +1,12 @@
+namespace Zenrerio.Client.WorkerProtocol;
+
+/// <summary>
+/// NotExecuted is the first member, so default(SideEffectState) equals NotExecuted.
+/// </summary>
+public enum SideEffectState
+{
+    NotExecuted,
+    Executed,
+    PartiallyExecuted,
+    ExecutionUnknown
+}
