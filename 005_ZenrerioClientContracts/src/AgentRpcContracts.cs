@@ -17,7 +17,7 @@ public enum RuntimeState
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum RuntimeAuthority { CLOUD, PROVIDER, CLIENT, USER, SYSTEM }
+public enum RuntimeAuthority { [JsonStringEnumMemberName("CLOUD")] CloudFunction, PROVIDER, CLIENT, USER, SYSTEM }
 
 /// <summary>
 /// Lowercase members serialize as lowercase text, unlike the other enums.

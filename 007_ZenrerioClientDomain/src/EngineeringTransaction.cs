@@ -12,6 +12,7 @@ public enum TransactionStatus
     RolledBack,
     ReconcileRequired,
     Failed,
+    RollbackFailed,
 }
 
 public enum TransactionStepStatus

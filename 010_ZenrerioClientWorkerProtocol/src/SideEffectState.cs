@@ -8,5 +8,11 @@ public enum SideEffectState
     NotExecuted,
     Executed,
     PartiallyExecuted,
-    ExecutionUnknown
+    ExecutionUnknown,
+    NoneProven,
+    Verification,
+    Committed,
+    Unknown,
+    Certain,
+    PossibleSideEffect
 }

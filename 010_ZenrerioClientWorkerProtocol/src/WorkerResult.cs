@@ -11,8 +11,8 @@ public sealed record WorkerResult(
     bool Success,
     SideEffectState SideEffectState,
     string? ProjectFingerprintBefore,
-    string? ProjectFingerprintAfter,
-    string? ResultHash,
-    string? ErrorCode,
-    string? ErrorMessage,
+    string? ProjectFingerprintAfter = null,
+    string? ResultHash = null,
+    string? ErrorCode = null,
+    string? ErrorMessage = null,
     IReadOnlyDictionary<string, JsonElement>? Output = null);
