@@ -46,7 +46,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 case ConditionType.ContextVersion:
                     evidence[condition.ConditionId] = JsonSerializer.SerializeToElement(contextVersion);
                     break;
-                case ConditionType.Capability:
+                case ConditionType.CapabilitySupported:
                     // The capability name comes from the subject's object id, falling back to a
                     // string Expected value; with neither, the evidence is false rather than
                     // missing.
@@ -78,7 +78,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         // at all, so plans without object, artifact or compile checks never touch the automation
         // project.
         if (conditions.All(condition =>
-                condition.ConditionType is ConditionType.ProjectFingerprint or ConditionType.ContextVersion or ConditionType.Capability or ConditionType.ApprovalActive))
+                condition.ConditionType is ConditionType.ProjectFingerprint or ConditionType.ContextVersion or ConditionType.CapabilitySupported or ConditionType.ApprovalActive))
         {
             return evidence;
         }
@@ -98,7 +98,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             IsObjectType(subject.ObjectType, EngineeringObjectType.Tag)
             || IsObjectType(subject.ObjectType, EngineeringObjectType.TagTable));
         bool needsBlocks = subjects.Any(subject =>
-            IsObjectType(subject.ObjectType, EngineeringObjectType.Block)
+            IsObjectType(subject.ObjectType, EngineeringObjectType.ProgramBlock)
             || IsObjectType(subject.ObjectType, EngineeringObjectType.BlockInterface));
         if (needsTags)
         {
@@ -156,11 +156,11 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     if (block.TryGetProperty("name", out JsonElement name) && name.ValueKind == JsonValueKind.String)
                     {
                         string blockName = name.GetString()!;
-                        existingObjects.Add(ObjectKey(EngineeringObjectType.Block, blockName));
+                        existingObjects.Add(ObjectKey(EngineeringObjectType.ProgramBlock, blockName));
                         // Every listed block is also recorded as a block interface under the same
                         // name, since the listing reports no interfaces separately.
                         existingObjects.Add(ObjectKey(EngineeringObjectType.BlockInterface, blockName));
-                        AddObservedProperties(observedProperties, ObjectKey(EngineeringObjectType.Block, blockName), block);
+                        AddObservedProperties(observedProperties, ObjectKey(EngineeringObjectType.ProgramBlock, blockName), block);
                     }
                 }
             }

@@ -329,6 +329,59 @@ public static partial class EngineeringCodeDraftValidator
     }
 
     /// <summary>
+    /// Checks a manifest on its own: schema and apply policy, ids, each file's path, hash, findings
+    /// and status, the manifest findings as the files' findings in file order, the overall status,
+    /// and the hash recomputed over the manifest without manifest_hash.
+    /// </summary>
+    private static bool VerifyManifest(EngineeringCodeDraftManifest manifest)
+    {
+        try
+        {
+            if (manifest is null
+                || manifest.SchemaVersion != EngineeringCodeDraftPackager.SchemaVersion
+                || manifest.ApplyPolicy != EngineeringCodeDraftPackager.ApplyPolicyEngineeringPlanRequired
+                || !IsExportedDraftId(manifest.DraftId)
+                || string.IsNullOrWhiteSpace(manifest.ProjectId)
+                || string.IsNullOrWhiteSpace(manifest.ConversationId)
+                || string.IsNullOrWhiteSpace(manifest.MessageId)
+                || manifest.Files is not { Count: > 0 }
+                || manifest.Findings is null
+                || !IsSha256(manifest.ManifestHash))
+            {
+                return false;
+            }
+
+            var paths = new HashSet<string>(StringComparer.Ordinal) { "manifest.json" };
+            var fileFindings = new List<EngineeringCodeDraftFinding>();
+            foreach (var file in manifest.Files)
+            {
+                if (file is null || !paths.Add(NormalizeDraftRelativePath(file.RelativePath))
+                    || file.SizeBytes < 0 || !IsSha256(file.ContentHash) || file.Findings is null
+                    || file.Findings.Any(finding => !ValidFinding(finding, file.RelativePath))
+                    || file.ValidationStatus != Status(file.Findings))
+                {
+                    return false;
+                }
+                fileFindings.AddRange(file.Findings);
+            }
+
+            if (manifest.Findings.Count != fileFindings.Count
+                || manifest.Findings.Zip(fileFindings).Any(pair => pair.First is null || !SameFinding(pair.First, pair.Second))
+                || manifest.ValidationStatus != Status(manifest.Findings))
+            {
+                return false;
+            }
+
+            var expectedHash = ZenrerioJson.CanonicalSha256(JsonSerializer.SerializeToElement(manifest, ZenrerioJson.SerializerOptions), "manifest_hash");
+            return string.Equals(expectedHash, manifest.ManifestHash, StringComparison.Ordinal);
+        }
+        catch (InvalidDataException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>
     /// A valid finding names the expected path, has a non-blank code and message, has severity
     /// BLOCKING or WARNING, and has a line that is null or positive.
     /// </summary>

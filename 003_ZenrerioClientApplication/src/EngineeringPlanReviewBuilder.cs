@@ -81,7 +81,7 @@ public static class EngineeringPlanReviewBuilder
             plan.ExpiresAt,
             plan.ExpiresAt <= (now ?? DateTimeOffset.UtcNow),
             highest.ToString(),
-            approvalPolicies.Length == 0 ? ApprovalPolicy.None.ToString() : string.Join(", ", approvalPolicies),
+            approvalPolicies.Length == 0 ? ApprovalPolicy.Automatic.ToString() : string.Join(", ", approvalPolicies),
             rollbackModes.Length == 0 ? RollbackMode.None.ToString() : string.Join(", ", rollbackModes),
             plan.Steps.Any(step => step.RollbackPolicy.SnapshotRequired),
             plan.Preconditions.Count,
@@ -200,6 +200,7 @@ public static class EngineeringPlanReviewBuilder
 
     private static int RiskRank(CapabilityRiskLevel risk) => risk switch
     {
+        CapabilityRiskLevel.DiscoveryOnly => -1,
         CapabilityRiskLevel.Low => 0,
         CapabilityRiskLevel.Medium => 1,
         CapabilityRiskLevel.High => 2,

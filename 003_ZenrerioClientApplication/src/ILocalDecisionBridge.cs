@@ -1,10 +1,5 @@
 namespace Zenrerio.Client.Application;
 
-public sealed record ReconciliationDecision(
-    ClientReconciliationAction Action,
-    bool Automatic,
-    string Reason);
-
 /// <summary>
 /// Record equality compares Evidence by list reference, not by contents. CandidateBindingVerified
 /// is true whenever a caller leaves it out.
@@ -25,9 +20,9 @@ public sealed record SemanticPrediction(
 public sealed record SemanticCandidateObservation(
     string CandidateId,
     string SignalId,
-    string Address,
-    bool ActiveLevelKnown,
-    bool DeviceBindingPresent,
+    string? Address,
+    bool ActiveLevelDeclared,
+    bool SignalBindingPresent,
     bool UserConfirmed);
 
 public sealed record SemanticCandidateSafetyFacts(

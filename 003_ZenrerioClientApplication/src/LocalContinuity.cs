@@ -34,13 +34,3 @@ public sealed record ComputedLocalContext(LocalContextManifest Manifest, string 
 /// WasLegacyPlaintext tells callers which stored form Value came from.
 /// </summary>
 public sealed record ProtectedLocalJsonReadResult<T>(T Value, bool WasLegacyPlaintext);
-
-/// <summary>
-/// Expected and observed fingerprints are carried separately, and comparing them is left to the
-/// consumer.
-/// </summary>
-public sealed record ReconciliationInput(
-    LocalTransactionRecord Transaction,
-    string ExpectedProjectFingerprint,
-    string ObservedProjectFingerprint,
-    CloudReconciliationAction CloudAction);

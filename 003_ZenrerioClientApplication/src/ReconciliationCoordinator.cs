@@ -19,7 +19,7 @@ public enum ClientReconciliationAction
 /// </summary>
 public sealed record ReconciliationDecision(ClientReconciliationAction Action, bool Continue, string Reason);
 
-public sealed record ReconciliationInput(CloudReconciliationAction CloudAction, LocalExecutionTransactionMetadata? Transaction, string ExpectedProjectFingerprint, string ObservedProjectFingerprint);
+public sealed record ReconciliationInput(ReconciliationAction CloudAction, LocalTransactionRecord? Transaction, string ExpectedProjectFingerprint, string ObservedProjectFingerprint);
 
 /// <summary>
 /// Composes local transaction facts with Cloud reconciliation without exposing Worker side effects.
@@ -36,15 +36,15 @@ public static class ReconciliationCoordinator
         // Checked before the cloud action, so a partial Worker run blocks even a terminal cloud
         // state from being accepted.
         if (input.Transaction.Status == "RECONCILE_REQUIRED") return Review("A prior Worker execution has unknown or partial side effects.");
-        // Every cloud action not listed below, including any added to CloudReconciliationAction
+        // Every cloud action not listed below, including any added to ReconciliationAction
         // later, falls to user review with Continue false; the switch has no path that continues
         // by default.
         return input.CloudAction switch {
-            CloudReconciliationAction.RESUME_STREAM => new ReconciliationDecision(ClientReconciliationAction.ResumeStream, true, "Local and Cloud state can resume."),
-            CloudReconciliationAction.REPLAY_EVENTS => new ReconciliationDecision(ClientReconciliationAction.ReplayEvents, true, "Cloud requests replay of durable events."),
-            CloudReconciliationAction.RESEND_TOOL_RESULT => new ReconciliationDecision(ClientReconciliationAction.ResendToolResult, true, "Cloud has not acknowledged the durable Tool Result."),
-            CloudReconciliationAction.REQUEST_CLIENT_SNAPSHOT => new ReconciliationDecision(ClientReconciliationAction.SendClientSnapshot, true, "Cloud requests metadata-only Client state."),
-            CloudReconciliationAction.TASK_COMPLETED or CloudReconciliationAction.TASK_FAILED or CloudReconciliationAction.TASK_CANCELLED => new ReconciliationDecision(ClientReconciliationAction.AcceptTerminalCloudState, true, "Cloud task is terminal and local engineering state is consistent."),
+            ReconciliationAction.RESUME_STREAM => new ReconciliationDecision(ClientReconciliationAction.ResumeStream, true, "Local and Cloud state can resume."),
+            ReconciliationAction.REPLAY_EVENTS => new ReconciliationDecision(ClientReconciliationAction.ReplayEvents, true, "Cloud requests replay of durable events."),
+            ReconciliationAction.RESEND_TOOL_RESULT => new ReconciliationDecision(ClientReconciliationAction.ResendToolResult, true, "Cloud has not acknowledged the durable Tool Result."),
+            ReconciliationAction.REQUEST_CLIENT_SNAPSHOT => new ReconciliationDecision(ClientReconciliationAction.SendClientSnapshot, true, "Cloud requests metadata-only Client state."),
+            ReconciliationAction.TASK_COMPLETED or ReconciliationAction.TASK_FAILED or ReconciliationAction.TASK_CANCELLED => new ReconciliationDecision(ClientReconciliationAction.AcceptTerminalCloudState, true, "Cloud task is terminal and local engineering state is consistent."),
             _ => Review("Cloud requires explicit user review.")
         };
     }

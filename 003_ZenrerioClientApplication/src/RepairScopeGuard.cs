@@ -66,10 +66,11 @@ public static class RepairScopeGuard
     /// </summary>
     private static int RiskRank(CapabilityRiskLevel risk) => risk switch
     {
-        CapabilityRiskLevel.ReadOnly => 0,
-        CapabilityRiskLevel.Normal => 1,
-        CapabilityRiskLevel.HighRisk => 2,
-        CapabilityRiskLevel.Dangerous => 3,
+        CapabilityRiskLevel.DiscoveryOnly => 0,
+        CapabilityRiskLevel.Low => 1,
+        CapabilityRiskLevel.Medium => 2,
+        CapabilityRiskLevel.High => 3,
+        CapabilityRiskLevel.Critical => 4,
         _ => throw new ArgumentOutOfRangeException(nameof(risk))
     };
 }

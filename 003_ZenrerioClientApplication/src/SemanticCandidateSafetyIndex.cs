@@ -56,8 +56,8 @@ namespace Zenrerio.Client.Application
                 item.SignalId,
                 !string.IsNullOrWhiteSpace(item.Address) &&
                     conflictingAddresses.Contains(item.Address.Trim()),
-                item.ActiveLevelKnown,
-                item.DeviceBindingPresent,
+                item.ActiveLevelDeclared,
+                item.SignalBindingPresent,
                 item.UserConfirmed,
                 true)).ToArray();
 
@@ -95,10 +95,10 @@ namespace Zenrerio.Client.Application
         /// </summary>
         private static SemanticCandidateSafetyFacts Unverified(string signalId) =>
             new(signalId,
-                SourceAddressAmbiguous: false,
+                AddressConflict: false,
                 ActiveLevelKnown: false,
                 DeviceBindingPresent: false,
                 UserConfirmed: false,
-                CandidateIdentityVerified: false);
+                CandidateBindingVerified: false);
     }
 }

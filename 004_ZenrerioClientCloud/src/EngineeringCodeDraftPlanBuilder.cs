@@ -123,7 +123,7 @@ public static partial class EngineeringCodeDraftPlanBuilder
         {
             new Condition(
                 "condition_compile_error_count",
-                ConditionType.NumericEquals,
+                ConditionType.CompileClean,
                 null,
                 ConditionOperator.Equals,
                 JsonSerializer.SerializeToElement(0),

@@ -41,7 +41,7 @@ public static class ZenrerioArtifactExecutionValidator
     /// </summary>
     private static string RuntimeFormat(ArtifactType artifactType) => artifactType switch
     {
-        ArtifactType.AWL => "AWL",
+        ArtifactType.TiaStlSource => "AWL",
         ArtifactType.LadderLogic => "SIMATICML",
         ArtifactType.FunctionBlockDiagram => "SIMATICML",
         ArtifactType.GraphML => "SIMATICML",

@@ -9,15 +9,19 @@ namespace Zenrerio.Client.Contracts;
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ConditionType
 {
-    OBJECT_EXISTS,
+    [JsonStringEnumMemberName("OBJECT_EXISTS")] ObjectExists,
     OBJECT_NOT_EXISTS,
-    PROPERTY_EQUALS,
-    PROJECT_HASH_EQUALS,
-    CONTEXT_VERSION_EQUALS,
-    COMPILE_ERROR_COUNT_EQUALS,
-    CAPABILITY_AVAILABLE,
-    ARTIFACT_HASH_EQUALS,
-    USER_APPROVAL_PRESENT,
+    /// <summary>
+    /// Needs a subject like the members before it, so it stays ahead of PropertyEquals.
+    /// </summary>
+    [JsonStringEnumMemberName("COUNT_EQUALS")] CountEquals,
+    [JsonStringEnumMemberName("PROPERTY_EQUALS")] PropertyEquals,
+    [JsonStringEnumMemberName("PROJECT_HASH_EQUALS")] ProjectFingerprint,
+    [JsonStringEnumMemberName("CONTEXT_VERSION_EQUALS")] ContextVersion,
+    [JsonStringEnumMemberName("COMPILE_ERROR_COUNT_EQUALS")] CompileClean,
+    [JsonStringEnumMemberName("CAPABILITY_AVAILABLE")] CapabilitySupported,
+    [JsonStringEnumMemberName("ARTIFACT_HASH_EQUALS")] ArtifactHash,
+    [JsonStringEnumMemberName("USER_APPROVAL_PRESENT")] ApprovalActive,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -31,16 +35,28 @@ public enum ConditionSeverity { blocking, warning }
 public enum EngineeringObjectType
 {
     PROJECT,
-    PLC_TAG,
-    TAG_TABLE,
-    PROGRAM_BLOCK,
+    [JsonStringEnumMemberName("PLC_TAG")] Tag,
+    [JsonStringEnumMemberName("TAG_TABLE")] TagTable,
+    [JsonStringEnumMemberName("PROGRAM_BLOCK")] ProgramBlock,
     BLOCK_SET,
-    SOURCE,
+    [JsonStringEnumMemberName("SOURCE")] SclSource,
     HARDWARE_MODULE,
+    [JsonStringEnumMemberName("BLOCK_INTERFACE")] BlockInterface,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ArtifactType { SCL, LAD_XML, AWL_SOURCE, SIMATICML, TAG_IMPORT, BLOCK_PATCH, COMPILE_REPAIR_PATCH }
+public enum ArtifactType
+{
+    [JsonStringEnumMemberName("SCL")] TiaSclSource,
+    [JsonStringEnumMemberName("LAD_XML")] LadderLogic,
+    [JsonStringEnumMemberName("AWL_SOURCE")] TiaStlSource,
+    [JsonStringEnumMemberName("SIMATICML")] TiaBlockExportXml,
+    TAG_IMPORT,
+    BLOCK_PATCH,
+    COMPILE_REPAIR_PATCH,
+    [JsonStringEnumMemberName("FBD_XML")] FunctionBlockDiagram,
+    [JsonStringEnumMemberName("GRAPH_XML")] GraphML,
+}
 /// <summary>
 /// The first seven members match ArtifactType by name and position.
 /// </summary>
@@ -63,7 +79,14 @@ public enum DeliveredArtifactType
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ArtifactDeliveryStatus { PENDING_UPLOAD, AVAILABLE, REJECTED, EXPIRED, DELETED }
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ArtifactStorageScope { LOCAL_ONLY, EPHEMERAL_CLOUD, CLOUD_CACHED, CLOUD_PERSISTED, PRIVATE_DEPLOYMENT }
+public enum ArtifactStorageScope
+{
+    [JsonStringEnumMemberName("LOCAL_ONLY")] LocalOnly,
+    [JsonStringEnumMemberName("EPHEMERAL_CLOUD")] Ephemeral,
+    CLOUD_CACHED,
+    CLOUD_PERSISTED,
+    PRIVATE_DEPLOYMENT,
+}
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CloudArtifactStorageScope { LOCAL_ONLY, EPHEMERAL_CLOUD, CLOUD_CACHED, CLOUD_PERSISTED, PRIVATE_DEPLOYMENT }
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -79,13 +102,41 @@ public enum CloudEngineeringObjectType
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum RollbackMode { none, compensating_action, snapshot_restore, project_restore }
+public enum RollbackMode
+{
+    [JsonStringEnumMemberName("none")] None,
+    compensating_action,
+    [JsonStringEnumMemberName("snapshot_restore")] Snapshot,
+    [JsonStringEnumMemberName("project_restore")] Checkpoint,
+}
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ApprovalPolicy { none, client_policy, client_required, tenant_and_client_required }
+public enum ApprovalPolicy
+{
+    [JsonStringEnumMemberName("none")] Automatic,
+    [JsonStringEnumMemberName("client_policy")] ClientConfirmation,
+    [JsonStringEnumMemberName("client_required")] HumanReview,
+    [JsonStringEnumMemberName("tenant_and_client_required")] TwoPersonReview,
+}
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum CapabilityRiskLevel { low, medium, high, critical }
+public enum CapabilityRiskLevel
+{
+    /// <summary>
+    /// Below low, for read-only discovery; first, as RepairPlanScopeValidator takes the numeric maximum.
+    /// </summary>
+    [JsonStringEnumMemberName("discovery_only")] DiscoveryOnly,
+    [JsonStringEnumMemberName("low")] Low,
+    [JsonStringEnumMemberName("medium")] Medium,
+    [JsonStringEnumMemberName("high")] High,
+    [JsonStringEnumMemberName("critical")] Critical,
+}
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum PlanValidationDecision { ACCEPT, ACCEPT_WITH_APPROVAL, REJECT, REPLAN_REQUIRED }
+public enum PlanValidationDecision
+{
+    [JsonStringEnumMemberName("ACCEPT")] Valid,
+    [JsonStringEnumMemberName("ACCEPT_WITH_APPROVAL")] RequireApproval,
+    [JsonStringEnumMemberName("REJECT")] Forbidden,
+    [JsonStringEnumMemberName("REPLAN_REQUIRED")] ReplanRequired,
+}
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum RuntimeAggregateType { REQUEST, RESPONSE, TOOL_CALL, TOOL_RESULT, PLAN, STEP, TRANSACTION, ARTIFACT }
 

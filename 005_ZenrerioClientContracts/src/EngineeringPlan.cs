@@ -106,5 +106,5 @@ public sealed record EngineeringPlan
     public string? ErrorFingerprint { get; init; }
 
     [JsonPropertyName("changed_step_ids")]
-    public IReadOnlyList<string> ChangedStepIds { get; init; } = Array.Empty<string>();
+    public IReadOnlyList<string>? ChangedStepIds { get; init; }
 }
