@@ -8,11 +8,12 @@ public sealed partial class InstalledTiaRuntimeScanner
 {
     /// <summary>
     /// Returns one runtime per major version, newest first; an empty list off Windows or when
-    /// nothing qualifies.
+    /// nothing qualifies. An install root, when given, is scanned in the same layout after the
+    /// Program Files roots, and on any system.
     /// </summary>
-    public IReadOnlyList<InstalledTiaRuntime> Scan()
+    public IReadOnlyList<InstalledTiaRuntime> Scan(string? installRoot = null)
     {
-        if (!OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsWindows() && installRoot is null)
         {
             return Array.Empty<InstalledTiaRuntime>();
         }
@@ -21,7 +22,8 @@ public sealed partial class InstalledTiaRuntimeScanner
         {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
-        }.Where(Directory.Exists);
+            installRoot,
+        }.Where(Directory.Exists).OfType<string>();
         // Keyed by major version, so when both Program Files roots hold the same major, the root
         // scanned later replaces the earlier one.
         var runtimes = new Dictionary<string, InstalledTiaRuntime>(StringComparer.OrdinalIgnoreCase);
