@@ -16,14 +16,9 @@ public sealed class NamedPipeTiaWorkerServer(
 {
     public async Task RunAsync(CancellationToken cancellationToken)
     {
+        var pipe = CreateInstance();
         while (true)
         {
-            var pipe = new NamedPipeServerStream(
-                pipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
             try
             {
                 await pipe.WaitForConnectionAsync(cancellationToken);
@@ -34,9 +29,21 @@ public sealed class NamedPipeTiaWorkerServer(
                 return;
             }
 
-            _ = ServeAsync(pipe, cancellationToken);
+            // The next instance is created before the connected one is served, so the name never
+            // goes unlisted: off Windows the last disposed instance removes the listening socket,
+            // which would reset a client that connects in between.
+            var connected = pipe;
+            pipe = CreateInstance();
+            _ = ServeAsync(connected, cancellationToken);
         }
     }
+
+    private NamedPipeServerStream CreateInstance() => new(
+        pipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
     {
