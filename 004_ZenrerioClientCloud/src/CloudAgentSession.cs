@@ -27,14 +27,18 @@ public sealed record CloudAgentSessionCheckpoint(
     bool ContainsEngineeringData = false,
     EngineeringAgentAccessState? AccessState = null);
 
-/// <summary>Bounded execution controls for one durable private-agent task.</summary>
+/// <summary>
+/// Bounded execution controls for one durable private-agent task. HttpTimeout bounds each wait on
+/// the task event stream; null waits without limit.
+/// </summary>
 public sealed record CloudAgentSessionOptions(
     int MaxReconnectAttempts = 3,
     int ContinuationPollAttempts = 20,
     int EventPageLimit = 100,
     TimeSpan? ContinuationPollInterval = null,
     int MaxToolResultBytes = 256 * 1024,
-    int MaxToolCalls = 32)
+    int MaxToolCalls = 32,
+    TimeSpan? HttpTimeout = null)
 {
     /// <summary>Normalized empty-page interval.</summary>
     public TimeSpan PollInterval => ContinuationPollInterval ?? TimeSpan.FromMilliseconds(500);

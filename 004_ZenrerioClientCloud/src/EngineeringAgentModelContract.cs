@@ -37,4 +37,24 @@ namespace Zenrerio.Client.Cloud
     public sealed record EngineeringAgentCloudResponse(
         EngineeringAgentModelResponse Response,
         bool LegacyContractUsed);
+
+    /// <summary>One conversation turn on the wire: {"role": "user"|"assistant", "content": "..."}.</summary>
+    public sealed record EngineeringAgentConversationTurn(string Role, string Content);
+
+    /// <summary>
+    /// The POST /v1/model/responses reply: {message, tool_calls:[{tool_call_id, tool, arguments}],
+    /// response_id, event_sequence, summary:{provider, model}}. Missing fields read as empty.
+    /// </summary>
+    public sealed record EngineeringAgentModelResponse
+    {
+        public string Message { get; init; } = string.Empty;
+
+        public IReadOnlyList<EngineeringAgentToolCall> ToolCalls { get; init; } = [];
+
+        public string? ResponseId { get; init; }
+
+        public long EventSequence { get; init; }
+
+        public JsonElement Summary { get; init; }
+    }
 }

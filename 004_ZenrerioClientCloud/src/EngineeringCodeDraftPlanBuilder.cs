@@ -125,11 +125,10 @@ public static partial class EngineeringCodeDraftPlanBuilder
                 "condition_compile_error_count",
                 ConditionType.NumericEquals,
                 null,
-                ConditionOperator.Equals,
+                nameof(ConditionOperator.EQ),
                 JsonSerializer.SerializeToElement(0),
-                ConditionSeverity.Blocking,
-                "The imported Agent code draft must compile with zero errors.",
-                null)
+                nameof(ConditionSeverity.blocking),
+                "The imported Agent code draft must compile with zero errors.")
         };
         var objectList = string.Join(", ", artifacts.Select(static item => item.Reference.Target.ObjectId));
         var goal = $"Import verified Agent code draft {draft.DraftId} for {objectList} and compile the TIA project.";
@@ -137,10 +136,9 @@ public static partial class EngineeringCodeDraftPlanBuilder
             goal,
             new CloudPlanningIntentSet(
                 steps,
-                [.. steps.Select(static intent => intent.CapabilityName).Distinct(StringComparer.Ordinal)],
-                artifacts,
-                [],
-                acceptance),
+                [.. steps.Select(static intent => intent.CapabilityName).Distinct(StringComparer.Ordinal)]),
+            artifacts,
+            [],
             acceptance);
     }
 

@@ -20,7 +20,7 @@ public sealed record LegacyEngineeringAgentSessionState
         string? PendingAssistantMessage,
         IReadOnlyList<EngineeringAgentToolCall> PendingToolCalls,
         IReadOnlyList<EngineeringAgentToolResult> CompletedToolResults,
-        IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces,
+        IReadOnlyList<EngineeringAgentToolTrace> ToolTraces,
         LegacyEngineeringAgentTerminalResponse? TerminalResponse = null,
         int ExecutedToolCalls = 0,
         bool ToolLimitExceeded = false)
@@ -58,7 +58,7 @@ public sealed record LegacyEngineeringAgentSessionState
 
     public IReadOnlyList<EngineeringAgentToolResult> CompletedToolResults { get; init; }
 
-    public IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces { get; init; }
+    public IReadOnlyList<EngineeringAgentToolTrace> ToolTraces { get; init; }
 
     public LegacyEngineeringAgentTerminalResponse? TerminalResponse { get; init; }
 
@@ -79,7 +79,7 @@ public sealed record LegacyEngineeringAgentSessionState
         out string? PendingAssistantMessage,
         out IReadOnlyList<EngineeringAgentToolCall> PendingToolCalls,
         out IReadOnlyList<EngineeringAgentToolResult> CompletedToolResults,
-        out IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces,
+        out IReadOnlyList<EngineeringAgentToolTrace> ToolTraces,
         out LegacyEngineeringAgentTerminalResponse? TerminalResponse,
         out int ExecutedToolCalls,
         out bool ToolLimitExceeded)
@@ -153,7 +153,7 @@ public sealed record LegacyEngineeringAgentSessionResult
         string ResponseId,
         long EventSequence,
         JsonElement Summary,
-        IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces,
+        IReadOnlyList<EngineeringAgentToolTrace> ToolTraces,
         bool LegacyContractUsed,
         bool ToolLimitReached,
         DateTimeOffset CompletedAt)
@@ -180,7 +180,7 @@ public sealed record LegacyEngineeringAgentSessionResult
     /// </summary>
     public JsonElement Summary { get; init; }
 
-    public IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces { get; init; }
+    public IReadOnlyList<EngineeringAgentToolTrace> ToolTraces { get; init; }
 
     public bool LegacyContractUsed { get; init; }
 
@@ -196,7 +196,7 @@ public sealed record LegacyEngineeringAgentSessionResult
         out string ResponseId,
         out long EventSequence,
         out JsonElement Summary,
-        out IReadOnlyList<LegacyEngineeringAgentToolTrace> ToolTraces,
+        out IReadOnlyList<EngineeringAgentToolTrace> ToolTraces,
         out bool LegacyContractUsed,
         out bool ToolLimitReached,
         out DateTimeOffset CompletedAt)

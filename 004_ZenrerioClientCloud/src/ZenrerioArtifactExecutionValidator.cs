@@ -7,6 +7,42 @@ namespace Zenrerio.Client.Cloud;
 /// </summary>
 public static class ZenrerioArtifactExecutionValidator
 {
+    /// <summary>
+    /// Runs before a download ticket is asked for: the approved Plan's reference, the Cloud record
+    /// and the local project and runtime must all describe the same finalized, unexpired artifact.
+    /// </summary>
+    public static void Validate(DeliveredArtifactRecord delivered, ArtifactExecutionExpectation expected)
+    {
+        ArgumentNullException.ThrowIfNull(delivered);
+        ArgumentNullException.ThrowIfNull(expected);
+        var reference = expected.Reference;
+        Require(expected.ApprovalVerified, "ARTIFACT_APPROVAL_REQUIRED", "The Plan approval was not verified.");
+        Require(reference.StorageScope != ArtifactStorageScope.LocalOnly && IsCloudReference(reference.Uri), "ARTIFACT_REFERENCE_INVALID", $"Artifact {reference.ArtifactId} does not reference Cloud storage.");
+        Require(delivered.Status == ArtifactDeliveryStatus.Finalized && delivered.FinalizedAt is not null && delivered.DeletedAt is null, "ARTIFACT_NOT_FINALIZED", $"Artifact {delivered.ArtifactId} is {delivered.Status}.");
+        Require(delivered.ExpiresAt > expected.Now, "ARTIFACT_EXPIRED", $"Artifact {delivered.ArtifactId} expired at {delivered.ExpiresAt:O}.");
+        RequireEqual(reference.ArtifactId, delivered.ArtifactId, "ARTIFACT_ID_MISMATCH");
+        RequireEqual(WireName(reference.ArtifactType), WireName(delivered.ArtifactType), "ARTIFACT_TYPE_MISMATCH");
+        RequireEqual(reference.SchemaVersion, delivered.SchemaVersion, "ARTIFACT_SCHEMA_MISMATCH");
+        RequireEqual(reference.ContentHash, delivered.ContentHash, "ARTIFACT_HASH_MISMATCH");
+        RequireEqual(expected.PlanGenerationTrace.PolicyVersion, reference.GeneratedBy.PolicyVersion, "ARTIFACT_POLICY_MISMATCH");
+        foreach (var (own, recorded) in new[]
+                 {
+                     (expected.Identity.TenantId, delivered.TenantId), (expected.Identity.ProjectId, delivered.ProjectId),
+                     (expected.Identity.TaskId, delivered.TaskId), (expected.Identity.DeviceId, delivered.DeviceId)
+                 })
+            RequireEqual(own, recorded, "ARTIFACT_IDENTITY_MISMATCH");
+        Require(delivered.Binding.PlanId == expected.PlanId && delivered.Binding.PlanVersion == expected.PlanVersion && delivered.Binding.PlanHash == expected.PlanHash,
+            "ARTIFACT_PLAN_MISMATCH", $"Artifact {delivered.ArtifactId} is bound to another Plan.");
+        Require(delivered.Binding.ContextRef == expected.ContextRef, "ARTIFACT_CONTEXT_MISMATCH", $"Artifact {delivered.ArtifactId} is bound to another context.");
+        RequireEqual(expected.ProjectFingerprint, delivered.Binding.ProjectFingerprint, "ARTIFACT_PROJECT_MISMATCH");
+        Require(SameTarget(reference.Target, delivered.Binding.Target), "ARTIFACT_TARGET_MISMATCH", $"Artifact {delivered.ArtifactId} is bound to another TIA target.");
+        Require(SameRuntime(expected.CurrentRuntime, delivered.Binding.TiaRuntime), "ARTIFACT_RUNTIME_MISMATCH", $"Artifact {delivered.ArtifactId} was bound to another TIA runtime.");
+        Require(RuntimeSupports(reference, expected.CurrentRuntime), "ARTIFACT_SCHEMA_UNSUPPORTED", $"The TIA runtime does not support {reference.SchemaVersion}.");
+    }
+
+    /// <summary>ArtifactType and DeliveredArtifactType share wire names, not C# names.</summary>
+    private static string WireName<TEnum>(TEnum value) where TEnum : struct, Enum =>
+        System.Text.Json.JsonSerializer.Serialize(value, ZenrerioJson.SerializerOptions);
     private static bool SameTarget(ArtifactTarget reference, CloudArtifactTarget delivered)
         => string.Equals(reference.ObjectType.ToString(), delivered.ObjectType.ToString(), StringComparison.Ordinal)
         && string.Equals(reference.ObjectId, delivered.ObjectId, StringComparison.Ordinal);
@@ -36,12 +72,13 @@ public static class ZenrerioArtifactExecutionValidator
         => runtime.ArtifactSchemaSupport.TryGetValue(RuntimeFormat(reference.ArtifactType), out var schemas)
         && schemas.Contains(reference.SchemaVersion, StringComparer.Ordinal);
     /// <summary>
-    /// Ladder, FBD and Graph all share the SIMATICML format; any artifact type not listed falls
-    /// back to SCL.
+    /// Block export XML, Ladder, FBD and Graph all share the SIMATICML format; any artifact type not
+    /// listed falls back to SCL.
     /// </summary>
     private static string RuntimeFormat(ArtifactType artifactType) => artifactType switch
     {
         ArtifactType.AWL => "AWL",
+        ArtifactType.TiaBlockExportXml => "SIMATICML",
         ArtifactType.LadderLogic => "SIMATICML",
         ArtifactType.FunctionBlockDiagram => "SIMATICML",
         ArtifactType.GraphML => "SIMATICML",

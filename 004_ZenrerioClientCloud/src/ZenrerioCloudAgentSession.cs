@@ -28,7 +28,7 @@ public sealed partial class ZenrerioCloudAgentSession
         var settings = options ?? new CloudAgentSessionOptions();
         // Duplicate pending results for the same call id collapse to the last one in the
         // checkpoint.
-        var pending = initialCheckpoint?.PendingToolResults
+        var pending = initialCheckpoint?.PendingResults?
             .GroupBy(result => result.ToolCallId)
             .ToDictionary(group => group.Key, group => group.Last(), StringComparer.Ordinal)
             ?? [];
@@ -48,8 +48,8 @@ public sealed partial class ZenrerioCloudAgentSession
             LastResponseId = initialCheckpoint?.LastResponseId,
             LastToolCallId = initialCheckpoint?.LastToolCallId,
             LastToolResultId = initialCheckpoint?.LastToolResultId,
-            ToolCalls = initialCheckpoint?.ToolCallCount ?? 0,
-            AcceptedResults = initialCheckpoint?.AcceptedResultCount ?? 0,
+            ToolCalls = initialCheckpoint?.ToolCalls ?? 0,
+            AcceptedResults = initialCheckpoint?.AcceptedResults ?? 0,
             BeforeSubmitToolResult = beforeSubmitToolResult,
             BeforeSubmitToolResultAsync = beforeSubmitToolResultAsync,
             ToolResultSubmitFailed = toolResultSubmitFailed,
@@ -148,27 +148,16 @@ public sealed partial class ZenrerioCloudAgentSession
             }
         }
 
+        // The final checkpoint has already reached the checkpoint callback.
         return new CloudAgentSessionResult(
-            session.TerminalStatus,
-            session.FinalEvent,
-            session.FinalMessage,
-            session.RequiredAction,
+            session.TaskId,
             session.ToolCalls,
             session.AcceptedResults,
-            new CloudAgentSessionCheckpoint(
-                session.TaskId,
-                session.LastAcked,
-                session.CloudStateVersion,
-                session.ContextVersion,
-                session.ResumeToken,
-                session.LastResponseId,
-                session.LastToolCallId,
-                session.LastToolResultId,
-                DateTimeOffset.UtcNow,
-                session.ToolCalls,
-                session.AcceptedResults,
-                session.PendingResults.Values.ToArray()),
-            session.ResumeToken);
+            session.LastAcked,
+            session.FinalEvent ?? string.Empty,
+            session.TerminalStatus,
+            session.RequiredAction,
+            session.FinalMessage ?? string.Empty);
     }
 
     private sealed partial class SessionState
@@ -344,7 +333,7 @@ public sealed partial class ZenrerioCloudAgentSession
                         ToolCallId = call2.ToolCallId,
                         ToolResultId = "result_" + call2.ToolCallId,
                         IdempotencyKey = TaskId + ":" + call2.ToolCallId + ":limit",
-                        Status = ToolResultStatus.Error,
+                        Status = ToolResultStatus.Failed,
                         Result = new Dictionary<string, object?>
                         {
                             ["tool_limit"] = Settings.MaxToolCalls,
@@ -464,7 +453,7 @@ public sealed partial class ZenrerioCloudAgentSession
 
                     if (payload.TryGetProperty("next_action", out var nextActionNode) &&
                         nextActionNode.ValueKind == JsonValueKind.String &&
-                        Enum.TryParse<ToolResultNextAction>(nextActionNode.GetString(), out var nextAction))
+                        TryReadNextAction(nextActionNode, out var nextAction))
                     {
                         // Any parsed next_action resets the continuation flag, and only
                         // CreateContinuation or WaitForCloud set it.

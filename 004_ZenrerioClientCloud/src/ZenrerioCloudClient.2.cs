@@ -20,6 +20,15 @@ public sealed class ZenrerioCloudClient : IZenrerioCloudClient
 
     public ZenrerioRequestIdentity Identity { get; }
 
+    /// <summary>The native task runtime routes over this client.</summary>
+    public ZenrerioCloudRuntimeClient Runtime => new(this);
+
+    public Task<ToolResultReceipt> SubmitToolResultAsync(ToolResultRequest request, CancellationToken cancellationToken = default) =>
+        Runtime.SubmitToolResultAsync(request, cancellationToken);
+
+    public Task<TaskStateSnapshot> CreateCloudAgentTaskAsync<TRequest>(TRequest request, CancellationToken cancellationToken = default) =>
+        Runtime.CreateCloudAgentTaskAsync(request, cancellationToken);
+
     /// <summary>
     /// Serializes with the shared Zenrerio JSON options; a token already cancelled throws before
     /// any content is built.

@@ -9,6 +9,8 @@ namespace Zenrerio.Client.Cloud;
 
 public sealed class ZenrerioEngineeringAgentClient(ZenrerioCloudClient client, bool legacyOnly = false)
 {
+    /// <summary>Most lines one offline read_file observation returns.</summary>
+    public const int OfflineFileLineCap = 400;
     private ZenrerioCloudClient _client = client;
     private const int LegacyContextCharacterLimit = 32 * 1024;
     private const int ConversationCharacterLimit = 24 * 1024;
@@ -31,7 +33,7 @@ public sealed class ZenrerioEngineeringAgentClient(ZenrerioCloudClient client, b
                 EngineeringAgentModelResponse response = await ZenrerioCloudHttp.PostIdentityAsync<
                     object,
                     EngineeringAgentModelResponse>(_client, "/v1/model/responses", BuildFullRequest(prompt), cancellationToken);
-                return new EngineeringAgentCloudResponse(response, UsedLegacyContract: false);
+                return new EngineeringAgentCloudResponse(response, LegacyContractUsed: false);
             }
             catch (ZenrerioCloudException ex) when (IsLegacyContractRejection(ex))
             {
@@ -43,7 +45,7 @@ public sealed class ZenrerioEngineeringAgentClient(ZenrerioCloudClient client, b
         EngineeringAgentModelResponse legacyResponse = await ZenrerioCloudHttp.PostIdentityAsync<
             object,
             EngineeringAgentModelResponse>(_client, "/v1/model/responses", BuildLegacyRequest(prompt), cancellationToken);
-        return new EngineeringAgentCloudResponse(legacyResponse, UsedLegacyContract: true);
+        return new EngineeringAgentCloudResponse(legacyResponse, LegacyContractUsed: true);
     }
 
     public static bool TryReadLegacyToolCall(string message, out EngineeringAgentToolCall call)

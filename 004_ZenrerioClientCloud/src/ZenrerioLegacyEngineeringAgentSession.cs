@@ -51,7 +51,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
             null,
             Array.Empty<EngineeringAgentToolCall>(),
             Array.Empty<EngineeringAgentToolResult>(),
-            Array.Empty<LegacyEngineeringAgentToolTrace>(),
+            Array.Empty<EngineeringAgentToolTrace>(),
             null,
             0,
             false);
@@ -183,7 +183,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                 }
                 completed.Add(result);
                 completedIds.Add(result.ToolCallId);
-                traces.Add(new LegacyEngineeringAgentToolTrace(result.Tool, result.Success, result.ErrorCode, result.ErrorMessage));
+                traces.Add(new EngineeringAgentToolTrace(result.Tool, result.Success, result.ErrorCode, result.ErrorMessage));
                 // The state is checkpointed after every single tool execution, so a crash loses at
                 // most the call in progress.
                 state = state with
@@ -201,7 +201,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
             foreach (var result in completed.Where(result => string.Equals(
                 result.ErrorCode, ToolLimitErrorCode, StringComparison.Ordinal)))
             {
-                traces.Add(new LegacyEngineeringAgentToolTrace(result.Tool, false, result.ErrorCode, result.ErrorMessage));
+                traces.Add(new EngineeringAgentToolTrace(result.Tool, false, result.ErrorCode, result.ErrorMessage));
             }
             var toolResults = JsonSerializer.Serialize(
                 completed.Select(result => new

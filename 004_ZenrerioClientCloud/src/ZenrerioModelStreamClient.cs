@@ -6,13 +6,44 @@ using Zenrerio.Client.Contracts;
 
 namespace Zenrerio.Client.Cloud;
 
-public sealed class ZenrerioModelStreamClient
+/// <summary>
+/// Reads Zenrerio SSE streams. A timeout bounds the wait for the response headers and for each
+/// further line, and is reported as TimeoutException; disposing ends any stream still open.
+/// </summary>
+public sealed class ZenrerioModelStreamClient : IDisposable
 {
     private readonly ZenrerioCloudClient _client;
+    private readonly TimeSpan? _timeout;
+    private readonly CancellationTokenSource _lifetime = new();
 
-    public ZenrerioModelStreamClient(ZenrerioCloudClient client)
+    public ZenrerioModelStreamClient(ZenrerioCloudClient client, TimeSpan? timeout = null)
     {
         _client = client;
+        _timeout = timeout;
+    }
+
+    public void Dispose()
+    {
+        _lifetime.Cancel();
+        _lifetime.Dispose();
+    }
+
+    /// <summary>
+    /// GET /v1/tasks/{id}/stream: the event stream of one native task, replayed from its first
+    /// event, or after Last-Event-ID when given.
+    /// </summary>
+    public async IAsyncEnumerable<ModelStreamEvent> StreamCloudAgentTaskAsync(
+        string taskId,
+        long? lastEventId = null,
+        string? resumeToken = null,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(taskId);
+        using var request = _client.CreateRequest(HttpMethod.Get, $"/v1/tasks/{Uri.EscapeDataString(taskId)}/stream");
+        await foreach (var item in ReadEventsAsync(request, lastEventId, resumeToken, cancellationToken))
+        {
+            yield return item;
+        }
     }
 
     /// <summary>
@@ -26,6 +57,19 @@ public sealed class ZenrerioModelStreamClient
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         using var request = _client.CreateRequest(HttpMethod.Post, "/v1/model/responses");
+        request.Content = CreateIdentityContent(modelRequest);
+        await foreach (var item in ReadEventsAsync(request, lastEventId, resumeToken, cancellationToken))
+        {
+            yield return item;
+        }
+    }
+
+    private async IAsyncEnumerable<ModelStreamEvent> ReadEventsAsync(
+        HttpRequestMessage request,
+        long? lastEventId,
+        string? resumeToken,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
+    {
         request.Headers.Accept.ParseAdd("text/event-stream");
         if (lastEventId is not null)
         {
@@ -35,12 +79,14 @@ public sealed class ZenrerioModelStreamClient
         {
             request.Headers.TryAddWithoutValidation("X-Zenrerio-Resume-Token", resumeToken);
         }
-        request.Content = CreateIdentityContent(modelRequest);
+        using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _lifetime.Token);
 
         // ResponseHeadersRead lets events be yielded as they arrive instead of after the whole
         // body is buffered.
-        using var response = await _client.HttpClient
-            .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        using var response = await WithinTimeoutAsync(
+            () => _client.HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, limit.Token),
+            limit,
+            cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
             throw new ZenrerioCloudException(
@@ -55,7 +101,7 @@ public sealed class ZenrerioModelStreamClient
         string? id = null;
         var eventName = "message";
         var data = new StringBuilder();
-        while (await reader.ReadLineAsync(cancellationToken) is { } line)
+        while (await WithinTimeoutAsync(() => reader.ReadLineAsync(limit.Token).AsTask(), limit, cancellationToken) is { } line)
         {
             // A blank line ends a block. A block with no data lines yields nothing but still
             // resets the fields.
@@ -108,6 +154,34 @@ public sealed class ZenrerioModelStreamClient
         if (data.Length > 0)
         {
             yield return CreateEvent(id, eventName, data);
+        }
+    }
+
+    /// <summary>
+    /// Starts the timeout before each wait and stops it after, so time spent by the consumer of an
+    /// event does not count; a cancellation that neither the caller nor Dispose asked for is the
+    /// timeout.
+    /// </summary>
+    private async Task<TResult> WithinTimeoutAsync<TResult>(Func<Task<TResult>> wait, CancellationTokenSource limit, CancellationToken cancellationToken)
+    {
+        if (_timeout is { } timeout)
+        {
+            limit.CancelAfter(timeout);
+        }
+        try
+        {
+            return await wait();
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && !_lifetime.IsCancellationRequested)
+        {
+            throw new TimeoutException("Zenrerio Cloud stream did not answer within the configured timeout.");
+        }
+        finally
+        {
+            if (_timeout is not null && !limit.IsCancellationRequested)
+            {
+                limit.CancelAfter(Timeout.InfiniteTimeSpan);
+            }
         }
     }
 
