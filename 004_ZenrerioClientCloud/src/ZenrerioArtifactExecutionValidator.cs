@@ -77,7 +77,7 @@ public static class ZenrerioArtifactExecutionValidator
     /// </summary>
     private static string RuntimeFormat(ArtifactType artifactType) => artifactType switch
     {
-        ArtifactType.AWL => "AWL",
+        ArtifactType.TiaStlSource => "AWL",
         ArtifactType.TiaBlockExportXml => "SIMATICML",
         ArtifactType.LadderLogic => "SIMATICML",
         ArtifactType.FunctionBlockDiagram => "SIMATICML",

@@ -363,7 +363,7 @@ public sealed partial class ZenrerioCloudAgentSession
                     if (TerminalStatus != CloudTaskStatus.Cancelled)
                     {
                         TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
-                        RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                        RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                         SessionFinished = true;
                         ContinuationRequested = false;
                         FinalEvent = "client.tool_call_limit_exceeded";
@@ -460,13 +460,13 @@ public sealed partial class ZenrerioCloudAgentSession
                         ContinuationRequested = nextAction is ToolResultNextAction.CreateContinuation or ToolResultNextAction.WaitForCloud;
                         if (nextAction == ToolResultNextAction.Terminal)
                         {
-                            RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                            RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                             TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
                             SessionFinished = true;
                         }
                         else if (nextAction == ToolResultNextAction.FailTerminal)
                         {
-                            RequiredAction = ReconciliationAction.Fail;
+                            RequiredAction = ReconciliationAction.TASK_FAILED;
                             TerminalStatus = CloudTaskStatus.Failed;
                             SessionFinished = true;
                         }
@@ -476,7 +476,7 @@ public sealed partial class ZenrerioCloudAgentSession
             else if (eventName == "response.blocked")
             {
                 TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
-                RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                 SessionFinished = true;
             }
             else if (eventName == "response.error")
@@ -578,7 +578,7 @@ public sealed partial class ZenrerioCloudAgentSession
             // sides report a nonzero value.
             if (snapshot.ContextVersion > 0 && ContextVersion > 0 && snapshot.ContextVersion != ContextVersion)
             {
-                RequiredAction = ReconciliationAction.CreateReplacementForContextMismatch;
+                RequiredAction = ReconciliationAction.REQUEST_CLIENT_SNAPSHOT;
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
                 FinalEvent = "reconcile.context_version_mismatch";
@@ -603,28 +603,28 @@ public sealed partial class ZenrerioCloudAgentSession
             // A snapshot context version of zero keeps the local value.
             ContextVersion = snapshot.ContextVersion == 0 ? ContextVersion : snapshot.ContextVersion;
             RequiredAction = reconcile.RequiredAction;
-            if (reconcile.RequiredAction == ReconciliationAction.Complete)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_COMPLETED)
             {
                 TerminalStatus = CloudTaskStatus.Completed;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction is ReconciliationAction.FetchStateSnapshot or ReconciliationAction.ClientTestFailure)
+            if (reconcile.RequiredAction is ReconciliationAction.REQUIRE_USER_REVIEW or ReconciliationAction.ClientTestFailure)
             {
                 TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.Fail)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_FAILED)
             {
                 TerminalStatus = CloudTaskStatus.Failed;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.CreateReplacementForContextMismatch)
+            if (reconcile.RequiredAction == ReconciliationAction.REQUEST_CLIENT_SNAPSHOT)
             {
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
@@ -633,7 +633,7 @@ public sealed partial class ZenrerioCloudAgentSession
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.ReconnectStreamFromAckedCheckpoint)
+            if (reconcile.RequiredAction == ReconciliationAction.REPLAY_EVENTS)
             {
                 await PullEventsAsync(cancellationToken);
             }
@@ -643,16 +643,16 @@ public sealed partial class ZenrerioCloudAgentSession
             // submission can remove entries.
             if (PendingResults.Count > 0 &&
                 reconcile.RequiredAction is
-                    ReconciliationAction.SubmitPendingProofs or
-                    ReconciliationAction.ReconnectStreamFromAckedCheckpoint or
-                    ReconciliationAction.ClientResendTool)
+                    ReconciliationAction.RESUME_STREAM or
+                    ReconciliationAction.REPLAY_EVENTS or
+                    ReconciliationAction.RESEND_TOOL_RESULT)
             {
                 foreach (var pending in PendingResults.Values.ToArray())
                 {
                     await SubmitToolResultAsync(pending, cancellationToken);
                 }
             }
-            else if (reconcile.RequiredAction == ReconciliationAction.ClientResendTool)
+            else if (reconcile.RequiredAction == ReconciliationAction.RESEND_TOOL_RESULT)
             {
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
