@@ -578,7 +578,7 @@ public sealed partial class ZenrerioCloudAgentSession
             // sides report a nonzero value.
             if (snapshot.ContextVersion > 0 && ContextVersion > 0 && snapshot.ContextVersion != ContextVersion)
             {
-                RequiredAction = ReconciliationAction.REQUEST_CLIENT_SNAPSHOT;
+                RequiredAction = ReconciliationAction.TASK_CANCELLED;
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
                 FinalEvent = "reconcile.context_version_mismatch";
@@ -624,7 +624,7 @@ public sealed partial class ZenrerioCloudAgentSession
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.REQUEST_CLIENT_SNAPSHOT)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_CANCELLED)
             {
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
