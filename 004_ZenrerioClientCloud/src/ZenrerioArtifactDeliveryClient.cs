@@ -107,9 +107,9 @@ public sealed class ZenrerioArtifactDeliveryClient(ZenrerioCloudClient client)
             Client.HttpClient.BaseAddress,
             "engineering artifact content");
         ArgumentNullException.ThrowIfNull(expectedArtifact);
-        // Only artifacts already marked Ready are fetched. Any other status fails before a network
-        // call.
-        if (expectedArtifact.Status != ArtifactDeliveryStatus.Ready)
+        // Only artifacts already marked Finalized are fetched. Any other status fails before a
+        // network call.
+        if (expectedArtifact.Status != ArtifactDeliveryStatus.Finalized)
         {
             throw new InvalidOperationException($"Artifact {expectedArtifact.ArtifactId} is not available for download.");
         }

@@ -3,18 +3,20 @@ using System.Text.Json.Serialization;
 namespace Zenrerio.Client.Contracts;
 
 /// <summary>
-/// Member names are the JSON strings exchanged with the service.
+/// Member names, or their JsonStringEnumMemberName, are the JSON strings exchanged with the service.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CloudTaskStatus
 {
-    WAITING_MODEL,
-    WAITING_TOOL_RESULT,
+    [JsonStringEnumMemberName("WAITING_MODEL")] WaitingModel,
+    [JsonStringEnumMemberName("WAITING_TOOL_RESULT")] WaitingToolResult,
     DISCONNECTED,
-    RECONCILING,
-    COMPLETED,
-    FAILED,
-    CANCELLED,
+    [JsonStringEnumMemberName("RECONCILING")] RequiresClientReconciliation,
+    [JsonStringEnumMemberName("COMPLETED")] Completed,
+    [JsonStringEnumMemberName("FAILED")] Failed,
+    [JsonStringEnumMemberName("CANCELLED")] Cancelled,
+    /// <summary>A Client session that has not reached a terminal state yet.</summary>
+    [JsonStringEnumMemberName("IN_PROGRESS")] InProgress,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -28,4 +30,6 @@ public enum ReconciliationAction
     TASK_COMPLETED,
     TASK_FAILED,
     TASK_CANCELLED,
+    /// <summary>A non-retryable model error stopped the turn; the task needs reconciliation.</summary>
+    [JsonStringEnumMemberName("CLIENT_TEST_FAILURE")] ClientTestFailure,
 }
