@@ -28,7 +28,7 @@ public sealed partial class ZenrerioCloudAgentSession
         var settings = options ?? new CloudAgentSessionOptions();
         // Duplicate pending results for the same call id collapse to the last one in the
         // checkpoint.
-        var pending = initialCheckpoint?.PendingToolResults
+        var pending = initialCheckpoint?.PendingResults?
             .GroupBy(result => result.ToolCallId)
             .ToDictionary(group => group.Key, group => group.Last(), StringComparer.Ordinal)
             ?? [];
@@ -48,8 +48,8 @@ public sealed partial class ZenrerioCloudAgentSession
             LastResponseId = initialCheckpoint?.LastResponseId,
             LastToolCallId = initialCheckpoint?.LastToolCallId,
             LastToolResultId = initialCheckpoint?.LastToolResultId,
-            ToolCalls = initialCheckpoint?.ToolCallCount ?? 0,
-            AcceptedResults = initialCheckpoint?.AcceptedResultCount ?? 0,
+            ToolCalls = initialCheckpoint?.ToolCalls ?? 0,
+            AcceptedResults = initialCheckpoint?.AcceptedResults ?? 0,
             BeforeSubmitToolResult = beforeSubmitToolResult,
             BeforeSubmitToolResultAsync = beforeSubmitToolResultAsync,
             ToolResultSubmitFailed = toolResultSubmitFailed,
@@ -148,27 +148,16 @@ public sealed partial class ZenrerioCloudAgentSession
             }
         }
 
+        // The final checkpoint has already reached the checkpoint callback.
         return new CloudAgentSessionResult(
-            session.TerminalStatus,
-            session.FinalEvent,
-            session.FinalMessage,
-            session.RequiredAction,
+            session.TaskId,
             session.ToolCalls,
             session.AcceptedResults,
-            new CloudAgentSessionCheckpoint(
-                session.TaskId,
-                session.LastAcked,
-                session.CloudStateVersion,
-                session.ContextVersion,
-                session.ResumeToken,
-                session.LastResponseId,
-                session.LastToolCallId,
-                session.LastToolResultId,
-                DateTimeOffset.UtcNow,
-                session.ToolCalls,
-                session.AcceptedResults,
-                session.PendingResults.Values.ToArray()),
-            session.ResumeToken);
+            session.LastAcked,
+            session.FinalEvent ?? string.Empty,
+            session.TerminalStatus,
+            session.RequiredAction,
+            session.FinalMessage ?? string.Empty);
     }
 
     private sealed partial class SessionState
@@ -344,7 +333,7 @@ public sealed partial class ZenrerioCloudAgentSession
                         ToolCallId = call2.ToolCallId,
                         ToolResultId = "result_" + call2.ToolCallId,
                         IdempotencyKey = TaskId + ":" + call2.ToolCallId + ":limit",
-                        Status = ToolResultStatus.Error,
+                        Status = ToolResultStatus.Failed,
                         Result = new Dictionary<string, object?>
                         {
                             ["tool_limit"] = Settings.MaxToolCalls,
@@ -374,7 +363,7 @@ public sealed partial class ZenrerioCloudAgentSession
                     if (TerminalStatus != CloudTaskStatus.Cancelled)
                     {
                         TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
-                        RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                        RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                         SessionFinished = true;
                         ContinuationRequested = false;
                         FinalEvent = "client.tool_call_limit_exceeded";
@@ -464,20 +453,20 @@ public sealed partial class ZenrerioCloudAgentSession
 
                     if (payload.TryGetProperty("next_action", out var nextActionNode) &&
                         nextActionNode.ValueKind == JsonValueKind.String &&
-                        Enum.TryParse<ToolResultNextAction>(nextActionNode.GetString(), out var nextAction))
+                        TryReadNextAction(nextActionNode, out var nextAction))
                     {
                         // Any parsed next_action resets the continuation flag, and only
                         // CreateContinuation or WaitForCloud set it.
                         ContinuationRequested = nextAction is ToolResultNextAction.CreateContinuation or ToolResultNextAction.WaitForCloud;
                         if (nextAction == ToolResultNextAction.Terminal)
                         {
-                            RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                            RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                             TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
                             SessionFinished = true;
                         }
                         else if (nextAction == ToolResultNextAction.FailTerminal)
                         {
-                            RequiredAction = ReconciliationAction.Fail;
+                            RequiredAction = ReconciliationAction.TASK_FAILED;
                             TerminalStatus = CloudTaskStatus.Failed;
                             SessionFinished = true;
                         }
@@ -487,7 +476,7 @@ public sealed partial class ZenrerioCloudAgentSession
             else if (eventName == "response.blocked")
             {
                 TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
-                RequiredAction = ReconciliationAction.FetchStateSnapshot;
+                RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                 SessionFinished = true;
             }
             else if (eventName == "response.error")
@@ -589,7 +578,7 @@ public sealed partial class ZenrerioCloudAgentSession
             // sides report a nonzero value.
             if (snapshot.ContextVersion > 0 && ContextVersion > 0 && snapshot.ContextVersion != ContextVersion)
             {
-                RequiredAction = ReconciliationAction.CreateReplacementForContextMismatch;
+                RequiredAction = ReconciliationAction.TASK_CANCELLED;
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
                 FinalEvent = "reconcile.context_version_mismatch";
@@ -614,28 +603,28 @@ public sealed partial class ZenrerioCloudAgentSession
             // A snapshot context version of zero keeps the local value.
             ContextVersion = snapshot.ContextVersion == 0 ? ContextVersion : snapshot.ContextVersion;
             RequiredAction = reconcile.RequiredAction;
-            if (reconcile.RequiredAction == ReconciliationAction.Complete)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_COMPLETED)
             {
                 TerminalStatus = CloudTaskStatus.Completed;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction is ReconciliationAction.FetchStateSnapshot or ReconciliationAction.ClientTestFailure)
+            if (reconcile.RequiredAction is ReconciliationAction.REQUIRE_USER_REVIEW or ReconciliationAction.ClientTestFailure)
             {
                 TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.Fail)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_FAILED)
             {
                 TerminalStatus = CloudTaskStatus.Failed;
                 SessionFinished = true;
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.CreateReplacementForContextMismatch)
+            if (reconcile.RequiredAction == ReconciliationAction.TASK_CANCELLED)
             {
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;
@@ -644,7 +633,7 @@ public sealed partial class ZenrerioCloudAgentSession
                 return false;
             }
 
-            if (reconcile.RequiredAction == ReconciliationAction.ReconnectStreamFromAckedCheckpoint)
+            if (reconcile.RequiredAction == ReconciliationAction.REPLAY_EVENTS)
             {
                 await PullEventsAsync(cancellationToken);
             }
@@ -654,16 +643,16 @@ public sealed partial class ZenrerioCloudAgentSession
             // submission can remove entries.
             if (PendingResults.Count > 0 &&
                 reconcile.RequiredAction is
-                    ReconciliationAction.SubmitPendingProofs or
-                    ReconciliationAction.ReconnectStreamFromAckedCheckpoint or
-                    ReconciliationAction.ClientResendTool)
+                    ReconciliationAction.RESUME_STREAM or
+                    ReconciliationAction.REPLAY_EVENTS or
+                    ReconciliationAction.RESEND_TOOL_RESULT)
             {
                 foreach (var pending in PendingResults.Values.ToArray())
                 {
                     await SubmitToolResultAsync(pending, cancellationToken);
                 }
             }
-            else if (reconcile.RequiredAction == ReconciliationAction.ClientResendTool)
+            else if (reconcile.RequiredAction == ReconciliationAction.RESEND_TOOL_RESULT)
             {
                 TerminalStatus = CloudTaskStatus.Cancelled;
                 SessionFinished = true;

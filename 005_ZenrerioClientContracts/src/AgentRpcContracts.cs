@@ -20,13 +20,23 @@ public enum RuntimeState
 public enum RuntimeAuthority { [JsonStringEnumMemberName("CLOUD")] CloudFunction, PROVIDER, CLIENT, USER, SYSTEM }
 
 /// <summary>
-/// Lowercase members serialize as lowercase text, unlike the other enums.
+/// The wire values are lowercase text, unlike the other enums.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ToolResultStatus { success, failed, cancelled }
+public enum ToolResultStatus { [JsonStringEnumMemberName("success")] Success, [JsonStringEnumMemberName("failed")] Failed, cancelled }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ToolResultNextAction { CONTINUE_MODEL, REQUEST_REPAIR, REQUIRE_USER_REVIEW, TASK_CANCELLED }
+public enum ToolResultNextAction
+{
+    [JsonStringEnumMemberName("CONTINUE_MODEL")] CreateContinuation,
+    REQUEST_REPAIR,
+    [JsonStringEnumMemberName("REQUIRE_USER_REVIEW")] Terminal,
+    TASK_CANCELLED,
+    /// <summary>The Cloud continues on its own; the Client keeps reading the stream.</summary>
+    [JsonStringEnumMemberName("WAIT_FOR_CLOUD")] WaitForCloud,
+    /// <summary>The task failed for good; the Client ends the session as failed.</summary>
+    [JsonStringEnumMemberName("TASK_FAILED")] FailTerminal,
+}
 
 /// <summary>
 /// Each name is written verbatim as the artifact kind string.

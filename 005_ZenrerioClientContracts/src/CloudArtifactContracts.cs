@@ -71,7 +71,7 @@ public sealed record ArtifactUploadSessionRequest
     /// Omitting storage_scope keeps EPHEMERAL_CLOUD.
     /// </summary>
     [JsonPropertyName("storage_scope")]
-    public CloudArtifactStorageScope StorageScope { get; init; } = CloudArtifactStorageScope.EPHEMERAL_CLOUD;
+    public CloudArtifactStorageScope StorageScope { get; init; } = CloudArtifactStorageScope.TaskEphemeral;
 
     [JsonPropertyName("binding")]
     public required ArtifactExecutionBinding Binding { get; init; }

@@ -58,15 +58,15 @@ public enum ArtifactType
     [JsonStringEnumMemberName("GRAPH_XML")] GraphML,
 }
 /// <summary>
-/// The first seven members match ArtifactType by name and position.
+/// The first seven members match ArtifactType by wire name and position.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum DeliveredArtifactType
 {
-    SCL,
+    [JsonStringEnumMemberName("SCL")] SclSource,
     LAD_XML,
-    AWL_SOURCE,
-    SIMATICML,
+    [JsonStringEnumMemberName("AWL_SOURCE")] StlSource,
+    [JsonStringEnumMemberName("SIMATICML")] TiaBlockExportXml,
     TAG_IMPORT,
     BLOCK_PATCH,
     COMPILE_REPAIR_PATCH,
@@ -77,7 +77,7 @@ public enum DeliveredArtifactType
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum ArtifactDeliveryStatus { PENDING_UPLOAD, AVAILABLE, REJECTED, EXPIRED, DELETED }
+public enum ArtifactDeliveryStatus { PENDING_UPLOAD, [JsonStringEnumMemberName("AVAILABLE")] Finalized, REJECTED, EXPIRED, DELETED }
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ArtifactStorageScope
 {
@@ -88,17 +88,18 @@ public enum ArtifactStorageScope
     PRIVATE_DEPLOYMENT,
 }
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum CloudArtifactStorageScope { LOCAL_ONLY, EPHEMERAL_CLOUD, CLOUD_CACHED, CLOUD_PERSISTED, PRIVATE_DEPLOYMENT }
+public enum CloudArtifactStorageScope { LOCAL_ONLY, [JsonStringEnumMemberName("EPHEMERAL_CLOUD")] TaskEphemeral, CLOUD_CACHED, CLOUD_PERSISTED, PRIVATE_DEPLOYMENT }
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CloudEngineeringObjectType
 {
     PROJECT,
-    PLC_TAG,
-    TAG_TABLE,
-    PROGRAM_BLOCK,
+    [JsonStringEnumMemberName("PLC_TAG")] Tag,
+    [JsonStringEnumMemberName("TAG_TABLE")] TagTable,
+    [JsonStringEnumMemberName("PROGRAM_BLOCK")] ProgramBlock,
     BLOCK_SET,
-    SOURCE,
+    [JsonStringEnumMemberName("SOURCE")] SclSource,
     HARDWARE_MODULE,
+    [JsonStringEnumMemberName("BLOCK_INTERFACE")] BlockInterface,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
@@ -144,4 +145,4 @@ public enum RuntimeAggregateType { REQUEST, RESPONSE, TOOL_CALL, TOOL_RESULT, PL
 /// Without a string converter this is written as its number under default options, so member order
 /// matters.
 /// </summary>
-public enum ExternalVerificationSource { CLIENT_WORKER_PROBE, TENANT_ATTESTATION_SERVICE }
+public enum ExternalVerificationSource { [JsonStringEnumMemberName("CLIENT_WORKER_PROBE")] LiveProbe, TENANT_ATTESTATION_SERVICE }
