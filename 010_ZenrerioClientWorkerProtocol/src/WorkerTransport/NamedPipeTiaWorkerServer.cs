@@ -16,14 +16,9 @@ public sealed class NamedPipeTiaWorkerServer(
 {
     public async Task RunAsync(CancellationToken cancellationToken)
     {
+        var pipe = NewInstance();
         while (true)
         {
-            var pipe = new NamedPipeServerStream(
-                pipeName,
-                PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
             try
             {
                 await pipe.WaitForConnectionAsync(cancellationToken);
@@ -34,9 +29,21 @@ public sealed class NamedPipeTiaWorkerServer(
                 return;
             }
 
-            _ = ServeAsync(pipe, cancellationToken);
+            // The next instance listens before this connection is served and closed: off Windows the
+            // instances share one socket, which closes with the last instance and would reset a
+            // client already waiting on it.
+            var connected = pipe;
+            pipe = NewInstance();
+            _ = ServeAsync(connected, cancellationToken);
         }
     }
+
+    private NamedPipeServerStream NewInstance() => new(
+        pipeName,
+        PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances,
+        PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
     private async Task ServeAsync(NamedPipeServerStream pipe, CancellationToken cancellationToken)
     {
