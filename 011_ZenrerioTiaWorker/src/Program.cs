@@ -29,7 +29,9 @@ public static class Program
             return Usage();
         }
 
-        var runtimes = new InstalledTiaRuntimeScanner().Scan(options.GetValueOrDefault("--tia-root"));
+        // A full root gives full DLL paths, which the adapter's assembly load requires.
+        var runtimes = new InstalledTiaRuntimeScanner().Scan(
+            options.TryGetValue("--tia-root", out var tiaRoot) ? Path.GetFullPath(tiaRoot) : null);
         List<ITiaCapabilityAdapter> adapters;
         try
         {
