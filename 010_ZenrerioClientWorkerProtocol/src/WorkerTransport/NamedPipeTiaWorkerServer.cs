@@ -16,7 +16,7 @@ public sealed class NamedPipeTiaWorkerServer(
 {
     public async Task RunAsync(CancellationToken cancellationToken)
     {
-        var pipe = CreateInstance();
+        var pipe = NewInstance();
         while (true)
         {
             try
@@ -29,16 +29,16 @@ public sealed class NamedPipeTiaWorkerServer(
                 return;
             }
 
-            // The next instance is created before the connected one is served, so the name never
-            // goes unlisted: off Windows the last disposed instance removes the listening socket,
-            // which would reset a client that connects in between.
+            // The next instance listens before this connection is served and closed: off Windows the
+            // instances share one socket, which closes with the last instance and would reset a
+            // client already waiting on it.
             var connected = pipe;
-            pipe = CreateInstance();
+            pipe = NewInstance();
             _ = ServeAsync(connected, cancellationToken);
         }
     }
 
-    private NamedPipeServerStream CreateInstance() => new(
+    private NamedPipeServerStream NewInstance() => new(
         pipeName,
         PipeDirection.InOut,
         NamedPipeServerStream.MaxAllowedServerInstances,
