@@ -87,9 +87,9 @@ public interface IExecutionJournal
     /// </summary>
     Task<bool> RequeueDeadLetterAsync(long messageId, CancellationToken cancellationToken);
 
-    Task<LocalTransactionRecord> GetTransactionAsync(string transactionId, CancellationToken cancellationToken);
+    Task<LocalTransactionRecord?> GetTransactionAsync(string transactionId, CancellationToken cancellationToken);
 
-    Task<LocalTransactionRecord> GetActiveTransactionForPlanAsync(string planId, int planVersion, CancellationToken cancellationToken);
+    Task<LocalTransactionRecord?> GetActiveTransactionForPlanAsync(string planId, int planVersion, CancellationToken cancellationToken);
 }
 
 public interface IOutboxTransport

@@ -12,20 +12,20 @@ public interface IWorkspaceStore
 
     Task SaveSnapshotAsync(LocalSnapshotRecord snapshot, CancellationToken cancellationToken);
 
-    Task<LocalSnapshotRecord> GetSnapshotAsync(string transactionId, CancellationToken cancellationToken);
+    Task<LocalSnapshotRecord?> GetSnapshotAsync(string transactionId, CancellationToken cancellationToken);
 
-    Task<LocalPlanRecord> GetPlanAsync(string planId, CancellationToken cancellationToken);
+    Task<LocalPlanRecord?> GetPlanAsync(string planId, CancellationToken cancellationToken);
 
     /// <summary>
     /// Only an approval matching both the plan id and plan hash at the given time is sought, so a
     /// changed plan is not covered by an old approval.
     /// </summary>
-    Task<LocalApprovalRecord> GetValidApprovalAsync(string planId, string planHash, DateTimeOffset now, CancellationToken cancellationToken);
+    Task<LocalApprovalRecord?> GetValidApprovalAsync(string planId, string planHash, DateTimeOffset now, CancellationToken cancellationToken);
 
     /// <summary>
-    /// taskLimit caps how many tasks the summary includes.
+    /// limit caps how many tasks the summary includes.
     /// </summary>
-    Task<WorkspaceSummary> GetWorkspaceSummaryAsync(string projectId, int taskLimit, CancellationToken cancellationToken);
+    Task<WorkspaceSummary> GetWorkspaceSummaryAsync(string projectId, int limit, CancellationToken cancellationToken);
 
     Task<LocalEngineeringProgressFacts> GetEngineeringProgressFactsAsync(string projectId, CancellationToken cancellationToken);
 
@@ -39,7 +39,7 @@ public interface IWorkspaceStore
         string projectId,
         LocalExecutionEvidenceRecord evidence,
         CancellationToken cancellationToken,
-        IReadOnlyList<LocalOutboxSubmission> outboxMessages = null);
+        IReadOnlyList<LocalOutboxSubmission>? outboxMessages = null);
 
     Task<IReadOnlyList<LocalExecutionHistoryRecord>> GetExecutionHistoryAsync(string projectId, int limit, CancellationToken cancellationToken);
 

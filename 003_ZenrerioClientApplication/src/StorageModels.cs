@@ -14,7 +14,7 @@ public sealed record LocalRecoveryRecord(
     string PlanHash,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt,
-    LocalSnapshotRecord Snapshot,
+    LocalSnapshotRecord? Snapshot,
     IReadOnlyList<LocalRecoveryStepRecord> Steps);
 
 public sealed record LocalAgentConversationRecord(

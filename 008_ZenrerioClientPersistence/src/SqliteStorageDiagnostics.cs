@@ -1,5 +1,5 @@
 using Microsoft.Data.Sqlite;
-using Zenrerio.Client.Application.Ports.Outbound;
+using Zenrerio.Client.Application;
 
 namespace Zenrerio.Client.Persistence;
 
