@@ -5,6 +5,7 @@ using Zenrerio.Client.Application;
 using Zenrerio.Client.Contracts;
 using Zenrerio.Client.Domain;
 using Zenrerio.Client.Persistence;
+using Zenrerio.Client.Security;
 
 namespace Zenrerio.Persistence.Tests;
 
@@ -134,7 +135,8 @@ public sealed class WorkspaceStoreTests : IDisposable
         Assert.Empty(await _store.ReadPendingOutboxAsync(10, _ct));
         var dead = Assert.Single(await _store.ReadDeadLetterOutboxAsync(10, _ct));
         Assert.Equal((2, true), (dead.Attempt, dead.DeadLetteredAt is not null));
-        Assert.Equal((0, 1), ((await _store.GetWorkspaceSummaryAsync("p1", 1, _ct)).PendingOutboxCount, (await _store.GetWorkspaceSummaryAsync("p1", 1, _ct)).DeadLetterOutboxCount));
+        var summary = await _store.GetWorkspaceSummaryAsync("p1", 1, _ct);
+        Assert.Equal((0, 1), (summary.PendingOutboxCount, summary.DeadLetterOutboxCount));
 
         Assert.True(await _store.RequeueDeadLetterAsync(dead.Id, _ct));
         Assert.False(await _store.RequeueDeadLetterAsync(dead.Id, _ct));
@@ -165,9 +167,37 @@ public sealed class WorkspaceStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task FinalizedExecutionWritesItsOutboxRowsAndHistoryChecksTheEvidence()
+    {
+        await _store.SaveTaskAsync(new LocalTaskRecord("task-1", "p1", "FAILED", 1, T0, T0), _ct);
+        await _store.SavePlanAsync(new LocalPlanRecord("plan-1", "task-1", 1, "sha256:a", "{}", "APPROVED", T0), _ct);
+        await _store.InitializeTransactionAsync("tx-1", "plan-1", 1, _ct);
+        await _store.TransitionTransactionAsync("tx-1", TransactionStatus.Validating, TransactionStatus.Failed, _ct);
+        var fingerprint = "sha256:" + new string('0', 64);
+        var report = CompileReportBuilder.Build("report-1", "plan-1", 1, "tx-1", new CompileTarget("BLOCK_SET", ["FB1"]),
+            new TiaRuntimeDescriptor("V20", "20", "1", "20.0.1", "rt", new Dictionary<string, IReadOnlyList<string>>()),
+            [new CompileDiagnostic("d1", "ERROR", "E1", "broken", "FB1", "line 1")], fingerprint, "key-1");
+        var diff = LocalFinalDiffEvidence.Create("tx-1", fingerprint, fingerprint, true, 0, [], T0, "key-1") with { Signature = "sig" };
+        await _store.FinalizeExecutionAsync("p1", new LocalExecutionEvidenceRecord("tx-1", "COMPILE_FAILED", report, diff, T0), _ct,
+            [new LocalOutboxSubmission("COMPILE_REPORT", "task-1", "{}"), new LocalOutboxSubmission("REPAIR_REQUEST", "task-1", "{}")]);
+
+        var intact = Assert.Single(await _store.GetExecutionHistoryAsync("p1", 10, _ct));
+        Assert.Equal(("COMPILE_FAILED", true, (string?)null), (intact.Outcome, intact.EvidenceIntegrityValid, intact.EvidenceError));
+        Assert.Equal(report.ReportHash, intact.CompileReport!.ReportHash);
+        Assert.Equal(["COMPILE_REPORT", "REPAIR_REQUEST"], (await _store.ReadPendingOutboxAsync(10, _ct)).Select(item => item.MessageType));
+        Assert.Equal(1, (await _store.GetEngineeringProgressFactsAsync("p1", _ct)).CompileFailureCount);
+
+        await _store.FinalizeExecutionAsync("p1", new LocalExecutionEvidenceRecord("tx-1", "COMPILE_FAILED", report with { ErrorCount = 0 }, diff, T0), _ct);
+        var tampered = Assert.Single(await _store.GetExecutionHistoryAsync("p1", 10, _ct));
+        Assert.Equal((true, false), (tampered.HasEvidence, tampered.EvidenceIntegrityValid));
+        Assert.NotNull(tampered.EvidenceError);
+    }
+
+    [Fact]
     public async Task EvidenceIsStoredProtectedAndReadBackOnlyForItsVersion()
     {
-        var evidenceStore = new SqliteEvidenceStore(_store, new TestProtector());
+        using var protector = new AesGcmPayloadProtector(RandomNumberGenerator.GetBytes(32));
+        var evidenceStore = new SqliteEvidenceStore(_store, protector);
         var content = Encoding.UTF8.GetBytes("{\"project\":\"secret-line\"}");
         var evidence = new LocalEvidence("ev-1", "p1", 2, "TIA_PROJECT_SUMMARY", "sha256:c", "{\"task_id\":\"t\"}", "engineering_project_metadata", content, T0);
         await evidenceStore.SaveAsync(evidence, _ct);
@@ -198,27 +228,4 @@ public sealed class WorkspaceStoreTests : IDisposable
     }
 
     private string ReadWal() => File.Exists(DatabasePath + "-wal") ? Encoding.UTF8.GetString(File.ReadAllBytes(DatabasePath + "-wal")) : "";
-
-    /// <summary>
-    /// AES-GCM with a fixed test key, standing in for the client's protector.
-    /// </summary>
-    private sealed class TestProtector : ILocalPayloadProtector
-    {
-        private readonly AesGcm _aes = new(new byte[32], 16);
-
-        public byte[] Protect(ReadOnlySpan<byte> plaintext, ReadOnlySpan<byte> associatedData)
-        {
-            var result = new byte[12 + 16 + plaintext.Length];
-            RandomNumberGenerator.Fill(result.AsSpan(0, 12));
-            _aes.Encrypt(result.AsSpan(0, 12), plaintext, result.AsSpan(28), result.AsSpan(12, 16), associatedData);
-            return result;
-        }
-
-        public byte[] Unprotect(ReadOnlySpan<byte> protectedPayload, ReadOnlySpan<byte> associatedData)
-        {
-            var plaintext = new byte[protectedPayload.Length - 28];
-            _aes.Decrypt(protectedPayload[..12], protectedPayload[28..], protectedPayload.Slice(12, 16), plaintext, associatedData);
-            return plaintext;
-        }
-    }
 }
