@@ -19,13 +19,13 @@ public sealed partial class ClientRuntime : IAsyncDisposable
     /// stores, validates and audits it locally. Any failure after the plan is stored marks it
     /// rejected, and staged draft artifacts are removed before the exception is rethrown.
     /// </summary>
-    public async Task<LocalPlanRecord> GeneratePlanAsync(
-        string requestedGoal,
-        CloudEngineeringCodeDraftPlanInput? codeDraft,
-        CloudEngineeringCodeDraftManifest? codeDraftManifest,
-        bool resumeExisting,
-        bool abandonExisting,
-        string resumptionIntentVersion)
+    private async Task<LocalPlanRecord> GenerateEngineeringPlanCoreAsync(
+        string? requestedGoal,
+        LocalEngineeringCodeDraftRecord? codeDraft,
+        EngineeringCodeDraftManifest? codeDraftManifest,
+        bool resumeExisting = false,
+        bool abandonExisting = false,
+        string resumptionIntentVersion = "")
     {
         // A code draft and its manifest travel together: both must be given or both omitted,
         // because the draft plan builder needs the pair.
@@ -281,8 +281,8 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     "plan.received",
                     taskId,
                     stored.PlanId,
-                    Tool: null,
-                    Fields: new Dictionary<string, object?>
+                    StepId: null,
+                    Metadata: new Dictionary<string, object?>
                     {
                         ["validation_decision"] = validation.Decision.ToString(),
                         ["project_fingerprint"] = probe.ProjectFingerprint,

@@ -16,6 +16,17 @@ namespace Zenrerio.Client.App;
 
 public sealed partial class ClientRuntime : IAsyncDisposable
 {
+    /// <summary>
+    /// Before execution only preconditions are observed, and no approval is present yet.
+    /// </summary>
+    private ValueTask<IReadOnlyDictionary<string, JsonElement>> ObservePlanConditionsAsync(
+        EngineeringPlan plan,
+        string? projectFingerprint,
+        int contextVersion,
+        IReadOnlySet<string> capabilities,
+        CancellationToken cancellationToken) =>
+        CollectConditionEvidenceAsync(plan, false, projectFingerprint, contextVersion, capabilities, false, cancellationToken);
+
     private async ValueTask<IReadOnlyDictionary<string, JsonElement>> CollectConditionEvidenceAsync(
         EngineeringPlan plan,
         bool includePostconditions,

@@ -335,7 +335,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 startedAt), cancellationToken);
             var tools = BuildEngineeringAgentToolDefinitions(
                 liveProject, fileTools is not null, canTransmitEngineeringData,
-                explicitRepairPlanRequested: IsExplicitRepairPlanRequest(userMessage));
+                allowRepairPlanGeneration: IsExplicitRepairPlanRequest(userMessage));
             EngineeringProgressSnapshot? agentProgress = canTransmitEngineeringData
                 ? EngineeringProgressAnalyzer.Analyze(
                     await _workspace.GetEngineeringProgressFactsAsync(_settings.ProjectId, cancellationToken),

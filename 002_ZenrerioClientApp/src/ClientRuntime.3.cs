@@ -173,7 +173,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             .ToArray();
     }
 
-    public async Task<CloudAgentTurnResult> RunCloudAgentTurnAsync(string goal)
+    public async Task<CloudAgentSessionResult> RunCloudAgentTurnAsync(string goal)
     {
         using var operation = EnterOperation();
         if (string.IsNullOrWhiteSpace(goal))
@@ -291,7 +291,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     ExpectedContentHash = source.Reference.ContentHash,
                     ExpectedSizeBytes = source.SizeBytes,
                     ContentType = source.ContentType,
-                    StorageScope = CloudArtifactStorageScope.WorkspaceArtifact,
+                    StorageScope = CloudArtifactStorageScope.TaskEphemeral,
                     Binding = new ArtifactExecutionBinding
                     {
                         PlanId = plan.PlanId, PlanVersion = plan.PlanVersion, PlanHash = plan.PlanHash,
@@ -407,7 +407,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         finally { response?.Dispose(); }
     }
 
-    public async Task<CloudAgentTurnResult> ResumeCloudTaskAsync(string taskId, string goal)
+    public async Task<CloudAgentSessionResult> ResumeCloudTaskAsync(string taskId, string goal)
     {
         using var operation = EnterOperation();
         if (string.IsNullOrWhiteSpace(taskId))

@@ -4,7 +4,9 @@ using System.Text.Json;
 using System.Threading;
 using Zenrerio.Client.Cloud;
 using Zenrerio.Client.Application;
+using Zenrerio.Client.Contracts;
 using Zenrerio.Client.Diagnostics;
+using Zenrerio.Client.Security;
 
 namespace Zenrerio.Client.App;
 
@@ -79,6 +81,80 @@ public sealed partial class ClientRuntime : System.IAsyncDisposable
 
         return value.GetString()!;
     }
+
+    /// <summary>
+    /// Signs a Capability Manifest of the Cloud catalog definitions the probed Worker offers and
+    /// submits it with a live-probe attestation; write and restricted capabilities are unsupported
+    /// on a project that is not writable.
+    /// </summary>
+    private async Task<ClientCapabilityManifest> BuildAndSubmitCapabilityManifestAsync(
+        string taskId,
+        ProjectProbe project,
+        ZenrerioCloudClient cloud,
+        DateTimeOffset now,
+        CancellationToken cancellationToken)
+    {
+        var engineering = new ZenrerioCloudEngineeringClient(cloud);
+        using var catalog = await engineering.GetCapabilityCatalogAsync(cancellationToken);
+        var root = catalog.RootElement;
+        var capabilities = root.GetProperty("definitions").EnumerateArray()
+            .Select(definition => (Name: ReadRequiredString(definition, "name", "definition"), Definition: definition))
+            .Where(item => project.Capabilities.Contains(item.Name))
+            .Select(item =>
+            {
+                var access = ReadRequiredString(item.Definition, "access", item.Name);
+                return new CapabilitySupport(
+                    item.Name,
+                    ReadRequiredString(item.Definition, "version", item.Name),
+                    access,
+                    access is "write" or "restricted" && !project.ProjectWritable ? "unsupported" : "supported",
+                    item.Name == "tia.project.read_summary" ? "project_verified" : "runtime_verified",
+                    ReadRequiredString(item.Definition, "input_schema_version", item.Name),
+                    ReadRequiredString(item.Definition, "output_schema_version", item.Name),
+                    Array.Empty<string>());
+            })
+            .ToArray();
+        var signer = _approvalSigner ?? throw new InvalidOperationException("Client 签名密钥尚未初始化。");
+        var factory = new CapabilityManifestFactory(signer);
+        var manifest = factory.Create(new CapabilityManifestInput(
+            $"manifest_{Guid.NewGuid():N}",
+            await ReserveManifestVersionAsync(cancellationToken),
+            now,
+            now.AddMinutes(30),
+            ClientRuntimeVersion(),
+            _settings.DeviceId,
+            _settings.TenantId,
+            _settings.ProjectId,
+            project.ProjectFingerprint,
+            project.ProjectOpenMode,
+            project.ProjectWritable,
+            ReadRequiredString(root, "catalog_version", "catalog"),
+            BuildTiaRuntimeDescriptor(project.Runtime),
+            capabilities));
+        var attestation = new ManifestAttestation
+        {
+            AttestationId = $"attestation_{taskId}",
+            Source = ExternalVerificationSource.LiveProbe,
+            SourceReference = $"worker:{_settings.WorkerPipeName}",
+            ManifestHash = manifest.ManifestHash,
+            SignatureValid = factory.Verify(manifest),
+            VerifiedAt = now,
+            ProjectVerifications = capabilities.Where(item => item.Verification == "project_verified").Select(item => new ExternalCapabilityVerification
+            {
+                CapabilityName = item.Name,
+                Source = ExternalVerificationSource.LiveProbe,
+                SourceReference = $"worker:{_settings.WorkerPipeName}",
+                ProjectFingerprint = project.ProjectFingerprint,
+                RuntimeFingerprint = project.Runtime.RuntimeFingerprint,
+                VerifiedAt = now
+            }).ToArray()
+        };
+        using var receipt = await engineering.SubmitCapabilityManifestAsync(new ClientCapabilityManifestSubmission(manifest, attestation), cancellationToken);
+        return manifest;
+    }
+
+    private Task<IReadOnlyList<LocalExecutionHistoryRecord>> GetExecutionHistoryAsync() =>
+        _workspace.GetExecutionHistoryAsync(_settings.ProjectId, 200, _shutdown.Token);
 
     private static string ClientRuntimeVersion()
     {

@@ -93,7 +93,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             ToolCallId = call.ToolCallId,
             ToolResultId = "result_" + call.ToolCallId,
             IdempotencyKey = taskId + ':' + call.ToolCallId + ":result",
-            Status = ToolResultStatus.Succeeded,
+            Status = ToolResultStatus.Success,
             Result = new Dictionary<string, object?>
             {
                 ["evidence_id"] = evidence.EvidenceId,

@@ -136,7 +136,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     ["all"] = JsonSerializer.SerializeToElement(true)
                 },
                 currentFingerprint,
-                timeoutSecondsOverride: 900,
+                timeoutSeconds: 900,
                 cancellationToken);
             EnsureWorkerSuccess(result, "TIA blocks compile failed.");
             ReadCompileOutput(result, diagnostics, ref errorCount, ref warningCount);
@@ -158,7 +158,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                         ["block_name"] = JsonSerializer.SerializeToElement(target)
                     },
                     currentFingerprint,
-                    timeoutSecondsOverride: 900,
+                    timeoutSeconds: 900,
                     cancellationToken);
                 // A failed block counts as one error and keeps the previous fingerprint, since the
                 // project state after it is not reported.
@@ -240,7 +240,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 ["project_id"] = JsonSerializer.SerializeToElement(_settings.ProjectId),
                 ["snapshot_path"] = JsonSerializer.SerializeToElement(snapshotPath),
                 ["confirm"] = JsonSerializer.SerializeToElement(true)
-            }, expectedFingerprint, timeoutSecondsOverride: 300, cancellationToken);
+            }, expectedFingerprint, timeoutSeconds: 300, cancellationToken);
             if (!result.Success)
             {
                 await _journal.TransitionTransactionAsync(transactionId, TransactionStatus.RollingBack, TransactionStatus.RollbackFailed, cancellationToken);

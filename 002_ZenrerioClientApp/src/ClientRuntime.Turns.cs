@@ -29,7 +29,7 @@ namespace Zenrerio.Client.App;
 
 public sealed partial class ClientRuntime
 {
-    internal async Task<CloudAgentTurnResult> DispatchCloudToLocalAsync<TRequest>(
+    internal async Task<CloudAgentSessionResult> DispatchCloudToLocalAsync<TRequest>(
         ComputedLocalContext context,
         Cloud.ZenrerioCloudClient cloud,
         Cloud.ZenrerioCloudRuntimeClient runtime,
@@ -165,14 +165,14 @@ public sealed partial class ClientRuntime
             // Task and audit records use the shutdown token, not the caller's token, so a
             // cancelled turn still records its outcome.
             await _workspace.SaveTaskAsync(new LocalTaskRecord(taskId, _settings.ProjectId, status, context.Manifest.ContextVersion, startedAt, completedAt), _shutdown.Token);
-            await _auditLog.AppendAsync(new AuditEvent(completedAt, status == "COMPLETED" ? "INFO" : "WARNING", "cloud.agent.turn.completed", taskId, Details: new Dictionary<string, object?> { ["tool_calls"] = result.ToolCalls, ["accepted_results"] = result.AcceptedResults, ["final_event"] = result.FinalEvent, ["last_event_seq"] = result.LastAckedEventSeq, ["cloud_status"] = result.TaskStatus.ToString(), ["required_action"] = result.RequiredAction?.ToString() }), _shutdown.Token);
+            await _auditLog.AppendAsync(new AuditEvent(completedAt, status == "COMPLETED" ? "INFO" : "WARNING", "cloud.agent.turn.completed", taskId, Metadata: new Dictionary<string, object?> { ["tool_calls"] = result.ToolCalls, ["accepted_results"] = result.AcceptedResults, ["final_event"] = result.FinalEvent, ["last_event_seq"] = result.LastAckedEventSeq, ["cloud_status"] = result.TaskStatus.ToString(), ["required_action"] = result.RequiredAction?.ToString() }), _shutdown.Token);
             // Only terminal cloud states delete the checkpoint. Waiting or reconcile states keep
             // it for a later resume.
             if (result.TaskStatus is CloudTaskStatus.Completed or CloudTaskStatus.Cancelled or CloudTaskStatus.Failed)
             {
                 TryDeleteCheckpoint(checkpointPath);
             }
-            return new CloudAgentTurnResult(taskId, result.ToolCalls, result.AcceptedResults, result.FinalEvent, result.LastAckedEventSeq, result.TaskStatus, result.RequiredAction);
+            return result;
         }
         finally
         {
@@ -376,7 +376,7 @@ public sealed partial class ClientRuntime
             Severity: sessionResult.ToolLimitReached ? "WARNING" : "INFO",
             EventType: "agent.conversation.turn.completed",
             TaskId: taskId,
-            Details: new Dictionary<string, object?>
+            Metadata: new Dictionary<string, object?>
             {
                 ["conversation_id"] = conversationId,
                 ["tool_calls"] = executedTraces.Length,

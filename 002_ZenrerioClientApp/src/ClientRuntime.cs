@@ -165,7 +165,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             now,
             manifest.DeidentificationPassed ? "INFO" : "WARNING",
             "asset.candidate.prepared",
-            Details: new Dictionary<string, object?>
+            Metadata: new Dictionary<string, object?>
             {
                 ["candidate_id"] = candidateId,
                 ["asset_type"] = manifest.AssetType,
@@ -279,7 +279,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 "INFO",
                 "asset.candidate.reviewed",
                 taskId,
-                Details: new Dictionary<string, object?>
+                Metadata: new Dictionary<string, object?>
                 {
                     ["candidate_id"] = candidate.CandidateId,
                     ["candidate_package_id"] = packageId,
@@ -339,6 +339,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     manifest.ObjectUri,
                     manifest.SourceHash,
                     true,
+                    SizeBytes: null,
                     Metadata: new Dictionary<string, object?>
                     {
                         ["source_relative_path"] = candidate.SourceRelativePath,
@@ -444,7 +445,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             "INFO",
             "agent.code_draft.exported",
             message.TaskId,
-            Details: new Dictionary<string, object?>
+            Metadata: new Dictionary<string, object?>
             {
                 ["conversation_id"] = conversationId,
                 ["message_id"] = messageId,
@@ -489,7 +490,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 DateTimeOffset.UtcNow,
                 "INFO",
                 "agent.conversation.deleted",
-                Details: new Dictionary<string, object?>
+                Metadata: new Dictionary<string, object?>
                 {
                     ["conversation_id"] = conversationId,
                     ["draft_directories_deleted"] = cleanup.DeletedCount,
@@ -502,7 +503,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     DateTimeOffset.UtcNow,
                     "WARNING",
                     "agent.conversation.draft_cleanup_failed",
-                    Details: new Dictionary<string, object?>
+                    Metadata: new Dictionary<string, object?>
                     {
                         ["conversation_id"] = conversationId,
                         ["draft_count"] = cleanup.FailedDraftIds.Count

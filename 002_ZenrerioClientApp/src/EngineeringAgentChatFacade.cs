@@ -1,4 +1,4 @@
-using Zenrerio.Client.Contracts.WorkerProtocol;
+using Zenrerio.Client.Cloud;
 using Zenrerio.Client.Domain;
 using System.Buffers;
 using System.Security.Cryptography;
