@@ -29,14 +29,14 @@ namespace Zenrerio.Client.App;
 
 public sealed partial class ClientRuntime
 {
-    internal async Task<CloudAgentSessionResult> DispatchCloudToLocalAsync<TRequest>(
-        ComputedLocalContext context,
+    private async Task<CloudAgentSessionResult> RunCloudSessionCoreAsync<TRequest>(
+        string taskId,
+        TRequest request,
         Cloud.ZenrerioCloudClient cloud,
         Cloud.ZenrerioCloudRuntimeClient runtime,
-        TRequest request,
-        string taskId,
-        DateTimeOffset startedAt,
         string projectFingerprint,
+        ComputedLocalContext context,
+        DateTimeOffset startedAt,
         CloudAgentSessionCheckpoint? initialCheckpoint,
         CancellationToken cancellationToken)
         where TRequest : notnull
@@ -90,66 +90,29 @@ public sealed partial class ClientRuntime
 
         try
         {
-            var result = await session.RunAsync(
-                modelRequest,
-                async (call, ct) =>
+            // A fresh turn creates the cloud task from the model request; only a resumed turn
+            // hands the session the checkpoint it continues from.
+            var result = await session.RunAsync<object>(
+                initialCheckpoint is null ? new CreateModelTaskRequest(taskId, modelRequest) : modelRequest,
+                (call, ct) => ExecuteCloudToolCallAsync(taskId, call, projectFingerprint, context, ct),
+                state =>
                 {
-                    var traceArgs = call.Arguments.Clone();
-                    // Arguments are cloned before the access check so the path reported in a
-                    // rejection comes from the same copy that was checked. A missing "path"
-                    // property yields an empty string in the error details.
-                    var traceError = AccessError(accessController, call, traceArgs);
-                    var execution = traceError is null
-                        ? ExecuteModelTool(context, call)
-                        : LocalToolExecution.Rejected(new ToolError(
-                            traceError.Code,
-                            traceError.Message,
-                            false,
-                            null,
-                            new Dictionary<string, object?> { ["path"] = traceArgs.TryGetProperty("path", out var path) ? path.ToString() : "" }));
-                    var callHash = ToolCallHash(call);
-                    // The envelope is serialized even for rejected or failed calls, because the
-                    // call hash and the submitted request always need a result shape. Only
-                    // successful calls carry the result hash.
-                    var resultJson = JsonSerializer.SerializeToElement(execution.Envelope);
-                    var resultHash = HashJson(resultJson, "tool_result_hash");
-                    // The encrypted result bundle is dropped from the request once the access
-                    // controller reports its limit reached. The status and hashes are still
-                    // submitted, so the cloud sees the call outcome without the payload.
-                    var resultBundle = EncryptedBundle(resultJson, 262_144);
-                    var request = new ToolResultRequest(
-                        taskId,
-                        outerCheckpoint.LastAckedEventSeq,
-                        call.ToolCallId,
-                        call.IdempotencyKey,
-                        execution.Failure is null
-                            ? resultBundle.SchemaVersion
-                            : EncryptedBundle.ErrorSchemaVersion,
-                        execution.Failure is null ? ToolExecutionStatus.Succeeded : ToolExecutionStatus.Failed,
-                        callHash,
-                        execution.Failure is null ? resultHash : null,
-                        execution.Failure,
-                        execution.Failure is null && !accessController.LimitReached ? resultBundle : null);
-                    return request;
+                    outerCheckpoint = state with
+                    {
+                        ProjectFingerprint = projectFingerprint,
+                        ModelRequest = modelRequest,
+                        StartedAt = startedAt,
+                        ContainsEngineeringData = true,
+                        AccessState = accessController.Snapshot(),
+                    };
+                    PersistCloudCheckpoint(checkpointPath, outerCheckpoint);
                 },
-                state => outerCheckpoint = PersistCloudCheckpoint(
-                    checkpointPath,
-                    state,
-                    projectFingerprint,
-                    modelRequest,
-                    startedAt,
-                    widened: state.SafetyWidened,
-                    limitReached: state.LimitReached,
-                    contextVersion: context.Manifest.ContextVersion,
-                    accessState: accessController.Snapshot()),
                 new Cloud.CloudAgentSessionOptions(3, 20, 100, null, 262_144, 32),
                 runtime.SubmitToolResultAsync,
                 null,
                 null,
-                outerCheckpoint,
-                cancellationToken,
-                null,
-                (_, _, _) => Task.CompletedTask);
+                initialCheckpoint,
+                cancellationToken);
             var completedAt = DateTimeOffset.UtcNow;
             // Any status not listed, including ones added later to the enum, maps to
             // RECONCILE_REQUIRED rather than being treated as finished.
@@ -181,23 +144,23 @@ public sealed partial class ClientRuntime
         }
     }
 
-    internal async Task<EngineeringAgentTurnResult> DispatchLegacyConversationToLocalAsync(
-        ProjectProbe project,
-        string conversationId,
+    private async Task<EngineeringAgentTurnResult> RunLegacyEngineeringAgentSessionAsync(
         string taskId,
-        string fileInventoryHash,
-        DateTimeOffset startedAt,
-        Cloud.ZenrerioCloudClient cloud,
-        LocalEngineeringFileTools? fileTools,
-        CloudAgentSessionCheckpoint? initialCheckpoint,
-        IReadOnlyList<string>? requestedFilePaths,
+        string conversationId,
         string userMessage,
-        IReadOnlyDictionary<string, string>? requestedFileContentHashes,
         int contextVersion,
         IReadOnlyList<EngineeringAgentConversationTurn>? conversation,
         object selectedContext,
         IReadOnlyList<object> tools,
-        CancellationToken cancellationToken)
+        ProjectProbe? project,
+        LocalEngineeringFileTools? fileTools,
+        string? fileInventoryHash,
+        IReadOnlyList<string>? requestedFilePaths,
+        IReadOnlyDictionary<string, string>? requestedFileContentHashes,
+        Cloud.ZenrerioCloudClient cloud,
+        DateTimeOffset startedAt,
+        CancellationToken cancellationToken,
+        CloudAgentSessionCheckpoint? initialCheckpoint)
     {
         var checkpointPath = Path.Combine(WorkspacePath, $"agent-{taskId}-checkpoint.json");
         // Paths come from the checkpoint first, then the caller, then paths mentioned in the
@@ -209,7 +172,7 @@ public sealed partial class ClientRuntime
             requestedPaths,
             initialCheckpoint?.AccessState,
             initialCheckpoint?.LegacyState?.ExecutedToolCalls ?? 0,
-            allowedFileContentHashes: requestedHashes);
+            explicitFileContentHashes: requestedHashes);
         var access = accessController.Snapshot();
         var modelRequest = initialCheckpoint?.ModelRequest?.Clone()
                            ?? JsonSerializer.SerializeToElement(new
@@ -218,7 +181,7 @@ public sealed partial class ClientRuntime
                                user_message = userMessage,
                                conversation = Cloud.ZenrerioEngineeringAgentClient.BoundConversation(conversation),
                                selected_context = selectedContext,
-                               tools,
+                               available_tools = tools,
                                idempotency_key = $"{conversationId}:{taskId}:legacy",
                            }, ZenrerioJson.SerializerOptions);
         var toolAuthorizer = Cloud.EngineeringAgentToolAuthorizer.FromModelRequest(modelRequest);
@@ -264,87 +227,23 @@ public sealed partial class ClientRuntime
             selectedContext,
             tools,
             conversationId + ":" + taskId,
-            async (call, cancellationToken) =>
-            {
-                // The checks run in a fixed order: tool limit, authorization against the model
-                // request, file availability, then per-call access. Each returns an error result
-                // to the model rather than throwing.
-                if (ExceedsToolLimit(accessController.ToolCalls))
-                {
-                    return new EngineeringAgentToolResult(new { error = "Per-turn tool limit reached." });
-                }
-                if (!toolAuthorizer.CanUse(call.Tool))
-                {
-                    return new EngineeringAgentToolResult(new { error = "Tool is not authorized by the model request." });
-                }
-                if (fileTools is null)
-                {
-                    return new EngineeringAgentToolResult(new { error = "Local engineering files are unavailable." });
-                }
-                // ArgumentsJson is assumed non-null. Malformed JSON throws JsonException, which
-                // the catch below does not handle.
-                var legacyArgs = JsonSerializer.Deserialize<JsonElement>(call.ArgumentsJson!, ZenrerioJson.SerializerOptions);
-                var legacyError = AccessError(accessController, new Cloud.CloudToolCall(call.CallId, call.Tool, legacyArgs, call.IdempotencyKey), legacyArgs);
-                if (legacyError is not null)
-                {
-                    return new EngineeringAgentToolResult(new { error = legacyError.Message });
-                }
-                try
-                {
-                    var args = JsonSerializer.Deserialize<ReadFileArguments>(call.ArgumentsJson!);
-                    if (!string.Equals(call.Tool, "read_file", StringComparison.Ordinal) || args is null)
-                    {
-                        return new EngineeringAgentToolResult(new { error = "Tool is not implemented by the client." });
-                    }
-                    // maximum_lines is accepted as a number or numeric string and clamped to the
-                    // range 1 through OfflineFileLineCap. For example, 0 becomes 1 and a value
-                    // above the cap becomes the cap. A missing or unparsable value uses the cap.
-                    var maximumLines = modelRequest.TryGetProperty("maximum_lines", out var maxLines)
-                                       && maxLines.ValueKind is JsonValueKind.Number or JsonValueKind.String
-                                       && maxLines.ToString() is { } maxLinesText
-                                       && int.TryParse(maxLinesText, NumberStyles.Integer, CultureInfo.InvariantCulture, out var requestedMax)
-                                       ? Math.Min(Math.Max(1, requestedMax), Cloud.ZenrerioEngineeringAgentClient.OfflineFileLineCap)
-                                       : Cloud.ZenrerioEngineeringAgentClient.OfflineFileLineCap;
-                    // startLine defaults to 1 and endLine defaults to the line limit computed
-                    // above. Reads are limited to the allowed content hashes.
-                    var result = fileTools.Read(args.path!, args.startLine ?? 1, args.endLine ?? maximumLines, accessController.AllowedFileContentHashes);
-                    // Each successful read is checkpointed immediately, so a resume can replay the
-                    // result without reading the file again.
-                    var executionCheckpoint = accessController.Snapshot() with
-                    {
-                        ToolResults = new Dictionary<string, JsonElement>(StringComparer.Ordinal)
-                        {
-                            [call.CallId] = AtomicCheckpointFile.MinifiedJsonNode(result),
-                        },
-                    };
-                    PersistLegacyAgentCheckpoint(
-                        checkpointPath,
-                        outerCheckpoint,
-                        executionCheckpoint);
-                    return new EngineeringAgentToolResult(result);
-                }
-                catch (Exception exc) when (exc is FileNotFoundException or DirectoryNotFoundException or InvalidDataException or ArgumentException or DecoderFallbackException)
-                {
-                    return new EngineeringAgentToolResult(new { error = "Unable to read the requested local file." });
-                }
-            },
-            state =>
-            {
-                // The tool-results map from session state replaces the saved one only when the
-                // session has executed at least as many calls as the access snapshot records;
-                // otherwise the saved map is kept, so a stale state callback cannot erase results
-                // already persisted by the read_file handler.
-                outerCheckpoint = PersistLegacyAgentCheckpoint(
-                    checkpointPath,
-                    outerCheckpoint,
-                    accessController.Snapshot() with
-                    {
-                        ToolResults = state.ExecutedToolCalls >= (outerCheckpoint.AccessState?.ToolCalls ?? 0)
-                            ? new Dictionary<string, JsonElement>(state.ToolResults, StringComparer.Ordinal)
-                            : outerCheckpoint.AccessState?.ToolResults ?? new Dictionary<string, JsonElement>(StringComparer.Ordinal),
-                    },
-                    state);
-            },
+            // Each call passes the per-turn access controller (budget, file scope, replay) before the
+            // agent tool executor runs it; both the reservation and the session state are
+            // checkpointed, so a resumed turn replays finished calls without running them again.
+            (call, token) => !toolAuthorizer.CanUse(call.Tool)
+                ? Task.FromResult(FailedAgentToolResult(call, "TOOL_NOT_AUTHORIZED", "Tool is not authorized by the model request."))
+                : accessController.ExecuteAsync(
+                    call,
+                    (guarded, guardedToken) => ExecuteEngineeringAgentToolAsync(
+                        taskId, guarded, project, fileTools, fileInventoryHash ?? string.Empty,
+                        requestedPaths, requestedHashes, cloud, guardedToken),
+                    access => outerCheckpoint = PersistLegacyAgentCheckpoint(checkpointPath, outerCheckpoint, access),
+                    token),
+            state => outerCheckpoint = PersistLegacyAgentCheckpoint(
+                checkpointPath,
+                outerCheckpoint,
+                accessController.Snapshot(),
+                state),
             outerCheckpoint.LegacyState,
             cancellationToken: cancellationToken);
         var response = sessionResult.Message;
@@ -396,5 +295,177 @@ public sealed partial class ClientRuntime
             executedTraces,
             sessionResult.LegacyContractUsed,
             false);
+    }
+
+    /// <summary>
+    /// Runs one agent turn as a native Cloud task: the model asks for tools over the task stream,
+    /// each call passes the access controller and runs locally, and its result is posted back.
+    /// Returns null, with nothing stored, when fallback is allowed and the Cloud offers no native
+    /// task route, so the caller reruns the turn through the legacy session.
+    /// </summary>
+    private async Task<EngineeringAgentTurnResult?> TryRunNativeEngineeringAgentSessionAsync(
+        string taskId,
+        string conversationId,
+        string userMessage,
+        int contextVersion,
+        IReadOnlyList<EngineeringAgentConversationTurn> conversation,
+        object selectedContext,
+        IReadOnlyList<object> tools,
+        ProjectProbe? project,
+        LocalEngineeringFileTools? fileTools,
+        string? fileInventoryHash,
+        IReadOnlyList<string>? explicitFilePaths,
+        IReadOnlyDictionary<string, string>? explicitFileContentHashes,
+        Cloud.ZenrerioCloudClient cloud,
+        DateTimeOffset startedAt,
+        List<EngineeringAgentToolTrace> trace,
+        CancellationToken cancellationToken,
+        CloudAgentSessionCheckpoint? initialCheckpoint,
+        bool allowLegacyFallback)
+    {
+        var checkpointPath = Path.Combine(WorkspacePath, $"agent-{taskId}-checkpoint.json");
+        var paths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? explicitFilePaths ?? fileTools?.FindMentionedPaths(userMessage, 12) ?? [];
+        var hashes = initialCheckpoint?.AccessState?.ExplicitFileContentHashes ?? explicitFileContentHashes ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var accessController = new Cloud.EngineeringAgentAccessController(
+            fileInventoryHash,
+            paths,
+            initialCheckpoint?.AccessState,
+            initialCheckpoint?.ToolCalls ?? 0,
+            explicitFileContentHashes: hashes);
+        var modelRequest = initialCheckpoint?.ModelRequest?.Clone()
+                           ?? JsonSerializer.SerializeToElement(new
+                           {
+                               context_version = contextVersion,
+                               user_message = userMessage,
+                               conversation,
+                               selected_context = selectedContext,
+                               available_tools = tools,
+                               idempotency_key = $"{conversationId}:{taskId}:native",
+                           }, ZenrerioJson.SerializerOptions);
+        var outerCheckpoint = initialCheckpoint ?? new CloudAgentSessionCheckpoint(
+            taskId, 0, 0, contextVersion, null, null, null, null, startedAt,
+            ProjectFingerprint: project?.ProjectFingerprint,
+            ModelRequest: modelRequest,
+            ConversationId: conversationId,
+            FileInventoryHash: fileInventoryHash,
+            StartedAt: startedAt,
+            SessionProtocol: "native",
+            ContainsEngineeringData: ZenrerioCloudTransportSecurity.CanTransmitEngineeringData(cloud.HttpClient),
+            AccessState: accessController.Snapshot());
+        if (!string.Equals(outerCheckpoint.SessionProtocol, "native", StringComparison.Ordinal))
+        {
+            throw new InvalidDataException("Agent recovery checkpoint protocol does not match the native session.");
+        }
+        var session = new Cloud.ZenrerioCloudAgentSession(cloud);
+        CloudAgentSessionResult result;
+        try
+        {
+            result = await session.RunAsync<object>(
+                initialCheckpoint is null ? new CreateModelTaskRequest(taskId, modelRequest) : modelRequest,
+                async (call, token) =>
+                {
+                    var executed = await accessController.ExecuteAsync(
+                        new EngineeringAgentToolCall(call.ToolCallId, call.Tool, call.Arguments),
+                        (guarded, guardedToken) => ExecuteEngineeringAgentToolAsync(
+                            taskId, guarded, project, fileTools, fileInventoryHash ?? string.Empty,
+                            paths, hashes, cloud, guardedToken),
+                        access => PersistCloudCheckpoint(checkpointPath, outerCheckpoint = outerCheckpoint with { AccessState = access }),
+                        token);
+                    trace.Add(new EngineeringAgentToolTrace(executed.Tool, executed.Success, executed.ErrorCode, executed.ErrorMessage));
+                    if (!executed.Success)
+                    {
+                        return FailedToolResult(taskId, call.ResponseId, call.ToolCallId, executed.ErrorCode ?? "TOOL_FAILED", executed.ErrorMessage ?? executed.Tool);
+                    }
+                    return new ToolResultRequest
+                    {
+                        ResponseId = call.ResponseId,
+                        ToolCallId = call.ToolCallId,
+                        ToolResultId = "result_" + call.ToolCallId,
+                        IdempotencyKey = taskId + ":" + call.ToolCallId + ":result",
+                        Status = ToolResultStatus.Success,
+                        Result = executed.Result.ValueKind == JsonValueKind.Object
+                            ? executed.Result.EnumerateObject().ToDictionary(item => item.Name, item => (object)item.Value.Clone(), StringComparer.Ordinal)
+                            : new Dictionary<string, object> { ["value"] = executed.Result.Clone() },
+                        CompletedAt = DateTimeOffset.UtcNow,
+                    };
+                },
+                state => PersistCloudCheckpoint(checkpointPath, outerCheckpoint = state with
+                {
+                    ProjectFingerprint = outerCheckpoint.ProjectFingerprint,
+                    ModelRequest = modelRequest,
+                    ConversationId = conversationId,
+                    FileInventoryHash = outerCheckpoint.FileInventoryHash,
+                    StartedAt = startedAt,
+                    SessionProtocol = "native",
+                    ContainsEngineeringData = outerCheckpoint.ContainsEngineeringData,
+                    AccessState = accessController.Snapshot(),
+                }),
+                new Cloud.CloudAgentSessionOptions(3, 20, 100, null, 262_144, 32),
+                cloud.Runtime.SubmitToolResultAsync,
+                null,
+                null,
+                initialCheckpoint,
+                cancellationToken);
+        }
+        catch (ZenrerioCloudException exception) when (allowLegacyFallback
+            && initialCheckpoint is null
+            && trace.Count == 0
+            && exception.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.MethodNotAllowed or System.Net.HttpStatusCode.NotImplemented)
+        {
+            TryDeleteCheckpoint(checkpointPath);
+            return null;
+        }
+
+        var completedAt = DateTimeOffset.UtcNow;
+        if (result.TaskStatus is CloudTaskStatus.Failed or CloudTaskStatus.Cancelled)
+        {
+            TryDeleteCheckpoint(checkpointPath);
+            throw new InvalidOperationException($"Agent Cloud 任务结束于 {result.TaskStatus}：{result.Message}");
+        }
+        if (result.TaskStatus is not CloudTaskStatus.Completed)
+        {
+            // The task is still open in the Cloud: the checkpoint stays for ResumeAgentConversationAsync.
+            await _workspace.SaveTaskAsync(new LocalTaskRecord(taskId, _settings.ProjectId, "RECONCILE_REQUIRED", contextVersion, startedAt, completedAt), cancellationToken);
+            return new EngineeringAgentTurnResult(taskId, conversationId, result.Message ?? "Agent 任务已中断，可以恢复后继续。", trace, false, true);
+        }
+        var message = result.Message ?? string.Empty;
+        var summaryJson = JsonSerializer.Serialize(new { protocol = "native", final_event = result.FinalEvent, tool_calls = trace.Count }, ZenrerioJson.SerializerOptions);
+        await _workspace.SaveAgentMessageAsync(_settings.ProjectId, new LocalAgentMessageRecord(AgentMessageId(taskId, "assistant", "terminal"), conversationId, "assistant", message, taskId, summaryJson, completedAt), cancellationToken);
+        await _workspace.SaveTaskAsync(new LocalTaskRecord(taskId, _settings.ProjectId, "COMPLETED", contextVersion, startedAt, completedAt), cancellationToken);
+        await _auditLog.AppendAsync(new AuditEvent(
+            completedAt,
+            "INFO",
+            "agent.conversation.turn.completed",
+            taskId,
+            Metadata: new Dictionary<string, object?>
+            {
+                ["conversation_id"] = conversationId,
+                ["tool_calls"] = trace.Count,
+                ["protocol"] = "native",
+                ["resumed"] = initialCheckpoint is not null,
+            }),
+            cancellationToken);
+        TryDeleteCheckpoint(checkpointPath);
+        return new EngineeringAgentTurnResult(taskId, conversationId, message, trace, false);
+    }
+
+    /// <summary>
+    /// Writes the legacy turn's checkpoint with the current access state and, when given, the
+    /// session state, and returns what was written.
+    /// </summary>
+    private CloudAgentSessionCheckpoint PersistLegacyAgentCheckpoint(
+        string path,
+        CloudAgentSessionCheckpoint checkpoint,
+        EngineeringAgentAccessState access,
+        LegacyEngineeringAgentSessionState? state = null)
+    {
+        var updated = checkpoint with
+        {
+            UpdatedAt = DateTimeOffset.UtcNow,
+            AccessState = access,
+            LegacyState = state ?? checkpoint.LegacyState,
+        };
+        PersistCloudCheckpoint(path, updated);
+        return updated;
     }
 }
