@@ -514,6 +514,15 @@ public sealed partial class ClientRuntime : IAsyncDisposable
     }
 
     /// <summary>
+    /// The conversation's messages, oldest first, so an assistant message can be chosen for export.
+    /// </summary>
+    public async Task<IReadOnlyList<LocalAgentMessageRecord>> GetAgentMessagesAsync(string conversationId)
+    {
+        using var operation = EnterOperation();
+        return await _workspace.GetAgentMessagesAsync(_settings.ProjectId, conversationId, 300, _shutdown.Token);
+    }
+
+    /// <summary>
     /// Returns whether a recoverable agent checkpoint exists for the conversation.
     /// </summary>
     public async Task<bool> HasRecoverableAgentTurnAsync(string conversationId)

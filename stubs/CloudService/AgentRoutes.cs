@@ -405,7 +405,9 @@ public static class AgentRoutes
                 else fillable = false;
             }
             if (!fillable) continue;
-            var choice = new ToolChoice(name, arguments, Words(name + " " + Wire.Text(tool, "description")).Count(words.Contains), required.Length);
+            // A request that names a file (a word with an extension) is answered by reading that file.
+            var fileBonus = required.Contains("path") && Regex.IsMatch(request, @"\w\.[A-Za-z]{2,4}\b") ? 10 : 0;
+            var choice = new ToolChoice(name, arguments, Words(name + " " + Wire.Text(tool, "description")).Count(words.Contains) + fileBonus, required.Length);
             if (best is null || choice.Score > best.Score || (choice.Score == best.Score && choice.Required < best.Required)) best = choice;
         }
         return best;
@@ -492,6 +494,9 @@ public static class AgentRoutes
                 })
                 : [observation["result"]?.ToJsonString() ?? "no result"];
             text.Append($"\n- {tool}: {string.Join(", ", facts)}");
+            // File text the tool read is quoted whole, fenced with its file type.
+            if (observation["result"] is JsonObject read && Wire.Text(read, "content") is { Length: > 0 } content)
+                text.Append($"\n```{Path.GetExtension(Wire.Text(read, "path") ?? "").TrimStart('.').ToLowerInvariant()}\n{content.TrimEnd()}\n```");
         }
         return text.ToString();
     }
