@@ -113,7 +113,9 @@ public static class PlanRoutes
             {
                 var type = Wire.Text(item, "artifact_type") ?? "";
                 var version = Wire.Text(item, "schema_version") ?? "";
-                if (!manifest.TiaRuntime.ArtifactSchemaSupport.TryGetValue(type, out var supported) || !supported.Contains(version))
+                // The runtime lists its schemas per import format, as the client maps artifact types to them.
+                var format = type switch { "AWL_SOURCE" => "AWL", "SCL" or "TAG_IMPORT" or "BLOCK_PATCH" or "COMPILE_REPAIR_PATCH" => "SCL", _ => "SIMATICML" };
+                if (!manifest.TiaRuntime.ArtifactSchemaSupport.TryGetValue(format, out var supported) || !supported.Contains(version))
                     mismatches.Add(new { artifact_type = type, schema_version = version, supported_versions = supported ?? [] });
             }
             if (missing.Count > 0 || mismatches.Count > 0)
