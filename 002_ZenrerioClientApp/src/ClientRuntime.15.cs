@@ -100,7 +100,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         Dictionary<string, JsonElement> observedProperties = new(StringComparer.OrdinalIgnoreCase);
         ConditionSubject[] subjects = conditions
             .Where(condition => condition.Subject is not null &&
-                condition.ConditionType is ConditionType.ObjectExists or ConditionType.PropertyEquals or ConditionType.CountEquals)
+                condition.ConditionType is ConditionType.ObjectExists or ConditionType.OBJECT_NOT_EXISTS or ConditionType.PropertyEquals or ConditionType.CountEquals)
             .Select(condition => condition.Subject!)
             .ToArray();
         // Tag and tag-table subjects share one tag listing; block and block-interface subjects
@@ -203,7 +203,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
 
         foreach (Condition condition in conditions)
         {
-            if (condition.Subject is null || condition.ConditionType is not (ConditionType.ObjectExists or ConditionType.PropertyEquals or ConditionType.CountEquals))
+            if (condition.Subject is null || condition.ConditionType is not (ConditionType.ObjectExists or ConditionType.OBJECT_NOT_EXISTS or ConditionType.PropertyEquals or ConditionType.CountEquals))
             {
                 continue;
             }
@@ -223,7 +223,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 continue;
             }
 
-            evidence[condition.ConditionId] = condition.ConditionType == ConditionType.ObjectExists
+            evidence[condition.ConditionId] = condition.ConditionType == ConditionType.OBJECT_NOT_EXISTS
                 ? JsonSerializer.SerializeToElement(!exists)
                 : JsonSerializer.SerializeToElement(exists);
         }

@@ -194,7 +194,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             diagnostics.Add(new CompileDiagnostic($"diag_warning_{diagnostics.Count}", "WARNING", "TIA_COMPILE_WARNING_COUNT", "TIA compiler reported a warning without a detailed message.", null, null));
         }
 
-        return CompileReportBuilder.Build(
+        var report = CompileReportBuilder.Build(
             "compile_" + transactionId,
             record.PlanId,
             record.PlanVersion,
@@ -204,6 +204,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             diagnostics,
             currentFingerprint,
             signer.KeyId);
+        return report with { Signature = signer.Sign(report, "signature").Value };
     }
 
     private async Task<bool> TryRollbackAsync(string transactionId, string snapshotPath, string expectedFingerprint, CancellationToken cancellationToken)

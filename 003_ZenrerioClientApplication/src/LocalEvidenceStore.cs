@@ -121,5 +121,5 @@ public sealed record LocalExecutionEvidenceRecord(
     string TransactionId,
     string Outcome,
     ClientCompileReport CompileReport,
-    LocalFinalDiffEvidence FinalDiff,
+    LocalFinalDiffEvidence? FinalDiff,
     DateTimeOffset UpdatedAt);
