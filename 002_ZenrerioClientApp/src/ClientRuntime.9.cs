@@ -428,8 +428,8 @@ public sealed partial class ClientRuntime : IAsyncDisposable
 
         foreach (var item in targets.EnumerateArray())
         {
-            var objectRef = item.TryGetProperty("target", out var target) ? target.GetString() : null;
-            if (item.TryGetProperty("messages", out var messages) && messages.ValueKind == JsonValueKind.Array)
+            var objectRef = item.TryGetProperty("Target", out var target) ? target.GetString() : null;
+            if (item.TryGetProperty("Messages", out var messages) && messages.ValueKind == JsonValueKind.Array)
             {
                 AppendCompileMessages(messages, objectRef, diagnostics);
             }
@@ -445,16 +445,16 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         {
             // A missing or null state is taken as an error; only states containing "warning"
             // become warnings.
-            var state = message.TryGetProperty("state", out var stateValue)
+            var state = message.TryGetProperty("State", out var stateValue)
                 ? stateValue.GetString() ?? "ERROR"
                 : "ERROR";
             var severity = state.Contains("warning", StringComparison.OrdinalIgnoreCase)
                 ? "WARNING"
                 : "ERROR";
-            var text = message.TryGetProperty("description", out var description)
+            var text = message.TryGetProperty("Description", out var description)
                 ? description.GetString() ?? "TIA compiler diagnostic"
                 : "TIA compiler diagnostic";
-            var path = message.TryGetProperty("path", out var pathValue) ? pathValue.GetString() : null;
+            var path = message.TryGetProperty("Path", out var pathValue) ? pathValue.GetString() : null;
             diagnostics.Add(new CompileDiagnostic(
                 $"diag_{Guid.NewGuid():N}",
                 severity,
@@ -464,7 +464,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 path));
 
             // Nested messages are flattened into the same list with the parent's target.
-            if (message.TryGetProperty("messages", out var nested) && nested.ValueKind == JsonValueKind.Array)
+            if (message.TryGetProperty("Messages", out var nested) && nested.ValueKind == JsonValueKind.Array)
             {
                 AppendCompileMessages(nested, objectRef, diagnostics);
             }

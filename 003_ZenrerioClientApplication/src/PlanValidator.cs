@@ -408,11 +408,15 @@ public sealed class PlanValidator
         }
 
         foreach (var condition in plan.Preconditions
-            .Concat(plan.Postconditions)
-            .Concat(plan.Steps.SelectMany(step => step.Preconditions))
-            .Concat(plan.Steps.SelectMany(step => step.Postconditions)))
+            .Concat(plan.Steps.SelectMany(step => step.Preconditions)))
         {
             ValidateCondition(condition, context, issues);
+        }
+        // Postconditions describe the state after execution, so here only their form is checked.
+        foreach (var condition in plan.Postconditions
+            .Concat(plan.Steps.SelectMany(step => step.Postconditions)))
+        {
+            ValidateCondition(condition, context, issues, observe: false);
         }
 
         // Both limits must lie between 0 and 10, the same-error limit may not exceed the total
@@ -488,7 +492,7 @@ public sealed class PlanValidator
         _ => 3
     };
 
-    private static void ValidateCondition(Condition condition, PlanValidationContext context, ICollection<ValidationIssue> issues)
+    private static void ValidateCondition(Condition condition, PlanValidationContext context, ICollection<ValidationIssue> issues, bool observe = true)
     {
         // Relies on the declared order of ConditionType: every member up to and including
         // PropertyEquals needs a Subject. Reordering or inserting enum members changes which
@@ -530,6 +534,10 @@ public sealed class PlanValidator
                 // value, including one rejected above as invalid, blocks the plan.
                 issues.Add(new ValidationIssue($"CONDITION_FAILED:{condition.ConditionId}", $"Condition {condition.ConditionId} requires capability {capability ?? "(missing)"}.", condition.Severity != "warning"));
             }
+            return;
+        }
+        if (!observe)
+        {
             return;
         }
         // A condition with no current observation counts as unverified, not passed. It blocks

@@ -91,6 +91,8 @@ public static class CatalogRoutes
                 access = item.Write ? "write" : "read",
                 risk_level = item.Risk,
                 approval_policy = item.Approval,
+                input_schema_version = "1.0.0",
+                output_schema_version = "1.0.0",
             }).ToArray();
             return Wire.Json(new
             {
