@@ -15,11 +15,13 @@ public sealed class ClientStack : IAsyncLifetime
 {
     private readonly StandInFixture _cloud = new();
     private readonly List<string> _directories = [];
-    private Process? _worker;
+    private readonly List<Process> _workers = [];
+
+    public Uri Cloud => _cloud.BaseAddress;
 
     public string ProjectDirectory { get; private set; } = null!;
 
-    public string PipeName { get; } = "zc-" + Guid.NewGuid().ToString("N")[..12];
+    public string PipeName { get; private set; } = null!;
 
     public ClientSettings Settings => new()
     {
@@ -30,7 +32,7 @@ public sealed class ClientStack : IAsyncLifetime
         DeviceId = "device_1",
         WorkerPipeName = PipeName,
         ProjectPath = Path.Combine(ProjectDirectory, "Example.ap18"),
-        CloudEndpoint = _cloud.BaseAddress.ToString(),
+        CloudEndpoint = Cloud.ToString(),
     };
 
     public Task<ClientRuntime> NewRuntimeAsync() => ClientRuntime.CreateAsync(Settings, TempDirectory());
@@ -45,35 +47,49 @@ public sealed class ClientStack : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await _cloud.InitializeAsync();
+        (PipeName, var project) = await StartWorkerAsync();
+        ProjectDirectory = Path.GetDirectoryName(project)!;
+    }
+
+    /// <summary>Starts a worker on a fresh copy of the example project; returns its pipe and project file once it answers.</summary>
+    public async Task<(string Pipe, string Project)> StartWorkerAsync()
+    {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Zenrerio.slnx"))) root = root.Parent!;
         var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        ProjectDirectory = TempDirectory();
+        var directory = TempDirectory();
         foreach (var file in Directory.GetFiles(Path.Combine(root.FullName, "stubs", "TiaExampleProject")))
-            File.Copy(file, Path.Combine(ProjectDirectory, Path.GetFileName(file)));
+            File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
+        var pipe = "zc-" + Guid.NewGuid().ToString("N")[..12];
+        var project = Path.Combine(directory, "Example.ap18");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
         foreach (var argument in new[]
         {
             Path.Combine(root.FullName, "011_ZenrerioTiaWorker", "bin", configuration, "net10.0", "Zenrerio.TiaWorker.dll"),
-            "--pipe", PipeName, "--adapters", TempDirectory(),
+            "--pipe", pipe, "--adapters", TempDirectory(),
             "--tia-root", Path.Combine(root.FullName, "stubs", "tia-root"),
-            "--project", Path.Combine(ProjectDirectory, "Example.ap18"),
+            "--project", project,
         }) start.ArgumentList.Add(argument);
-        _worker = Process.Start(start)!;
-        _worker.OutputDataReceived += (_, _) => { };
-        _worker.ErrorDataReceived += (_, _) => { };
-        _worker.BeginOutputReadLine();
-        _worker.BeginErrorReadLine();
-        var status = await new NamedPipeTiaWorkerClient(PipeName, TimeSpan.FromSeconds(30), 4 << 20).ExecuteAsync(
+        var worker = Process.Start(start)!;
+        _workers.Add(worker);
+        worker.OutputDataReceived += (_, _) => { };
+        worker.ErrorDataReceived += (_, _) => { };
+        worker.BeginOutputReadLine();
+        worker.BeginErrorReadLine();
+        var status = await new NamedPipeTiaWorkerClient(pipe, TimeSpan.FromSeconds(30), 4 << 20).ExecuteAsync(
             new WorkerCommand(WorkerProtocolVersions.V1, "ready", "t", "s", "tia.session.status", new Dictionary<string, JsonElement>(), null, 30),
             CancellationToken.None);
         Assert.True(status.Success, status.ErrorMessage);
+        return (pipe, project);
     }
 
     public async Task DisposeAsync()
     {
-        if (_worker is { HasExited: false }) _worker.Kill(entireProcessTree: true);
-        _worker?.Dispose();
+        foreach (var worker in _workers)
+        {
+            if (!worker.HasExited) worker.Kill(entireProcessTree: true);
+            worker.Dispose();
+        }
         await _cloud.DisposeAsync();
         foreach (var directory in _directories)
         {
