@@ -672,7 +672,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
 
     private IReadOnlyDictionary<string, JsonElement> ListBlocksOutput()
     {
-        var blocks = EnumerateBlocks().Select(item => new { item.Type, Number = item.Number, item.Name, Language = item.Language, Consistent = item.Consistency }).ToArray();
+        var blocks = EnumerateBlocks().Select(item => new { type = item.Type, number = item.Number, name = item.Name, language = item.Language, consistent = item.Consistency }).ToArray();
         return Values(("blocks", JsonSerializer.SerializeToElement(blocks)), ("block_count", Number(blocks.Length)));
     }
 

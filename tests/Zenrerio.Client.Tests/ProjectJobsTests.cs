@@ -1,3 +1,5 @@
+using Zenrerio.Client.Application;
+
 namespace Zenrerio.Client.Tests;
 
 /// <summary>Semantic tag review and the cloud overview through the runtime as the client's start creates it.</summary>
@@ -30,5 +32,32 @@ public sealed class ProjectJobsTests(ClientStack stack)
         Assert.Equal(("project_line1", "tenant_line"), (overview.ProjectId, overview.TenantId));
         Assert.Contains(overview.Capabilities, item => item.Name == "tia.compile.blocks" && item.Access == "write");
         Assert.StartsWith("sha256:", overview.CatalogHash);
+    }
+
+    [Fact]
+    public async Task AssetCandidateIsDeidentifiedAgainstASuccessfulCompileAndItsReviewIsStored()
+    {
+        var (pipe, project) = await stack.StartWorkerAsync();
+        var settings = stack.Settings with { WorkerPipeName = pipe, ProjectPath = project };
+        await using var runtime = await Zenrerio.Client.App.ClientRuntime.CreateAsync(settings, stack.TempDirectory());
+        var plan = await runtime.GenerateEngineeringPlanAsync("Compile the PLC program");
+        await runtime.ApproveAsync(plan.PlanId, plan.PlanVersion, plan.PlanHash);
+        var report = (await runtime.ExecutePlanAsync(plan.PlanId, plan.PlanVersion, plan.PlanHash)).CompileReport!;
+        var source = Path.Combine(Path.GetDirectoryName(project)!, "FC_Limit.scl");
+        File.WriteAllText(source, "FUNCTION \"FC_Limit\" : Int\nVAR_INPUT\n    Value : Int;\nEND_VAR\nBEGIN\n    #FC_Limit := MIN(IN1 := #Value, IN2 := 100);\nEND_FUNCTION\n");
+
+        var candidate = await runtime.PrepareAssetCandidateAsync(source, "FUNCTION", "Limit to 100", "S7-1500", true, "object://assets/fc-limit", report.CompileReportId);
+
+        Assert.Equal("READY_FOR_SUBMISSION", candidate.Status);
+        Assert.True(AssetCandidateBuilder.VerifyManifest(candidate.Manifest));
+        foreach (var identifier in new[] { settings.ProjectId, settings.TenantId, "Example" })
+            Assert.DoesNotContain(identifier, candidate.ManifestJson);
+        var submitted = await runtime.SubmitAssetCandidateAsync(candidate.CandidateId);
+        Assert.Contains("\"decision\"", submitted.ReviewResponseJson);
+
+        // Without consent, or without the id of a successful compile report, nothing is prepared.
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => runtime.PrepareAssetCandidateAsync(source, "FUNCTION", "Limit", "S7-1500", false, compileReportId: report.CompileReportId));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.PrepareAssetCandidateAsync(source, "FUNCTION", "Limit", "S7-1500", true));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.PrepareAssetCandidateAsync(source, "FUNCTION", "Limit", "S7-1500", true, compileReportId: "report_unknown"));
     }
 }

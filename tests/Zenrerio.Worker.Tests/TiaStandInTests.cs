@@ -32,7 +32,7 @@ public sealed class TiaStandInTests
             return result.Output!;
         }
 
-        static string[] Names(JsonElement list, string property = "Name") =>
+        static string[] Names(JsonElement list, string property = "name") =>
             list.EnumerateArray().Select(item => item.GetProperty(property).GetString()!).ToArray();
 
         var status = await Send("tia.session.status");
@@ -44,7 +44,7 @@ public sealed class TiaStandInTests
         Assert.Equal((4, 5, 2), (summary["block_count"].GetInt32(), summary["tag_count"].GetInt32(), summary["device_count"].GetInt32()));
 
         Assert.Equal(["Main", "Motor_Control", "Speed_Scale", "Recipe_Data"], Names((await Send("tia.block.list"))["blocks"]));
-        Assert.Contains("Speed_Setpoint", Names((await Send("tia.tag.list"))["tags"], "name"));
+        Assert.Contains("Speed_Setpoint", Names((await Send("tia.tag.list"))["tags"]));
         var io = await Send("tia.hardware.read_io");
         Assert.Equal(2, io["io_module_count"].GetInt32());
         var xref = await Send("tia.xref.search_tag", new { query = "Motor_On" });
@@ -74,7 +74,7 @@ public sealed class TiaStandInTests
         Assert.False(changed["equal"].GetBoolean());
         Assert.Contains("TAG_TABLES", changed["changed_objects"].EnumerateArray().Select(item => item.GetString()));
         await Send("tia.snapshot.restore", new { snapshot_path = snapshot, confirm = true });
-        Assert.DoesNotContain("Belt_Speed", Names((await Send("tia.tag.list"))["tags"], "name"));
+        Assert.DoesNotContain("Belt_Speed", Names((await Send("tia.tag.list"))["tags"]));
 
         // Saving writes the model back to the project file, so the fingerprint moves on.
         var beforeSave = fingerprint;
