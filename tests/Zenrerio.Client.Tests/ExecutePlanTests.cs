@@ -17,6 +17,21 @@ public sealed class ExecutePlanTests(ClientStack stack) : IDisposable
     public void Dispose() => Directory.Delete(_workspace, true);
 
     [Fact]
+    public async Task GoalGivesAValidatedPlanWithItsReview_AndApprovalIsSignedOnlyForItsExactHash()
+    {
+        await using var runtime = await stack.NewRuntimeAsync();
+
+        var plan = await runtime.GenerateEngineeringPlanAsync("Read the project summary and list the tags");
+
+        Assert.Equal("CANDIDATE", plan.Status);
+        Assert.Equal(plan.PlanHash, EngineeringPlanReviewBuilder.Build(plan).PlanHash);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.ApproveAsync(plan.PlanId, plan.PlanVersion, "sha256:" + new string('0', 64)));
+        await runtime.ApproveAsync(plan.PlanId, plan.PlanVersion, plan.PlanHash);
+        var approval = await new SqliteWorkspaceStore(Path.Combine(runtime.WorkspacePath, "workspace.db")).GetValidApprovalAsync(plan.PlanId, plan.PlanHash, DateTimeOffset.UtcNow, default);
+        Assert.Equal((stack.Settings.UserId, true), (approval!.SignedBy, approval.Signature.Length > 0));
+    }
+
+    [Fact]
     public async Task ApprovedPlanCommitsOnACleanCompileAndItsCompileReportReachesTheCloud()
     {
         var (settings, _) = await SettingsAsync();
