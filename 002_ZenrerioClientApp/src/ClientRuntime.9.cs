@@ -301,10 +301,10 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         objectType.Trim().ToUpperInvariant() + ":" + objectId;
 
     private static string ObjectKey(EngineeringObjectType objectType, string objectId) =>
-        ObjectKey(objectType.ToString(), objectId);
+        ObjectKey(JsonSerializer.SerializeToElement(objectType).GetString()!, objectId);
 
     private static bool IsObjectType(string actual, EngineeringObjectType expected) =>
-        string.Equals(actual, expected.ToString(), StringComparison.OrdinalIgnoreCase);
+        string.Equals(actual, JsonSerializer.SerializeToElement(expected).GetString(), StringComparison.OrdinalIgnoreCase);
 
     private async Task<IReadOnlyDictionary<string, string>> DownloadPlanArtifactsAsync(
         EngineeringPlan plan,
