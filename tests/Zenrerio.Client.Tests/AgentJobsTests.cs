@@ -2,7 +2,9 @@ using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
 using UglyToad.PdfPig.Writer;
 using Zenrerio.Client.Application;
+using Zenrerio.Client.App;
 using Zenrerio.Client.Contracts;
+using Zenrerio.Client.WorkerTransport;
 
 namespace Zenrerio.Client.Tests;
 
@@ -77,15 +79,32 @@ public sealed class AgentJobsTests(ClientStack stack)
         Assert.Equal((1, 1), (result.ToolCalls, result.AcceptedResults));
         Assert.Contains("tia.tag.list", result.Message);
 
-        // A second task is cancelled as soon as its checkpoint shows it running.
-        var running = runtime.RunCloudAgentTurnAsync("List the blocks of the PLC");
-        string? checkpoint = null;
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while ((checkpoint = Directory.EnumerateFiles(runtime.WorkspacePath, "cloud-*-checkpoint.json").FirstOrDefault()) is null && DateTime.UtcNow < deadline) await Task.Delay(2);
-        var taskId = Path.GetFileName(checkpoint!)["cloud-".Length..^"-checkpoint.json".Length];
-        var cancelled = await runtime.CancelCloudTaskAsync(taskId);
+        // A second task is cancelled while its tool call is in the worker: a pipe in front of the
+        // worker holds the call until the cancel has been answered.
+        var held = new TaskCompletionSource();
+        var release = new TaskCompletionSource();
+        var proxy = "zp-" + Guid.NewGuid().ToString("N")[..12];
+        using var stop = new CancellationTokenSource();
+        _ = new NamedPipeTiaWorkerServer(proxy, async (command, token) =>
+        {
+            if (command.CapabilityName == "tia.tag.list")
+            {
+                held.TrySetResult();
+                await release.Task;
+            }
+            return await new NamedPipeTiaWorkerClient(stack.PipeName, TimeSpan.FromSeconds(10), 4 << 20).ExecuteAsync(command, token);
+        }, 4 << 20).RunAsync(stop.Token);
+        await using var proxied = await ClientRuntime.CreateAsync(stack.Settings with { WorkerPipeName = proxy }, stack.TempDirectory());
+        var running = proxied.RunCloudAgentTurnAsync("List the tags of the PLC tag tables");
+        await held.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        var checkpoint = Directory.EnumerateFiles(proxied.WorkspacePath, "cloud-*-checkpoint.json").Single();
+        var taskId = Path.GetFileName(checkpoint)["cloud-".Length..^"-checkpoint.json".Length];
+
+        var cancelled = await proxied.CancelCloudTaskAsync(taskId);
+        release.SetResult();
+
         Assert.Equal(("CANCELLED", taskId), (cancelled.Status, cancelled.TaskId));
-        // The local turn ends cancelled, or refused by the cloud if it was posting its result.
-        await Assert.ThrowsAnyAsync<Exception>(() => running);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+        stop.Cancel();
     }
 }
