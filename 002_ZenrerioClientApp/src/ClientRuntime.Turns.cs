@@ -54,7 +54,15 @@ public sealed partial class ClientRuntime
         // A resumed turn keeps its saved counters and sequence numbers. Fingerprint, model
         // request, start time and access state are always overwritten, so a recovered checkpoint
         // matches the request actually being replayed.
-        var outerCheckpoint = (initialCheckpoint ?? new CloudAgentSessionCheckpoint(
+        CloudAgentSessionCheckpoint Stamp(CloudAgentSessionCheckpoint checkpoint) => checkpoint with
+        {
+            ProjectFingerprint = projectFingerprint,
+            ModelRequest = modelRequest,
+            StartedAt = startedAt,
+            ContainsEngineeringData = true,
+            AccessState = accessController.Snapshot(),
+        };
+        var outerCheckpoint = Stamp(initialCheckpoint ?? new CloudAgentSessionCheckpoint(
             taskId,
             0,
             0,
@@ -75,14 +83,7 @@ public sealed partial class ClientRuntime
             "native",
             null,
             false,
-            null)) with
-            {
-                ProjectFingerprint = projectFingerprint,
-                ModelRequest = modelRequest,
-                StartedAt = startedAt,
-                ContainsEngineeringData = true,
-                AccessState = accessController.Snapshot(),
-            };
+            null));
         // The checkpoint is written before the session starts, so a crash during the first tool
         // call still leaves a recoverable file.
         PersistCloudCheckpoint(checkpointPath, outerCheckpoint);
@@ -95,18 +96,7 @@ public sealed partial class ClientRuntime
             var result = await session.RunAsync<object>(
                 initialCheckpoint is null ? new CreateModelTaskRequest(taskId, modelRequest) : modelRequest,
                 (call, ct) => ExecuteCloudToolCallAsync(taskId, call, projectFingerprint, context, ct),
-                state =>
-                {
-                    outerCheckpoint = state with
-                    {
-                        ProjectFingerprint = projectFingerprint,
-                        ModelRequest = modelRequest,
-                        StartedAt = startedAt,
-                        ContainsEngineeringData = true,
-                        AccessState = accessController.Snapshot(),
-                    };
-                    PersistCloudCheckpoint(checkpointPath, outerCheckpoint);
-                },
+                state => PersistCloudCheckpoint(checkpointPath, outerCheckpoint = Stamp(state)),
                 new Cloud.CloudAgentSessionOptions(3, 20, 100, null, 262_144, 32),
                 runtime.SubmitToolResultAsync,
                 null,
