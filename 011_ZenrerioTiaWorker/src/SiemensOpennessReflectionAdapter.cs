@@ -19,7 +19,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
     [
         "tia.session.list", "tia.session.status", "tia.project.attach", "tia.project.open", "tia.project.read_summary",
         "tia.project.check_consistency", "tia.project.save", "tia.project.close", "tia.hardware.read", "tia.hardware.read_network",
-        "tia.hardware.read_io", "tia.tag.list", "tia.tag.read", "tia.tag.create", "tia.tag.update", "tia.tag.update_address",
+        "tia.hardware.read_io", "tia.hardware.modify_address", "tia.tag.list", "tia.tag.read", "tia.tag.create", "tia.tag.update", "tia.tag.update_address",
         "tia.tag.update_type", "tia.tag.cleanup", "tia.block.list", "tia.block.read", "tia.block.inspect", "tia.block.export",
         "tia.block.import", "tia.block.create", "tia.block.delete", "tia.source.generate_scl", "tia.source.generate_lad", "tia.source.import_awl",
         "tia.source.import", "tia.source.compile", "tia.compile.block", "tia.compile.blocks", "tia.compile.software", "tia.compile.read_result",

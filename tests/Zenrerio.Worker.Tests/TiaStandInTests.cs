@@ -47,6 +47,10 @@ public sealed class TiaStandInTests
         Assert.Contains("Speed_Setpoint", Names((await Send("tia.tag.list"))["tags"]));
         var io = await Send("tia.hardware.read_io");
         Assert.Equal(2, io["io_module_count"].GetInt32());
+        const string output = "DQ 8x24VDC/0.5A ST_1";
+        await Send("tia.hardware.modify_address", new { device_item = output, io_type = "Output", start_address = 4 });
+        var moved = (await Send("tia.hardware.read_io"))["io_modules"].EnumerateArray().Single(item => item.GetProperty("Name").GetString() == output);
+        Assert.Equal(4, moved.GetProperty("Addresses")[0].GetProperty("StartAddress").GetInt32());
         var xref = await Send("tia.xref.search_tag", new { query = "Motor_On" });
         Assert.Contains("Write", xref["matches"].EnumerateArray().Select(item => item.GetProperty("location").GetProperty("access").GetString()));
 
