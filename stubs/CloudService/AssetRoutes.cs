@@ -82,15 +82,23 @@ public static class AssetRoutes
     }
 
     /// <summary>
-    /// Category from keywords in the tag, comment and context; direction from the address; the
-    /// confidence grows with agreeing evidence and drops with conflicting categories.
+    /// Category from keywords at the start of words of the tag, comment and context; direction
+    /// from the address; the confidence grows with agreeing evidence and drops with conflicting
+    /// categories.
     /// </summary>
     private static object Predict(JsonObject candidate, string[] labels)
     {
         var tag = Wire.Text(candidate, "tag") ?? "";
-        var text = $"{tag} {Wire.Text(candidate, "comment")} {Wire.Text(candidate, "context")}".ToLowerInvariant();
+        var raw = $"{tag} {Wire.Text(candidate, "comment")} {Wire.Text(candidate, "context")}";
+        var text = raw.ToLowerInvariant();
+        // A word starts after a non-letter (such as '_'), at a lower-to-upper case change, or at any
+        // uncased letter, since Chinese text does not mark its word boundaries.
+        var starts = Enumerable.Range(0, raw.Length).Where(index => index == 0 || !char.IsLetter(raw[index - 1])
+            || char.IsLower(raw[index - 1]) && char.IsUpper(raw[index])
+            || char.GetUnicodeCategory(raw[index]) == System.Globalization.UnicodeCategory.OtherLetter).ToArray();
+        bool Matches(string keyword) => starts.Any(index => text.AsSpan(index).StartsWith(keyword, StringComparison.Ordinal));
         var address = Wire.Text(candidate, "address")?.Trim().ToUpperInvariant();
-        var hits = Categories.Select(item => (item.Category, Matched: item.Keywords.Where(text.Contains).ToArray()))
+        var hits = Categories.Select(item => (item.Category, Matched: item.Keywords.Where(Matches).ToArray()))
             .Where(item => item.Matched.Length > 0).OrderByDescending(item => item.Matched.Length).ToArray();
         var category = hits.Length > 0 ? hits[0].Category : "unknown";
         var direction = address switch

@@ -1,7 +1,8 @@
 // Stands in for the Zenrerio cloud planner: capability manifests, ephemeral context, compatibility
 // resolution, plan generation with validation results and execution events, compile reports,
-// repair requests and repair plans. Plans are built from the posted step intents and bound to the
-// posted identity, context, manifest and compatibility references with canonical hashes.
+// repair requests and repair plans. Plans are built from the posted step intents, then the
+// argument-free capabilities the goal names, and bound to the posted identity, context, manifest and
+// compatibility references with canonical hashes.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Security.Cryptography;
@@ -154,7 +155,7 @@ public static class PlanRoutes
             var now = DateTimeOffset.UtcNow;
             var goalHash = ZenrerioJson.CanonicalSha256(JsonSerializer.SerializeToElement(new { goal = request.Goal }, Wire.Options));
             var planId = Wire.Id("plan", request.TaskId, goalHash, request.ContextRef, request.CapabilityManifestRef, request.CompatibilityResolutionRef, body["step_intents"]);
-            var steps = request.StepIntents.Select(intent =>
+            var steps = request.StepIntents.Concat(GoalIntents(request, manifest)).Select(intent =>
             {
                 var capability = CatalogRoutes.Capabilities.GetValueOrDefault(intent.CapabilityName)
                     ?? throw new CloudError(422, "UNKNOWN_CAPABILITY", $"Capability {intent.CapabilityName} is not in the cloud catalog.");
@@ -325,6 +326,7 @@ public static class PlanRoutes
             var raisesRisk = request.ReplacementSteps.Any(step => step.RiskLevel > basePlan.Steps.First(item => item.StepId == step.StepId).RiskLevel);
             var requiresReapproval = !request.ApprovalGranted || raisesRisk;
             var now = DateTimeOffset.UtcNow;
+            var trace = new GenerationTrace(request.ModelProvider, request.ModelVersion, request.PromptVersion, request.PolicyVersion);
             var plan = basePlan with
             {
                 PlanId = Wire.Id("plan", planId, request.RepairRequestId),
@@ -332,7 +334,9 @@ public static class PlanRoutes
                 CreatedAt = now,
                 ExpiresAt = now.Add(basePlan.ExpiresAt - basePlan.CreatedAt),
                 Steps = basePlan.Steps.Select(step => replacements.GetValueOrDefault(step.StepId, step)).ToArray(),
-                GenerationTrace = new GenerationTrace(request.ModelProvider, request.ModelVersion, request.PromptVersion, request.PolicyVersion),
+                GenerationTrace = trace,
+                // The repair plan states the base plan's artifacts, content and hashes unchanged, under its own trace.
+                Artifacts = basePlan.Artifacts.Select(artifact => artifact with { GeneratedBy = trace }).ToArray(),
                 RepairOfPlanId = basePlan.PlanId,
                 RepairOfPlanVersion = basePlan.PlanVersion,
                 RepairRound = submission.RepairRequest.RepairRound,
@@ -349,6 +353,38 @@ public static class PlanRoutes
             });
         });
     }
+
+    /// <summary>The capabilities the worker answers without arguments, in the catalog's order.</summary>
+    private static readonly string[] ArgumentFreeCapabilities =
+    [
+        "tia.session.list", "tia.project.read_summary", "tia.hardware.read", "tia.hardware.read_network", "tia.hardware.read_io",
+        "tia.tag.list", "tia.block.list", "tia.compile.blocks", "tia.compile.software", "tia.compile.read_result",
+        "tia.xref.read_call_graph", "tia.xref.read_readwrite_graph",
+    ];
+
+    /// <summary>
+    /// The planner's reading of the goal: after the posted intents, one step for each usable
+    /// argument-free capability each part of whose name begins a word of the goal, each depending
+    /// on the step before.
+    /// </summary>
+    private static IEnumerable<PlanStepIntent> GoalIntents(PlanGenerateRequest request, ClientCapabilityManifest manifest)
+    {
+        var words = Words(request.Goal);
+        var previous = request.StepIntents[^1].StepId;
+        foreach (var name in ArgumentFreeCapabilities.Where(name => request.StepIntents.All(intent => intent.CapabilityName != name)
+            && manifest.Capabilities.Any(item => item.Name == name && Usable(item))
+            && name["tia.".Length..].Split('.', '_').All(part => words.Any(word => word.StartsWith(part, StringComparison.Ordinal)))))
+        {
+            var stepId = "step_" + name["tia.".Length..].Replace('.', '_');
+            yield return new PlanStepIntent { StepId = stepId, CapabilityName = name, DependsOn = [previous] };
+            previous = stepId;
+        }
+    }
+
+    /// <summary>The goal's words, lowercased and split at everything that is not a letter.</summary>
+    private static string[] Words(string text) =>
+        new string(text.Select(character => char.IsLetter(character) ? char.ToLowerInvariant(character) : ' ').ToArray())
+            .Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     /// <summary>Serializes the plan, stamps plan_hash over the canonical JSON without it, and keeps it.</summary>
     private static PlanRecord Store(CloudState state, ZenrerioRequestIdentity caller, EngineeringPlan plan, string status)

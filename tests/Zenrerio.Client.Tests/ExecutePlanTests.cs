@@ -21,10 +21,13 @@ public sealed class ExecutePlanTests(ClientStack stack) : IDisposable
     {
         await using var runtime = await stack.NewRuntimeAsync();
 
-        var plan = await runtime.GenerateEngineeringPlanAsync("Read the project summary and list the tags");
+        var plan = await runtime.GenerateEngineeringPlanAsync("List the tags and compile the blocks");
 
         Assert.Equal("CANDIDATE", plan.Status);
-        Assert.Equal(plan.PlanHash, EngineeringPlanReviewBuilder.Build(plan).PlanHash);
+        var review = EngineeringPlanReviewBuilder.Build(plan);
+        Assert.Equal(plan.PlanHash, review.PlanHash);
+        // After the discovery step, the capabilities the goal names, in the catalog's order.
+        Assert.Equal(["tia.project.read_summary", "tia.tag.list", "tia.block.list", "tia.compile.blocks"], review.Steps.Select(step => step.CapabilityName));
         await Assert.ThrowsAsync<InvalidOperationException>(() => runtime.ApproveAsync(plan.PlanId, plan.PlanVersion, "sha256:" + new string('0', 64)));
         await runtime.ApproveAsync(plan.PlanId, plan.PlanVersion, plan.PlanHash);
         var approval = await new SqliteWorkspaceStore(Path.Combine(runtime.WorkspacePath, "workspace.db")).GetValidApprovalAsync(plan.PlanId, plan.PlanHash, DateTimeOffset.UtcNow, default);

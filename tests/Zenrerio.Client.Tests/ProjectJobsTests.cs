@@ -20,6 +20,8 @@ public sealed class ProjectJobsTests(ClientStack stack)
         var motor = review.Single(item => item.Signal == "Motor_On");
         Assert.Equal(("motor", "high", false), (motor.Category, motor.Risk, motor.AutomaticExecutionAllowed));
         Assert.Contains("HIGH_RISK_CONFIRMATION_REQUIRED", motor.Reasons);
+        // Keywords count at the start of a word only: the tag table's name holds no "fault".
+        Assert.Equal("command", review.Single(item => item.Signal == "Start_Button").Category);
     }
 
     [Fact]

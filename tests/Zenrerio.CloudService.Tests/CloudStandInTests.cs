@@ -72,7 +72,7 @@ public sealed class CloudStandInTests(StandInFixture cloud) : IClassFixture<Stan
         var repair = await engineering.GenerateRepairPlanAsync(plan.PlanId, new RepairPlanGenerateRequest
         {
             RepairRequestId = repairReceipt.RepairRequestId, ImmutableGoalHash = plan.GoalHash, ChangedObjectIds = ["Conveyor"], ReplacementSteps = [replacement],
-            ModelProvider = "zenrerio_cloud_agent", ModelVersion = "engineering-agent", PromptVersion = "compile-repair-agent/v1", PolicyVersion = "client-policy-v1",
+            ModelProvider = "zenrerio_cloud_agent", ModelVersion = "engineering-agent", PromptVersion = "compile-repair-agent/v1", PolicyVersion = "client-repair-policy/v1",
         }, default);
 
         Assert.Equal((false, "compile_failed"), (compiled.CompileSuccess, compiled.ValidationLevel));
@@ -82,6 +82,10 @@ public sealed class CloudStandInTests(StandInFixture cloud) : IClassFixture<Stan
         Assert.Equal((submission.NewTransactionAttemptId, true, "APPROVAL_REQUIRED"), (repair.NewTransactionAttemptId, repair.RequiresReapproval, repair.CloudStatus));
         Assert.Equal([failed.StepId], repaired.ChangedStepIds);
         Assert.True(repaired.Steps.Single(step => step.StepId == failed.StepId).Arguments["retry"].GetBoolean());
+        // The base plan's artifact stands under the repair plan's own policy version, so the plan validates.
+        var validation = new PlanValidator().Validate(repair.Document, planned.Context);
+        Assert.True(validation.IsValid, string.Join("; ", validation.Issues.Select(issue => issue.Code)));
+        Assert.Equal(planned.Artifact.ContentHash, Assert.Single(repaired.Artifacts).ContentHash);
     }
 
     [Fact]
