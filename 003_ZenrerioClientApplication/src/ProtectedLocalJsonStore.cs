@@ -108,7 +108,7 @@ public sealed class ProtectedLocalJsonStore
         if (Path.GetDirectoryName(path) is null) throw new ArgumentException("Protected local JSON path must include a directory.", nameof(path));
     }
 
-    private static void WriteAllBytesAtomically(string path, byte[] content)
+    internal static void WriteAllBytesAtomically(string path, byte[] content)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path) ?? throw new InvalidOperationException("Protected local JSON path must include a directory."));
         string temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";
