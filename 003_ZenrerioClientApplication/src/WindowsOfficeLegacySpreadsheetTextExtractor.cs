@@ -278,36 +278,6 @@ if ($null -ne $failure) {
             "legacy engineering workbook",
             environment,
             cancellationToken);
-        return NormalizeSpreadsheetText(text);
-    }
-
-    private static string NormalizeSpreadsheetText(string text)
-    {
-        // Line endings are unified first, so a lone carriage return becomes a line break instead
-        // of being removed as a control character below.
-        text = text.Replace("\r\n", "\n", StringComparison.Ordinal)
-            .Replace('\r', '\n');
-        System.Text.StringBuilder builder = new(text.Length);
-        foreach (char character in text)
-        {
-            if (character is '\0')
-            {
-                continue;
-            }
-
-            // Only line feeds and tabs survive among control characters, which keeps one cell per
-            // line and drops other control bytes from workbook text.
-            if (char.IsControl(character) &&
-                character is not '\n' and not '\t')
-            {
-                continue;
-            }
-
-            builder.Append(character);
-        }
-
-        // Trimming removes the final newline that AppendLine adds after the last cell; a workbook
-        // with no cells and no sheet headers yields an empty string.
-        return builder.ToString().Trim();
+        return WindowsOfficeLegacyTextExtractorProcess.NormalizeText(text);
     }
 }

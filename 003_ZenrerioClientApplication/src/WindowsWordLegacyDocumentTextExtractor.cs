@@ -145,28 +145,10 @@ if ($null -ne $failure) {
     {
         // Word ends paragraphs with a carriage return, manual line breaks with a vertical tab,
         // page breaks with a form feed and table cells with a bell character.
-        text = text.Replace("\r\n", "\n", StringComparison.Ordinal)
+        return WindowsOfficeLegacyTextExtractorProcess.NormalizeText(text.Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n')
             .Replace('\v', '\n')
             .Replace('\f', '\n')
-            .Replace('\a', '\t');
-        System.Text.StringBuilder builder = new(text.Length);
-        foreach (char character in text)
-        {
-            if (character is '\0')
-            {
-                continue;
-            }
-
-            if (char.IsControl(character) &&
-                character is not '\n' and not '\t')
-            {
-                continue;
-            }
-
-            builder.Append(character);
-        }
-
-        return builder.ToString().Trim();
+            .Replace('\a', '\t'));
     }
 }
