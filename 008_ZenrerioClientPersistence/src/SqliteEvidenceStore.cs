@@ -26,8 +26,7 @@ public sealed class SqliteEvidenceStore : IEvidenceStore
     {
         ArgumentNullException.ThrowIfNull(evidence);
         var protectedContent = _protector.Protect(evidence.Content, AssociatedData(evidence));
-        await using var connection = await _workspace.OpenConnectionAsync(cancellationToken);
-        await SqliteWorkspaceStore.ExecuteAsync(connection,
+        await _workspace.ExecuteAsync(
             "INSERT OR REPLACE INTO evidence (project_id, evidence_id, version, evidence_type, content_hash, locator_json, classification, protected_content, created_at) " +
             "VALUES ($project, $id, $version, $type, $hash, $locator, $classification, $content, $created)",
             cancellationToken,
@@ -38,8 +37,7 @@ public sealed class SqliteEvidenceStore : IEvidenceStore
 
     public async Task<LocalEvidence?> GetAsync(string projectId, string evidenceId, int version, CancellationToken cancellationToken)
     {
-        await using var connection = await _workspace.OpenConnectionAsync(cancellationToken);
-        var stored = (await SqliteWorkspaceStore.QueryAsync(connection,
+        var stored = (await _workspace.QueryAsync(
             "SELECT evidence_type, content_hash, locator_json, classification, protected_content, created_at FROM evidence " +
             "WHERE project_id = $project AND evidence_id = $id AND version = $version",
             reader => new LocalEvidence(

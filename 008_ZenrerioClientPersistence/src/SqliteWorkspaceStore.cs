@@ -498,32 +498,32 @@ public sealed partial class SqliteWorkspaceStore : IWorkspaceStore, IExecutionJo
         (await QueryAsync(sql, reader => (Key: reader.GetString(0), Count: reader.GetInt32(1)), cancellationToken, values))
             .ToDictionary(item => item.Key, item => item.Count, StringComparer.Ordinal);
 
-    internal async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
+    private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
     {
         var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
         return connection;
     }
 
-    private async Task<int> ExecuteAsync(string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
+    internal async Task<int> ExecuteAsync(string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
     {
         await using var connection = await OpenConnectionAsync(cancellationToken);
         return await ExecuteAsync(connection, sql, cancellationToken, values);
     }
 
-    internal static async Task<int> ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
+    private static async Task<int> ExecuteAsync(SqliteConnection connection, string sql, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
     {
         await using var command = CreateCommand(connection, sql, values);
         return await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    private async Task<IReadOnlyList<T>> QueryAsync<T>(string sql, Func<SqliteDataReader, T> read, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
+    internal async Task<IReadOnlyList<T>> QueryAsync<T>(string sql, Func<SqliteDataReader, T> read, CancellationToken cancellationToken, params (string Name, object? Value)[] values)
     {
         await using var connection = await OpenConnectionAsync(cancellationToken);
         return await QueryAsync(connection, sql, read, cancellationToken, values);
     }
 
-    internal static async Task<IReadOnlyList<T>> QueryAsync<T>(
+    private static async Task<IReadOnlyList<T>> QueryAsync<T>(
         SqliteConnection connection,
         string sql,
         Func<SqliteDataReader, T> read,
