@@ -54,28 +54,13 @@ public sealed class ClientStack : IAsyncLifetime
     /// <summary>Starts a worker on a fresh copy of the example project; returns its pipe and project file once it answers.</summary>
     public async Task<(string Pipe, string Project)> StartWorkerAsync()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Zenrerio.slnx"))) root = root.Parent!;
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
         var directory = TempDirectory();
-        foreach (var file in Directory.GetFiles(Path.Combine(root.FullName, "stubs", "TiaExampleProject")))
+        foreach (var file in Directory.GetFiles(Path.Combine(StandInFixture.Checkout, "stubs", "TiaExampleProject")))
             File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         var pipe = "zc-" + Guid.NewGuid().ToString("N")[..12];
         var project = Path.Combine(directory, "Example.ap18");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var argument in new[]
-        {
-            Path.Combine(root.FullName, "011_ZenrerioTiaWorker", "bin", configuration, "net10.0", "Zenrerio.TiaWorker.dll"),
-            "--pipe", pipe, "--adapters", TempDirectory(),
-            "--tia-root", Path.Combine(root.FullName, "stubs", "tia-root"),
-            "--project", project,
-        }) start.ArgumentList.Add(argument);
-        var worker = Process.Start(start)!;
-        _workers.Add(worker);
-        worker.OutputDataReceived += (_, _) => { };
-        worker.ErrorDataReceived += (_, _) => { };
-        worker.BeginOutputReadLine();
-        worker.BeginErrorReadLine();
+        _workers.Add(StandInFixture.StartBuilt(Path.Combine("011_ZenrerioTiaWorker", "Zenrerio.TiaWorker"),
+            ["--pipe", pipe, "--adapters", TempDirectory(), "--tia-root", Path.Combine(StandInFixture.Checkout, "stubs", "tia-root"), "--project", project]));
         var status = await new NamedPipeTiaWorkerClient(pipe, TimeSpan.FromSeconds(30), 4 << 20).ExecuteAsync(
             new WorkerCommand(WorkerProtocolVersions.V1, "ready", "t", "s", "tia.session.status", new Dictionary<string, JsonElement>(), null, 30),
             CancellationToken.None);

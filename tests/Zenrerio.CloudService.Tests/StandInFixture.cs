@@ -22,10 +22,7 @@ public sealed class StandInFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Zenrerio.slnx"))) root = root.Parent ?? throw new DirectoryNotFoundException("Zenrerio.slnx not found.");
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var service = Path.Combine(root.FullName, "stubs", "CloudService");
+        var service = Path.Combine(Checkout, "stubs", "CloudService");
         var certDir = Path.Combine(service, ".cert");
         if (!File.Exists(Path.Combine(certDir, "localhost.crt")))
             throw new InvalidOperationException("No stand-in certificate: run stubs/CloudService/make-cert.sh first.");
@@ -34,16 +31,7 @@ public sealed class StandInFixture : IAsyncLifetime
             listener.Start();
             BaseAddress = new Uri($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}");
         }
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(service, "bin", configuration, "net10.0", "Zenrerio.CloudService.dll"));
-        start.ArgumentList.Add("--urls");
-        start.ArgumentList.Add(BaseAddress.ToString());
-        start.Environment["ZENRERIO_CLOUD_CERT_DIR"] = certDir;
-        process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        process = StartBuilt(Path.Combine("stubs", "CloudService", "Zenrerio.CloudService"), ["--urls", BaseAddress.ToString()], ("ZENRERIO_CLOUD_CERT_DIR", certDir));
         using var probe = new HttpClient { BaseAddress = BaseAddress };
         for (var attempt = 0; ; attempt++)
         {
@@ -57,6 +45,35 @@ public sealed class StandInFixture : IAsyncLifetime
                 await Task.Delay(200);
             }
         }
+    }
+
+    /// <summary>The checkout: the first folder above the test's output that holds Zenrerio.slnx.</summary>
+    internal static readonly string Checkout = FindCheckout();
+
+    /// <summary>
+    /// Runs `dotnet` on the assembly of a project folder (path of the folder and the assembly
+    /// name, below the checkout) as the tests' configuration built it, its output drained.
+    /// </summary>
+    internal static Process StartBuilt(string assembly, IEnumerable<string> arguments, params (string Name, string Value)[] environment)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+        start.ArgumentList.Add(Path.Combine(Checkout, Path.GetDirectoryName(assembly)!, "bin", configuration, "net10.0", Path.GetFileName(assembly) + ".dll"));
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        foreach (var (name, value) in environment) start.Environment[name] = value;
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        return process;
+    }
+
+    private static string FindCheckout()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Zenrerio.slnx"))) root = root.Parent ?? throw new DirectoryNotFoundException("Zenrerio.slnx not found.");
+        return root.FullName;
     }
 
     public Task DisposeAsync()
