@@ -301,11 +301,12 @@ public sealed class LocalEngineeringFileTools
             AttributesToSkip = FileAttributes.Hidden | FileAttributes.System | FileAttributes.ReparsePoint
         };
         var all = new DirectoryInfo(_root).EnumerateFiles("*", options)
-            .Where(info => Describe(Path.GetExtension(info.Name)) is not null)
-            .Select(info => (Path: Path.GetRelativePath(_root, info.FullName).Replace('\\', '/'), Info: info))
+            .Select(info => (Info: info, Kind: Describe(Path.GetExtension(info.Name))))
+            .Where(item => item.Kind is not null)
+            .Select(item => (Path: Path.GetRelativePath(_root, item.Info.FullName).Replace('\\', '/'), item.Info, Kind: item.Kind!.Value))
             .OrderBy(item => item.Path, StringComparer.Ordinal)
             .ToList();
-        var files = all.Take(MaxInventoryFiles).Select(item => CreateFile(item.Path, item.Info)).ToArray();
+        var files = all.Take(MaxInventoryFiles).Select(item => CreateFile(item.Path, item.Info, item.Kind)).ToArray();
         var truncated = all.Count > MaxInventoryFiles;
         var builder = new StringBuilder("zenrerio.engineering-files/v1\n");
         foreach (var file in files)
@@ -323,9 +324,9 @@ public sealed class LocalEngineeringFileTools
         return new Inventory(files, truncated, hash);
     }
 
-    private LocalEngineeringFile CreateFile(string relativePath, FileInfo info)
+    private static LocalEngineeringFile CreateFile(string relativePath, FileInfo info, (string Format, string Strategy, bool Available) kind)
     {
-        var (format, strategy, available) = Describe(Path.GetExtension(info.Name))!.Value;
+        var (format, strategy, available) = kind;
         var tooLarge = info.Length > MaxFileBytes;
         var wholeTooLarge = format == "text" && info.Length > MaxWholeReadTextBytes;
         var reason = !available ? "extractor_unavailable"
