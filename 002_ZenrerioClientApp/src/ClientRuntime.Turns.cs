@@ -51,6 +51,9 @@ public sealed partial class ClientRuntime
             null,
             initialCheckpoint?.AccessState,
             initialCheckpoint?.ToolCalls ?? 0);
+        // Tool calls of this session do not pass the controller, so its access state stays as
+        // it was restored.
+        var access = accessController.Snapshot();
         // A resumed turn keeps its saved counters and sequence numbers. Fingerprint, model
         // request, start time and access state are always overwritten, so a recovered checkpoint
         // matches the request actually being replayed.
@@ -60,7 +63,7 @@ public sealed partial class ClientRuntime
             ModelRequest = modelRequest,
             StartedAt = startedAt,
             ContainsEngineeringData = true,
-            AccessState = accessController.Snapshot(),
+            AccessState = access,
         };
         var outerCheckpoint = Stamp(initialCheckpoint ?? new CloudAgentSessionCheckpoint(
             taskId,
@@ -153,16 +156,9 @@ public sealed partial class ClientRuntime
         CloudAgentSessionCheckpoint? initialCheckpoint)
     {
         var checkpointPath = Path.Combine(WorkspacePath, $"agent-{taskId}-checkpoint.json");
-        // Paths come from the checkpoint first, then the caller, then paths mentioned in the
-        // message (at most 12), then an empty list. A resumed turn keeps its original file scope.
-        var requestedPaths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? requestedFilePaths ?? fileTools?.FindMentionedPaths(userMessage, 12) ?? [];
-        var requestedHashes = initialCheckpoint?.AccessState?.ExplicitFileContentHashes ?? requestedFileContentHashes ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var accessController = new Cloud.EngineeringAgentAccessController(
-            fileInventoryHash,
-            requestedPaths,
-            initialCheckpoint?.AccessState,
-            initialCheckpoint?.LegacyState?.ExecutedToolCalls ?? 0,
-            explicitFileContentHashes: requestedHashes);
+        var (requestedPaths, requestedHashes, accessController) = CreateAgentFileAccess(
+            initialCheckpoint, requestedFilePaths, requestedFileContentHashes, fileTools, userMessage, fileInventoryHash,
+            initialCheckpoint?.LegacyState?.ExecutedToolCalls ?? 0);
         var access = accessController.Snapshot();
         var modelRequest = initialCheckpoint?.ModelRequest?.Clone()
                            ?? JsonSerializer.SerializeToElement(new
@@ -293,6 +289,26 @@ public sealed partial class ClientRuntime
     /// Returns null, with nothing stored, when fallback is allowed and the Cloud offers no native
     /// task route, so the caller reruns the turn through the legacy session.
     /// </summary>
+    /// <summary>
+    /// The turn's file scope and its access controller. Paths come from the checkpoint first, then
+    /// the caller, then paths mentioned in the message (at most 12), then an empty list. A resumed
+    /// turn keeps its original file scope.
+    /// </summary>
+    private static (IReadOnlyList<string> Paths, IReadOnlyDictionary<string, string> Hashes, Cloud.EngineeringAgentAccessController Controller) CreateAgentFileAccess(
+        CloudAgentSessionCheckpoint? initialCheckpoint,
+        IReadOnlyList<string>? requestedFilePaths,
+        IReadOnlyDictionary<string, string>? requestedFileContentHashes,
+        LocalEngineeringFileTools? fileTools,
+        string userMessage,
+        string? fileInventoryHash,
+        int unmeteredToolCalls)
+    {
+        var paths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? requestedFilePaths ?? fileTools?.FindMentionedPaths(userMessage, 12) ?? [];
+        var hashes = initialCheckpoint?.AccessState?.ExplicitFileContentHashes ?? requestedFileContentHashes ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        return (paths, hashes, new Cloud.EngineeringAgentAccessController(
+            fileInventoryHash, paths, initialCheckpoint?.AccessState, unmeteredToolCalls, explicitFileContentHashes: hashes));
+    }
+
     private async Task<EngineeringAgentTurnResult?> TryRunNativeEngineeringAgentSessionAsync(
         string taskId,
         string conversationId,
@@ -314,14 +330,9 @@ public sealed partial class ClientRuntime
         bool allowLegacyFallback)
     {
         var checkpointPath = Path.Combine(WorkspacePath, $"agent-{taskId}-checkpoint.json");
-        var paths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? explicitFilePaths ?? fileTools?.FindMentionedPaths(userMessage, 12) ?? [];
-        var hashes = initialCheckpoint?.AccessState?.ExplicitFileContentHashes ?? explicitFileContentHashes ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        var accessController = new Cloud.EngineeringAgentAccessController(
-            fileInventoryHash,
-            paths,
-            initialCheckpoint?.AccessState,
-            initialCheckpoint?.ToolCalls ?? 0,
-            explicitFileContentHashes: hashes);
+        var (paths, hashes, accessController) = CreateAgentFileAccess(
+            initialCheckpoint, explicitFilePaths, explicitFileContentHashes, fileTools, userMessage, fileInventoryHash,
+            initialCheckpoint?.ToolCalls ?? 0);
         var modelRequest = initialCheckpoint?.ModelRequest?.Clone()
                            ?? JsonSerializer.SerializeToElement(new
                            {
