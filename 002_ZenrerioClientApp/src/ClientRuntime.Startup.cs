@@ -17,12 +17,12 @@ namespace Zenrerio.Client.App;
 /// </summary>
 public sealed partial class ClientRuntime
 {
-    private readonly IExecutionJournal _journal;
+    private IExecutionJournal _journal => _workspace;
     private readonly ProtectedLocalJsonStore? _checkpointStore;
     private readonly AesGcmPayloadProtector? _evidenceProtector;
     private readonly ICloudAccessTokenProvider? _cloudTokenProvider;
     private readonly HttpClient? _cloudHttpClient;
-    private readonly string _databaseRecoveryStatus;
+    private string _databaseRecoveryStatus => _workspace.RecoveryReport.Status;
     private readonly SemaphoreSlim _manifestVersionGate = new(1, 1);
     private readonly SemaphoreSlim _lifecycleGate = new(1, 1);
     private readonly object _operationSync = new();
@@ -47,8 +47,6 @@ public sealed partial class ClientRuntime
         _settings = settings;
         WorkspacePath = workspacePath;
         _workspace = workspace;
-        _journal = workspace;
-        _databaseRecoveryStatus = workspace.RecoveryReport.Status;
         _auditLog = auditLog;
         _evidenceProtector = evidenceProtector;
         _evidenceStore = new SqliteEvidenceStore(workspace, evidenceProtector);
@@ -146,7 +144,7 @@ public sealed partial class ClientRuntime
                         await _journal.MarkOutboxAttemptFailedAsync(
                             message.Id,
                             message.ClaimToken!,
-                            failure.Retryable ? MaxAttempts : message.Attempt + 1,
+                            MaxAttempts,
                             DateTimeOffset.UtcNow.AddSeconds(Math.Min(300, 5 << Math.Min(message.Attempt, 6))),
                             failure,
                             cancellationToken);
