@@ -10,9 +10,9 @@ public sealed record Owned<T>(string TenantId, string ProjectId, T Value);
 
 public sealed class CloudState
 {
-    public Dictionary<string, Owned<(ClientCapabilityManifest Manifest, DateTimeOffset At)>> Manifests { get; } = [];
+    public Dictionary<string, Owned<ClientCapabilityManifest>> Manifests { get; } = [];
     public Dictionary<string, Owned<(JsonObject Manifest, string Hash)>> Contexts { get; } = [];
-    public Dictionary<string, Owned<(string ManifestId, string ManifestHash, string Hash, Dictionary<string, string> Ranges)>> Resolutions { get; } = [];
+    public Dictionary<string, Owned<(string ManifestHash, string Hash, Dictionary<string, string> Ranges)>> Resolutions { get; } = [];
     public Dictionary<string, Owned<PlanRecord>> Plans { get; } = [];
     public Dictionary<string, Owned<CompileReportReceipt>> CompileReports { get; } = [];
     public Dictionary<string, Owned<RepairRequestSubmission>> RepairRequests { get; } = [];

@@ -26,7 +26,7 @@ public static class PlanRoutes
                 throw new CloudError(422, "MANIFEST_EXPIRED", "The capability manifest has expired.");
             if (ZenrerioJson.CanonicalSha256(node, "manifest_hash", "signature") != manifest.ManifestHash)
                 throw new CloudError(422, "MANIFEST_HASH_MISMATCH", "manifest_hash does not match the canonical manifest.");
-            state.Put(state.Manifests, caller, manifest.ManifestId, (manifest, DateTimeOffset.UtcNow));
+            state.Put(state.Manifests, caller, manifest.ManifestId, manifest);
             return Wire.Json(new
             {
                 accepted = true,
@@ -94,7 +94,7 @@ public static class PlanRoutes
         {
             var (body, caller) = await Wire.ReadAsync(context);
             var manifestId = Wire.Text(body, "manifest_id") ?? "";
-            var (manifest, _) = state.Find(state.Manifests, caller, manifestId, "Manifest");
+            var manifest = state.Find(state.Manifests, caller, manifestId, "Manifest");
             if (Wire.Text(body, "manifest_hash") != manifest.ManifestHash)
                 throw new CloudError(409, "MANIFEST_STALE", "manifest_hash is not the active manifest's hash.");
             var missing = new List<object>();
@@ -132,7 +132,7 @@ public static class PlanRoutes
             };
             var hash = ZenrerioJson.CanonicalSha256(resolution);
             resolution["resolution_hash"] = hash;
-            state.Put(state.Resolutions, caller, (string)resolution["resolution_id"]!, (manifest.ManifestId, manifest.ManifestHash, hash, ranges));
+            state.Put(state.Resolutions, caller, (string)resolution["resolution_id"]!, (manifest.ManifestHash, hash, ranges));
             return Wire.Json(resolution);
         });
 
@@ -143,7 +143,7 @@ public static class PlanRoutes
             var (contextManifest, contextHash) = state.Find(state.Contexts, caller, request.ContextRef.ContextId, "Context");
             if ((int?)contextManifest["context_version"] != request.ContextRef.ContextVersion || contextHash != request.ContextRef.ContextHash)
                 throw new CloudError(409, "CONTEXT_STALE", "context_ref does not match the published context.");
-            var (manifest, _) = state.Find(state.Manifests, caller, request.CapabilityManifestRef.ManifestId, "Manifest");
+            var manifest = state.Find(state.Manifests, caller, request.CapabilityManifestRef.ManifestId, "Manifest");
             if (manifest.ManifestHash != request.CapabilityManifestRef.ManifestHash)
                 throw new CloudError(409, "MANIFEST_STALE", "capability_manifest_ref does not match the active manifest.");
             var resolution = state.Find(state.Resolutions, caller, request.CompatibilityResolutionRef.ResolutionId, "Resolution");
@@ -200,8 +200,8 @@ public static class PlanRoutes
                 ContextRef = request.ContextRef,
                 CapabilityManifestRef = request.CapabilityManifestRef,
                 CompatibilityResolutionRef = request.CompatibilityResolutionRef,
-                RequiredCapabilities = steps.Select(step => step.CapabilityName).Distinct(StringComparer.Ordinal)
-                    .Select(name => new RequiredCapability(name, steps.First(step => step.CapabilityName == name).CapabilityVersionConstraint)).ToArray(),
+                RequiredCapabilities = steps.DistinctBy(step => step.CapabilityName, StringComparer.Ordinal)
+                    .Select(step => new RequiredCapability(step.CapabilityName, step.CapabilityVersionConstraint)).ToArray(),
                 Artifacts = request.Artifacts,
                 Steps = steps,
                 Preconditions = request.Preconditions,
@@ -316,14 +316,15 @@ public static class PlanRoutes
             if (submission.RepairRequest.BasePlanId != planId || request.ImmutableGoalHash != basePlan.GoalHash)
                 throw new CloudError(409, "REPAIR_BASE_MISMATCH", "The repair request belongs to another plan or goal.");
             var replacements = request.ReplacementSteps.ToDictionary(step => step.StepId, StringComparer.Ordinal);
+            var raisesRisk = false;
             foreach (var step in request.ReplacementSteps)
             {
                 var original = basePlan.Steps.FirstOrDefault(item => item.StepId == step.StepId)
                     ?? throw new CloudError(422, "REPAIR_STEP_UNKNOWN", $"Step {step.StepId} is not in the base plan.");
                 if (original.CapabilityName != step.CapabilityName)
                     throw new CloudError(422, "REPAIR_CAPABILITY_CHANGED", $"Step {step.StepId} may not change its capability.");
+                raisesRisk |= step.RiskLevel > original.RiskLevel;
             }
-            var raisesRisk = request.ReplacementSteps.Any(step => step.RiskLevel > basePlan.Steps.First(item => item.StepId == step.StepId).RiskLevel);
             var requiresReapproval = !request.ApprovalGranted || raisesRisk;
             var now = DateTimeOffset.UtcNow;
             var trace = new GenerationTrace(request.ModelProvider, request.ModelVersion, request.PromptVersion, request.PolicyVersion);

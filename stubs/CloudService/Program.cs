@@ -61,7 +61,6 @@ namespace Zenrerio.CloudService
     public static class Wire
     {
         public static readonly JsonSerializerOptions Options = ZenrerioJson.SerializerOptions;
-        private static readonly string[] IdentityKeys = ["tenant_id", "user_id", "project_id", "session_id", "task_id", "device_id"];
 
         /// <summary>The caller from the six X-Zenrerio-* headers; tenant, project and device are required.</summary>
         public static ZenrerioRequestIdentity Caller(HttpContext context)
@@ -82,11 +81,14 @@ namespace Zenrerio.CloudService
             var caller = Caller(context);
             var body = await JsonNode.ParseAsync(context.Request.Body) as JsonObject
                 ?? throw new CloudError(422, "INVALID_REQUEST", "Request body must be a JSON object.");
-            var headers = new[] { caller.TenantId, caller.UserId, caller.ProjectId, caller.SessionId, caller.TaskId, caller.DeviceId };
-            for (var index = 0; index < IdentityKeys.Length; index++)
+            foreach (var (key, header) in new[]
             {
-                if (body[IdentityKeys[index]] is JsonValue value && value.ToString() != headers[index])
-                    throw new CloudError(403, "IDENTITY_MISMATCH", $"Body {IdentityKeys[index]} does not match the X-Zenrerio identity headers.");
+                ("tenant_id", caller.TenantId), ("user_id", caller.UserId), ("project_id", caller.ProjectId),
+                ("session_id", caller.SessionId), ("task_id", caller.TaskId), ("device_id", caller.DeviceId),
+            })
+            {
+                if (body[key] is JsonValue value && value.ToString() != header)
+                    throw new CloudError(403, "IDENTITY_MISMATCH", $"Body {key} does not match the X-Zenrerio identity headers.");
             }
             return (body, caller);
         }
