@@ -27,13 +27,22 @@ public sealed partial class ZenrerioCloudAgentSession
             }
 
             CloudStateVersion = Math.Max(CloudStateVersion, receipt.CloudStateVersion);
-            if (receipt.Accepted && PendingResults.Remove(result.ToolCallId))
+            if (receipt.Accepted)
             {
-                HandledToolCalls.Add(result.ToolCallId);
-                LastToolResultId = receipt.ToolResultId;
-                AcceptedResults += 1;
+                SettleAccepted(result.ToolCallId, receipt.ToolResultId);
             }
             EmitCheckpoint();
+        }
+
+        /// <summary>Settles a pending result once: removed from pending, marked handled, counted.</summary>
+        private void SettleAccepted(string toolCallId, string? toolResultId)
+        {
+            if (PendingResults.Remove(toolCallId))
+            {
+                HandledToolCalls.Add(toolCallId);
+                LastToolResultId = toolResultId ?? LastToolResultId;
+                AcceptedResults += 1;
+            }
         }
     }
 

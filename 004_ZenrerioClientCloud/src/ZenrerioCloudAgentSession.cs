@@ -444,11 +444,9 @@ public sealed partial class ZenrerioCloudAgentSession
                         : null;
                     // Acceptances for calls that are not pending are ignored. A duplicate
                     // acceptance therefore does not increment AcceptedResults twice.
-                    if (acceptedCallId is not null && PendingResults.Remove(acceptedCallId))
+                    if (acceptedCallId is not null)
                     {
-                        HandledToolCalls.Add(acceptedCallId);
-                        LastToolResultId = resultId ?? LastToolResultId;
-                        AcceptedResults += 1;
+                        SettleAccepted(acceptedCallId, resultId);
                     }
 
                     if (payload.TryGetProperty("next_action", out var nextActionNode) &&

@@ -41,7 +41,7 @@ public sealed class ZenrerioCloudRuntimeClient(ZenrerioCloudClient client)
     public Task<CancelModelResponse> CancelModelAsync(CancelModelRequest request, CancellationToken cancellationToken = default) =>
         ZenrerioCloudHttp.PostIdentityAsync<CancelModelRequest, CancelModelResponse>(client, "/v1/model/cancel", request, cancellationToken);
 
-    private static string TaskPath(string taskId)
+    internal static string TaskPath(string taskId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(taskId);
         return "/v1/tasks/" + Uri.EscapeDataString(taskId);

@@ -38,8 +38,7 @@ public sealed class ZenrerioModelStreamClient : IDisposable
         string? resumeToken = null,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        ArgumentException.ThrowIfNullOrWhiteSpace(taskId);
-        using var request = _client.CreateRequest(HttpMethod.Get, $"/v1/tasks/{Uri.EscapeDataString(taskId)}/stream");
+        using var request = _client.CreateRequest(HttpMethod.Get, ZenrerioCloudRuntimeClient.TaskPath(taskId) + "/stream");
         await foreach (var item in ReadEventsAsync(request, lastEventId, resumeToken, cancellationToken))
         {
             yield return item;
