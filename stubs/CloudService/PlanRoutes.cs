@@ -306,7 +306,7 @@ public static class PlanRoutes
         });
 
         // The repair plan is the base plan with the replacement steps swapped in, a new version and
-        // the repair fields of the accepted repair request.
+        // the repair fields of the accepted repair request; its artifacts' records are bound to it.
         app.MapPost("/v1/plans/{planId}/repair", async (HttpContext context, string planId) =>
         {
             var (body, caller) = await Wire.ReadAsync(context);
@@ -346,6 +346,17 @@ public static class PlanRoutes
                 PlanHash = "",
             };
             var record = Store(state, caller, plan, requiresReapproval ? "APPROVAL_REQUIRED" : "CANDIDATE");
+            // The records this cloud holds of the artifacts it states are bound to the repair plan from now on.
+            lock (state)
+            {
+                foreach (var artifact in plan.Artifacts)
+                {
+                    if (state.Artifacts.GetValueOrDefault(artifact.ArtifactId) is not { } owned || owned.TenantId != caller.TenantId || owned.ProjectId != caller.ProjectId)
+                        continue;
+                    var binding = owned.Value.Record.Binding with { PlanId = plan.PlanId, PlanVersion = plan.PlanVersion, PlanHash = record.Plan.PlanHash };
+                    state.Artifacts[artifact.ArtifactId] = owned with { Value = owned.Value with { Record = owned.Value.Record with { Binding = binding } } };
+                }
+            }
             return Wire.Json(new
             {
                 plan_record = new { plan = record.Node, status = record.Status },
