@@ -6,7 +6,10 @@ using Zenrerio.Client.Contracts;
 
 namespace Zenrerio.CloudService;
 
-public sealed record Owned<T>(string TenantId, string ProjectId, T Value);
+public sealed record Owned<T>(string TenantId, string ProjectId, T Value)
+{
+    public bool BelongsTo(ZenrerioRequestIdentity caller) => TenantId == caller.TenantId && ProjectId == caller.ProjectId;
+}
 
 public sealed class CloudState
 {
@@ -30,7 +33,7 @@ public sealed class CloudState
     {
         lock (this)
         {
-            return store.TryGetValue(id, out var owned) && owned.TenantId == caller.TenantId && owned.ProjectId == caller.ProjectId
+            return store.TryGetValue(id, out var owned) && owned.BelongsTo(caller)
                 ? owned.Value
                 : throw Wire.NotFound(what, id);
         }
@@ -111,8 +114,8 @@ public static class CatalogRoutes
                 throw new CloudError(403, "PROJECT_FORBIDDEN", "The project id does not match X-Zenrerio-Project-Id.");
             lock (state)
             {
-                int Count<T>(Dictionary<string, Owned<T>> store) => store.Values.Count(item => item.TenantId == caller.TenantId && item.ProjectId == projectId);
-                var lastPlan = state.Plans.Values.Where(item => item.TenantId == caller.TenantId && item.ProjectId == projectId)
+                int Count<T>(Dictionary<string, Owned<T>> store) => store.Values.Count(item => item.BelongsTo(caller));
+                var lastPlan = state.Plans.Values.Where(item => item.BelongsTo(caller))
                     .MaxBy(item => item.Value.Plan.CreatedAt)?.Value.Plan;
                 return Wire.Json(new
                 {

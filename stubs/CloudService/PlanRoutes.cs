@@ -351,7 +351,7 @@ public static class PlanRoutes
             {
                 foreach (var artifact in plan.Artifacts)
                 {
-                    if (state.Artifacts.GetValueOrDefault(artifact.ArtifactId) is not { } owned || owned.TenantId != caller.TenantId || owned.ProjectId != caller.ProjectId)
+                    if (state.Artifacts.GetValueOrDefault(artifact.ArtifactId) is not { } owned || !owned.BelongsTo(caller))
                         continue;
                     var binding = owned.Value.Record.Binding with { PlanId = plan.PlanId, PlanVersion = plan.PlanVersion, PlanHash = record.Plan.PlanHash };
                     state.Artifacts[artifact.ArtifactId] = owned with { Value = owned.Value with { Record = owned.Value.Record with { Binding = binding } } };
