@@ -62,7 +62,8 @@ public static class ConditionObservationEvaluator
             case "GT" or "LT" or "GTE" or "LTE":
                 // Non-numeric operands, or numbers outside the decimal range, make every ordering
                 // operator false.
-                if (!actual.TryGetDecimal(out var actualNumber) || !expected.TryGetDecimal(out var expectedNumber))
+                if (actual.ValueKind != JsonValueKind.Number || expected.ValueKind != JsonValueKind.Number
+                    || !actual.TryGetDecimal(out var actualNumber) || !expected.TryGetDecimal(out var expectedNumber))
                 {
                     break;
                 }

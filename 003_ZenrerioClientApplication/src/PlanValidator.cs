@@ -577,7 +577,8 @@ public sealed class PlanValidator
     /// </summary>
     private static bool CompareNumbers(JsonElement actual, JsonElement expected, string operatorName)
     {
-        if (!actual.TryGetDecimal(out var left) || !expected.TryGetDecimal(out var right))
+        if (actual.ValueKind != JsonValueKind.Number || expected.ValueKind != JsonValueKind.Number
+            || !actual.TryGetDecimal(out var left) || !expected.TryGetDecimal(out var right))
         {
             return false;
         }

@@ -110,7 +110,7 @@ public sealed class ProtectedLocalJsonStore
 
     internal static void WriteAllBytesAtomically(string path, byte[] content)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(path) ?? throw new InvalidOperationException("Protected local JSON path must include a directory."));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)) ?? throw new InvalidOperationException("Protected local JSON path must include a directory."));
         string temporaryPath = $"{path}.{Guid.NewGuid():N}.tmp";
         try
         {

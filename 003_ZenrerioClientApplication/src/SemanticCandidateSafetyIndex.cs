@@ -72,7 +72,8 @@ namespace Zenrerio.Client.Application
         }
 
         /// <summary>
-        /// A given candidate id is final: unknown ids never fall back to the signal lookup.
+        /// A given candidate id is final: unknown ids, and ids of another signal's candidate, never
+        /// fall back to the signal lookup.
         /// </summary>
         public SemanticCandidateSafetyFacts Resolve(string? candidateId, string signalId)
         {
@@ -80,6 +81,7 @@ namespace Zenrerio.Client.Application
             if (!string.IsNullOrWhiteSpace(candidateId))
             {
                 return _byCandidateId.TryGetValue(candidateId, out var facts)
+                    && string.Equals(facts.SignalId, signalId, StringComparison.OrdinalIgnoreCase)
                     ? facts
                     : Unverified(signalId);
             }

@@ -17,7 +17,7 @@ public sealed record EngineeringToolResultBinding
 
     /// <summary>The optional Zenrerio Active Plan hash, present only when Zenrerio resolved one.</summary>
     [JsonPropertyName("plan_hash")]
-    public required string PlanHash { get; init; }
+    public string? PlanHash { get; init; }
 
     /// <summary>The Zenrerio plan step identifier that the Engineering Tool Result advances.</summary>
     [JsonPropertyName("step_id")]
@@ -33,9 +33,9 @@ public sealed record EngineeringToolResultBinding
 
     /// <summary>The optional Architecture Context artifact hash, present only when Zenrerio resolved one.</summary>
     [JsonPropertyName("context_hash")]
-    public required string ContextHash { get; init; }
+    public string? ContextHash { get; init; }
 
     /// <summary>The optional project fingerprint that describes the resolved project state.</summary>
     [JsonPropertyName("project_fingerprint")]
-    public required string ProjectFingerprint { get; init; }
+    public string? ProjectFingerprint { get; init; }
 }

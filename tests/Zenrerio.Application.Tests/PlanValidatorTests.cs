@@ -31,6 +31,7 @@ public sealed class PlanValidatorTests
     [InlineData("unknown_capability", "UNKNOWN_CAPABILITY", PlanValidationDecision.Forbidden)]
     [InlineData("stale_context", "CONTEXT_STALE", PlanValidationDecision.ReplanRequired)]
     [InlineData("fingerprint_changed", "CONDITION_FAILED:pre_fingerprint", PlanValidationDecision.Forbidden)]
+    [InlineData("ordered_text", "CONDITION_FAILED:pre_fingerprint", PlanValidationDecision.Forbidden)]
     public void FaultyPlansAreRefused(string fault, string code, PlanValidationDecision decision)
     {
         var context = TestPlans.Context();
@@ -45,6 +46,7 @@ public sealed class PlanValidatorTests
                 Steps = [.. p.Steps, TestPlans.Step("s3", "tia.plc.download", CapabilityRiskLevel.Critical, RollbackMode.None, "s2")],
             }),
             "stale_context" => TestPlans.Plan(p => p with { ContextRef = p.ContextRef with { ContextVersion = 3 } }),
+            "ordered_text" => TestPlans.Plan(p => p with { Preconditions = [p.Preconditions[0] with { Operator = "GT" }, p.Preconditions[1]] }),
             _ => TestPlans.Plan(),
         };
         if (fault == "fingerprint_changed")
@@ -57,5 +59,10 @@ public sealed class PlanValidatorTests
         Assert.Contains(result.Issues, issue => issue.Code == code && issue.Blocking);
         Assert.Equal(decision, result.Decision);
         Assert.False(result.IsValid);
+        // Execution reads its postconditions with the same rule: text under an ordering operator fails.
+        if (fault == "ordered_text")
+        {
+            Assert.Single(ConditionObservationEvaluator.Evaluate([plan.Preconditions[0]], context.ObservedConditionValues!));
+        }
     }
 }

@@ -29,8 +29,8 @@ public sealed class SemanticReviewTests
         Assert.Equal(["ADDRESS_CONFLICT"], sharedAddress.Reasons);
         Assert.False(sharedAddress.AutomaticExecutionAllowed);
 
-        // Two candidates claim Pump_Run and an unknown id never falls back to the signal.
-        foreach (var facts in new[] { index.Resolve(null, "Pump_Run"), index.Resolve("c9", "Fan_Run") })
+        // Two candidates claim Pump_Run; an unknown id, or another signal's candidate, never falls back to the signal.
+        foreach (var facts in new[] { index.Resolve(null, "Pump_Run"), index.Resolve("c9", "Fan_Run"), index.Resolve("c5", "Pump_Run") })
         {
             Assert.Equal(["ACTIVE_LEVEL_UNKNOWN", "DEVICE_BINDING_MISSING", "CANDIDATE_BINDING_UNVERIFIED"], Review(facts).Reasons);
         }

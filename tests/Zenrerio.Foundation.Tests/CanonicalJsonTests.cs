@@ -30,4 +30,16 @@ public sealed class CanonicalJsonTests
         Assert.Equal("""{"tenant_id":"t","user_id":"u","project_id":"p","session_id":"s","task_id":"k","device_id":"d"}""",
             JsonSerializer.Serialize(new ZenrerioRequestIdentity("t", "u", "p", "s", "k", "d"), ZenrerioJson.SerializerOptions));
     }
+
+    [Fact]
+    public void ToolResultBindingReadsWithoutItsOptionalHashesAndFingerprint()
+    {
+        var binding = JsonSerializer.Deserialize<EngineeringToolResultBinding>(
+            """{"plan_id":"plan_1","plan_version":1,"step_id":"step_1","transaction_id":"tx_1","context_version":2}""",
+            ZenrerioJson.SerializerOptions)!;
+        Assert.Equal("plan_1", binding.PlanId);
+        Assert.Null(binding.PlanHash);
+        Assert.Null(binding.ContextHash);
+        Assert.Null(binding.ProjectFingerprint);
+    }
 }
