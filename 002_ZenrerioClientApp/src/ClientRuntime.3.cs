@@ -89,7 +89,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             var category = prediction.TryGetProperty("category", out var categoryElement) ? categoryElement.GetString() ?? "unknown" : "unknown";
             // A missing or non-numeric confidence becomes 0, which is below the 0.8 gate
             // threshold.
-            var confidence = prediction.TryGetProperty("confidence", out var confidenceElement) && confidenceElement.TryGetDouble(out var rawConfidence) ? rawConfidence : 0;
+            var confidence = prediction.TryGetProperty("confidence", out var confidenceElement) && confidenceElement.ValueKind == JsonValueKind.Number && confidenceElement.TryGetDouble(out var rawConfidence) ? rawConfidence : 0;
             // A missing risk_level, or one that is JSON null, falls back to "high", so missing
             // data leans toward the stricter outcome.
             var risk = prediction.TryGetProperty("risk_level", out var riskElement) ? riskElement.GetString() ?? "high" : "high";
@@ -138,7 +138,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         // Entries whose gate and cloud flag both allow automatic execution sort first, then by
         // signal name with ordinal comparison. This keeps the order stable between runs for the
         // same predictions.
-        return reviews.OrderByDescending(item => item.AutomaticExecutionAllowed ? 0 : 1)
+        return reviews.OrderBy(item => item.AutomaticExecutionAllowed ? 0 : 1)
             .ThenBy(item => item.Signal, StringComparer.Ordinal)
             .ToArray();
     }

@@ -134,12 +134,12 @@ public sealed partial class ClientRuntime : IAsyncDisposable
     }
 
     /// <summary>
-    /// TryGetInt32 throws InvalidOperationException when the element is not a JSON number, so a
-    /// string such as "3" for source_version throws instead of returning false.
+    /// Only a JSON number that fits an int is read; a string such as "3" or null for
+    /// source_version returns false.
     /// </summary>
     private static bool TryReadInt(IReadOnlyDictionary<string, JsonElement> values, string name, out int value)
     {
-        if (values.TryGetValue(name, out var element) && element.TryGetInt32(out value))
+        if (values.TryGetValue(name, out var element) && element.ValueKind == JsonValueKind.Number && element.TryGetInt32(out value))
         {
             return true;
         }
