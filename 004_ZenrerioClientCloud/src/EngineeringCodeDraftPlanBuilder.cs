@@ -262,9 +262,11 @@ public static partial class EngineeringCodeDraftPlanBuilder
             });
             var document = System.Xml.Linq.XDocument.Load(xmlReader, System.Xml.Linq.LoadOptions.None);
             // Namespaces are ignored and any depth is searched. Exactly one element whose local
-            // name starts with "SW.Blocks." may exist.
+            // name starts with "SW.Blocks." may exist outside another such element, so the block's
+            // own networks (SW.Blocks.CompileUnit) are not counted as targets.
             var roots = document.Descendants()
-                .Where(static element => element.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal))
+                .Where(static element => element.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal) &&
+                    !element.Ancestors().Any(static parent => parent.Name.LocalName.StartsWith("SW.Blocks.", StringComparison.Ordinal)))
                 .ToArray();
             if (roots.Length != 1)
             {

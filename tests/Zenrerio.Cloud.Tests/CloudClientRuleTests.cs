@@ -110,6 +110,30 @@ public sealed class CloudClientRuleTests
         Assert.Equal((code, message, retryable, body), (error.Code, error.Message, error.Retryable, error.ResponseBody));
     }
 
+    [Fact]
+    public async Task BlockExportWithNetworksPlansOneImportOfItsBlock()
+    {
+        var root = Directory.CreateTempSubdirectory("zenrerio-draft-").FullName;
+        try
+        {
+            var export = await new EngineeringCodeDraftExporter(root).ExportAsync("project_a", "conversation_1", "message_1",
+                "```xml\n<Document><SW.Blocks.FB ID=\"0\"><AttributeList><Name>Motor_Control</Name><Number>1</Number></AttributeList>" +
+                "<ObjectList><SW.Blocks.CompileUnit ID=\"3\" CompositionName=\"CompileUnits\" /></ObjectList></SW.Blocks.FB></Document>\n```\n");
+            var record = new LocalEngineeringCodeDraftRecord(export.DraftId, "project_a", "conversation_1", "message_1", export.DirectoryPath,
+                "{}", export.ManifestHash, export.ValidationStatus, export.Findings.Count, export.Manifest.CreatedAt);
+
+            var plan = EngineeringCodeDraftPlanBuilder.Build("task_1", "V18", record, export.Manifest);
+
+            var artifact = Assert.Single(plan.Artifacts);
+            Assert.Equal(new ArtifactTarget(EngineeringObjectType.ProgramBlock, "Motor_Control"), artifact.Reference.Target);
+            Assert.Contains("tia.block.import", plan.Planning.RequiredCapabilities);
+        }
+        finally
+        {
+            Directory.Delete(root, true);
+        }
+    }
+
     private static string Jwt(DateTimeOffset expiresAt)
     {
         static string Part(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
