@@ -195,11 +195,11 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                 EmitState(state);
             }
             // Refused calls are traced only when the round is fed back. They were never executed
-            // and must not count toward ExecutedToolCalls. At most one refusal per round exceeds
-            // the per-call budget, which is what the ToolTraces bound of MaxToolCalls +
+            // and must not count toward ExecutedToolCalls. One refusal is traced per round, however
+            // many calls were refused, which is what the ToolTraces bound of MaxToolCalls +
             // MaxToolRounds allows.
             foreach (var result in completed.Where(result => string.Equals(
-                result.ErrorCode, ToolLimitErrorCode, StringComparison.Ordinal)))
+                result.ErrorCode, ToolLimitErrorCode, StringComparison.Ordinal)).Take(1))
             {
                 traces.Add(new EngineeringAgentToolTrace(result.Tool, false, result.ErrorCode, result.ErrorMessage));
             }
@@ -311,9 +311,10 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
         {
             return message ?? string.Empty;
         }
-        // The marker is appended after the cut, so a truncated message is up to the marker's
-        // length longer than MaxModelMessageCharacters.
-        return message[..MaxModelMessageCharacters] + "\n[TRUNCATED BY CLIENT]";
+        // The cut leaves room for the marker, so a truncated message is exactly
+        // MaxModelMessageCharacters long and passes the checkpoint bound.
+        const string marker = "\n[TRUNCATED BY CLIENT]";
+        return message[..(MaxModelMessageCharacters - marker.Length)] + marker;
     }
 
     private static void ValidateState(
