@@ -183,14 +183,14 @@ internal static class ZenrerioCloudHttp
         try
         {
             using var document = JsonDocument.Parse(body);
-            var root = document.RootElement.TryGetProperty("detail", out var detail) ? detail : document.RootElement;
+            var root = document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("detail", out var detail) ? detail : document.RootElement;
             if (root.ValueKind == JsonValueKind.Object)
             {
-                var code = root.TryGetProperty("code", out var codeElement) ? codeElement.GetString() : null;
-                var message = root.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
+                var code = root.TryGetProperty("code", out var codeElement) && codeElement.ValueKind == JsonValueKind.String ? codeElement.GetString() : null;
+                var message = root.TryGetProperty("message", out var messageElement) && messageElement.ValueKind == JsonValueKind.String ? messageElement.GetString() : null;
                 return new ZenrerioCloudException(status, code ?? $"HTTP_{(int)status}", message ?? "Zenrerio Cloud request failed.", body);
             }
-            // This also accepts a "detail" that is a plain JSON string and uses it as the message.
+            // A plain JSON string, as the whole body or as its "detail", is used as the message.
             if (root.ValueKind == JsonValueKind.String)
                 return new ZenrerioCloudException(status, $"HTTP_{(int)status}", root.GetString() ?? "Zenrerio Cloud request failed.", body);
         }

@@ -101,6 +101,8 @@ public sealed class CloudClientRuleTests
     [InlineData(503, """{"detail":{"code":"MODEL_BUSY","message":"busy"}}""", "MODEL_BUSY", "busy", true)]
     [InlineData(409, """{"code":"TASK_CONFLICT","message":"stale"}""", "TASK_CONFLICT", "stale", false)]
     [InlineData(422, """{"detail":"goal is required"}""", "HTTP_422", "goal is required", false)]
+    [InlineData(500, "\"server restarting\"", "HTTP_500", "server restarting", true)]
+    [InlineData(409, """{"code":409,"message":"stale"}""", "HTTP_409", "stale", false)]
     [InlineData(502, "<html>bad gateway</html>", "HTTP_502", "Zenrerio Cloud returned a non-JSON error response.", true)]
     [InlineData(501, "", "HTTP_501", "Zenrerio Cloud request failed.", false)]
     public async Task ErrorBodyMapsToCodeAndRetryableFlag(int status, string body, string code, string message, bool retryable)
