@@ -251,20 +251,20 @@ public sealed class ZenrerioCloudEngineeringClient
 
     /// <summary>
     /// Error bodies may nest the fields under "detail" or carry them at the root. If either field
-    /// is missing, the code falls back to HTTP_&lt;status&gt; and a generic message. Unlike the
-    /// helper in ZenrerioCloudHttp, a plain JSON string detail falls through to the non-JSON
-    /// message.
+    /// is missing or not a string, the code falls back to HTTP_&lt;status&gt; and a generic
+    /// message. Unlike the helper in ZenrerioCloudHttp, a plain JSON string detail falls through
+    /// to the non-JSON message.
     /// </summary>
     private static ZenrerioCloudException ParseError(HttpStatusCode status, string body)
     {
         try
         {
             using var document = JsonDocument.Parse(body);
-            var root = document.RootElement.TryGetProperty("detail", out var detail) ? detail : document.RootElement;
+            var root = document.RootElement.ValueKind == JsonValueKind.Object && document.RootElement.TryGetProperty("detail", out var detail) ? detail : document.RootElement;
             if (root.ValueKind == JsonValueKind.Object)
             {
-                var code = root.TryGetProperty("code", out var codeElement) ? codeElement.GetString() : null;
-                var message = root.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
+                var code = root.TryGetProperty("code", out var codeElement) && codeElement.ValueKind == JsonValueKind.String ? codeElement.GetString() : null;
+                var message = root.TryGetProperty("message", out var messageElement) && messageElement.ValueKind == JsonValueKind.String ? messageElement.GetString() : null;
                 return new ZenrerioCloudException(status, code ?? $"HTTP_{(int)status}", message ?? "Zenrerio Cloud request failed.", body);
             }
         }
