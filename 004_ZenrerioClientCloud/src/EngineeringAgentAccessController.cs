@@ -127,11 +127,12 @@ public sealed class EngineeringAgentAccessController
                 (reservation, var denied) = TryCreateReservation(call, argumentsHash);
                 if (denied is not null)
                     return denied;
-                // The reservation is added and checkpointed while the gate is still held and
-                // before the executor runs. After a restart the read is already counted, so it
-                // cannot run unmetered.
-                _state = _state with { Calls = _state.Calls.Append(reservation).ToArray() };
-                ValidateState(_state, _state.FileInventoryHash, _state.ExplicitFilePaths, _state.ExplicitFileContentHashes);
+                // The reservation is validated, added and checkpointed while the gate is still held
+                // and before the executor runs. After a restart the read is already counted, so it
+                // cannot run unmetered; a reservation that fails validation is never kept.
+                var reserved = _state with { Calls = _state.Calls.Append(reservation).ToArray() };
+                ValidateState(reserved, reserved.FileInventoryHash, reserved.ExplicitFilePaths, reserved.ExplicitFileContentHashes);
+                _state = reserved;
                 checkpoint(Snapshot());
             }
         }
