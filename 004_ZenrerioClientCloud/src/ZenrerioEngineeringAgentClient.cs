@@ -82,8 +82,8 @@ public sealed class ZenrerioEngineeringAgentClient(ZenrerioCloudClient client, b
             {
                 return false;
             }
-            // Duplicate argument names make ToDictionary throw ArgumentException, which the
-            // JsonException handler does not catch.
+            // Duplicate argument names make ToDictionary throw ArgumentException, which the handler
+            // below treats like malformed JSON.
             Dictionary<string, JsonElement> arguments = root.TryGetProperty("arguments", out JsonElement argumentsElement) &&
                 argumentsElement.ValueKind == JsonValueKind.Object
                     ? argumentsElement.EnumerateObject().ToDictionary(item => item.Name, item => item.Value.Clone(), StringComparer.Ordinal)
@@ -94,7 +94,7 @@ public sealed class ZenrerioEngineeringAgentClient(ZenrerioCloudClient client, b
             call = new EngineeringAgentToolCall("legacy_" + rawHash[..20], toolElement.GetString()!, arguments);
             return true;
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or ArgumentException)
         {
             // Malformed JSON between the tags is treated as no tool call rather than an error.
             return false;
