@@ -16,7 +16,17 @@ public sealed class ZenrerioCloudOverviewClient
         var projectTask = domainClient.GetProjectAsync(projectId, cancellationToken);
         // Both requests run at once; awaiting them together lets a failure in either surface
         // before any JSON document is taken and disposed.
-        await Task.WhenAll(catalogTask, projectTask);
+        try
+        {
+            await Task.WhenAll(catalogTask, projectTask);
+        }
+        catch
+        {
+            // The document of a request that did succeed is disposed before the failure surfaces.
+            if (catalogTask.IsCompletedSuccessfully) catalogTask.Result.Dispose();
+            if (projectTask.IsCompletedSuccessfully) projectTask.Result.Dispose();
+            throw;
+        }
         // The tasks are already complete here, so these awaits only unwrap the documents, which
         // are disposed after Parse reads them.
         using var catalog = await catalogTask;
