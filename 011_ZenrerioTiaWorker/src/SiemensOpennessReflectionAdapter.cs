@@ -1201,8 +1201,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                         return;
                 }
                 // If an attached instance has no projects or no PLC, the partial state is dropped
-                // and the next process is tried. Exceptions from any one process are swallowed, so
+                // and the next process is tried. The user's project is not closed, as it stays open
+                // in the user's own instance. Exceptions from any one process are swallowed, so
                 // the search continues.
+                _project = null;
                 DisposeSession();
             }
             catch
