@@ -723,9 +723,14 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         var block = FindBlock(command) ?? throw new InvalidOperationException("Requested PLC block was not found.");
         if (!ReadBool(command, "confirm")) throw new InvalidOperationException("tia.block.delete requires confirm=true.");
         var blocks = GetProperty(GetProperty(_plc!, "BlockGroup")!, "Blocks");
-        // Deletion goes through the collection first and then through the block itself. Failure is
-        // reported only when both calls return null.
-        if (InvokeBest(blocks!, "Delete", block.Raw) is null && InvokeBest(block.Raw, "Delete") is null) throw new InvalidOperationException("TIA block Delete API is unavailable.");
+        // Deletion goes through the collection's Delete(block), and without one through the block's
+        // own Delete. A void Delete returns null, so a call that does not throw has deleted the block.
+        try { InvokeBest(blocks!, "Delete", block.Raw); }
+        catch (MissingMethodException)
+        {
+            try { InvokeBest(block.Raw, "Delete"); }
+            catch (MissingMethodException) { throw new InvalidOperationException("TIA block Delete API is unavailable."); }
+        }
         return Values(("deleted", Bool(true)), ("name", Text(block.Name)), ("number", Number(block.Number)));
     }
 
