@@ -663,9 +663,11 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         var removed = 0;
         foreach (var candidate in candidates)
         {
-            // Because InvokeBest throws when a name has no matching overload, Remove is reached
-            // only when Delete returned null. Removed counts only calls that returned a value.
-            if (InvokeBest(tags, "Delete", candidate) is not null || InvokeBest(tags, "Remove", candidate) is not null) removed++;
+            // Remove is tried only when the collection has no Delete taking the tag. A void Delete
+            // returns null, so a call that does not throw counts as removed.
+            try { InvokeBest(tags, "Delete", candidate); }
+            catch (MissingMethodException) { InvokeBest(tags, "Remove", candidate); }
+            removed++;
         }
         return Values(("removed", Number(removed)), ("table", Text(tableName)), ("name_pattern", Text(pattern)));
     }
