@@ -38,6 +38,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
     private string _openMode = "detached";
     private Process? _bridgeProcess;
     private string? _bridgePath;
+    private readonly StringBuilder _bridgeErrors = new();
     private readonly SemaphoreSlim _bridgeGate = new(1, 1);
 
     public string AdapterId => "siemens.openness.reflection";
@@ -74,6 +75,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                         probeValue.ValueKind == JsonValueKind.True &&
                         probeValue.GetBoolean();
             var process = EnsureBridgeProcess(bridgePath);
+            lock (_bridgeErrors) _bridgeErrors.Clear();
             try
             {
                 // WriteLineAsync takes no token here, so only the flush and the read are
@@ -83,9 +85,12 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                 var line = await process.StandardOutput.ReadLineAsync(cancellationToken);
                 if (string.IsNullOrWhiteSpace(line))
                 {
-                    // A blank line is treated as the bridge dying. Stderr is read to the end for
-                    // diagnostics, which only completes once the process closes that stream.
-                    var diagnostics = await process.StandardError.ReadToEndAsync(cancellationToken);
+                    // A blank line is treated as the bridge dying. The stderr written during this
+                    // request is the diagnostics, taken once the process has exited and closed that
+                    // stream.
+                    await process.WaitForExitAsync(cancellationToken);
+                    string diagnostics;
+                    lock (_bridgeErrors) diagnostics = _bridgeErrors.ToString();
                     throw new InvalidOperationException($"Siemens Openness bridge returned no result. {diagnostics}");
                 }
 
@@ -227,6 +232,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
             CreateNoWindow = true
         };
         var process = Process.Start(start) ?? throw new InvalidOperationException("Unable to start the Siemens Openness bridge.");
+        // Stderr is drained as it is written, so a bridge that logs much cannot fill the pipe and
+        // block before its reply.
+        process.ErrorDataReceived += (_, error) => { if (error.Data is not null) lock (_bridgeErrors) _bridgeErrors.AppendLine(error.Data); };
+        process.BeginErrorReadLine();
         _bridgePath = bridgePath;
         _bridgeProcess = process;
         return process;

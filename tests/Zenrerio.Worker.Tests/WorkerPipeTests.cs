@@ -66,6 +66,31 @@ public sealed class WorkerPipeTests
     }
 
     [Fact]
+    public async Task BridgeThatLogsMuchToStandardError_StillAnswers()
+    {
+        // A V19 install, so that only this worker looks for the bridge the variable names.
+        var tiaRoot = WorkerProcess.TiaRoot(Path.Combine(AppContext.BaseDirectory, EchoPlugin + ".dll"), "V19");
+        var bridge = Path.Combine(WorkerProcess.TempDirectory(), "bridge.sh");
+        File.WriteAllText(bridge, """
+            #!/bin/sh
+            while read -r line; do
+              id=$(printf '%s' "$line" | sed 's/.*"RequestId":"\([^"]*\)".*/\1/')
+              yes 'bridge: diagnostic line' | head -n 20000 >&2
+              printf '{"RequestId":"%s","WorkerInstanceId":"bridge","Success":true,"SideEffectState":"NoneProven","ProjectFingerprintBefore":"expected","Output":{}}\n' "$id"
+            done
+
+            """);
+        File.SetUnixFileMode(bridge, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("ZENRERIO_TIA_BRIDGE_V19", bridge);
+        using var worker = new WorkerProcess(WorkerProcess.TempDirectory(), "--tia-root", tiaRoot);
+        Environment.SetEnvironmentVariable("ZENRERIO_TIA_BRIDGE_V19", null);
+
+        var result = await worker.SendAsync("tia.block.list");
+        Assert.True(result.Success, $"{result.ErrorCode} {result.ErrorMessage}");
+        Assert.Equal("bridge", result.WorkerInstanceId);
+    }
+
+    [Fact]
     public async Task DuplicateAdapterIdStopsTheWorker()
     {
         using var worker = new WorkerProcess(WorkerProcess.AdaptersWith(EchoPlugin, "Zenrerio.TiaAdapter.TestEchoTwin"));
