@@ -694,10 +694,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         var exportPath = ReadString(command, "export_path");
         if (!string.IsNullOrWhiteSpace(exportPath))
         {
-            ExportBlockObject(block.Raw, ResolveArtifactPath(exportPath));
-            // The reported export_path is the plain full path. ResolveArtifactPath computes it the
-            // same way, but this line does not call it.
-            output["export_path"] = Text(Path.GetFullPath(exportPath));
+            var artifact = ResolveArtifactPath(exportPath);
+            ExportBlockObject(block.Raw, artifact);
+            // The reported export_path is the path ResolveArtifactPath wrote to.
+            output["export_path"] = Text(artifact);
         }
         return output;
     }
@@ -1307,13 +1307,15 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
 
     private string ResolveArtifactPath(string path)
     {
-        var full = Path.GetFullPath(path);
         var roots = new[]
         {
             Environment.GetEnvironmentVariable("ZENRERIO_TIA_ARTIFACT_ROOT"),
             _openedPath is null ? null : Path.GetDirectoryName(_openedPath),
             Path.Combine(Path.GetTempPath(), "Zenrerio", "TIA")
         }.Where(item => !string.IsNullOrWhiteSpace(item)).Select(item => Path.GetFullPath(item!)).ToArray();
+        // A relative path, such as a default artifact name, is taken under the first root and not
+        // under the worker's working directory.
+        var full = Path.GetFullPath(path, roots[0]);
         // Written artifacts must sit under the artifact-root variable, the folder of the opened
         // project, or %TEMP%/Zenrerio/TIA. Anything else is refused before a directory is created.
         if (!roots.Any(root => IsUnder(full, root))) throw new InvalidOperationException("Artifact path is outside the configured TIA artifact roots.");

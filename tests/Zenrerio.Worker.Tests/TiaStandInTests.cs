@@ -60,6 +60,11 @@ public sealed class TiaStandInTests
         var export = Path.Combine(directory, "export", "Motor_Control.xml");
         await Send("tia.block.export", new { name = "Motor_Control", artifact_path = export });
         Assert.Contains("SW.Blocks.FC", File.ReadAllText(export));
+        // Without an artifact path, a snapshot and generated source go beside the project.
+        var defaultSnapshot = await Send("tia.snapshot.create");
+        Assert.Equal(directory, Path.GetDirectoryName(defaultSnapshot["snapshot_path"].GetString()));
+        var generated = await Send("tia.source.generate_scl", new { content = "FUNCTION \"Generated\" : Void\nBEGIN\nEND_FUNCTION" });
+        Assert.Equal(directory, Path.GetDirectoryName(generated["artifact_path"].GetString()));
 
         var source = Path.Combine(directory, "Conveyor.scl");
         File.WriteAllLines(source,
