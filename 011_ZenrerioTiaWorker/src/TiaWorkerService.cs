@@ -86,10 +86,10 @@ public sealed class TiaWorkerService
                 SideEffectState.Unknown);
         }
         // Rejects a result bound to another request, so a stale or crossed answer is never
-        // returned for this command.
+        // returned for this command. The adapter has already run, so the side effects are Unknown.
         if (!string.Equals(result.RequestId, command.RequestId, StringComparison.Ordinal))
         {
-            return Failure(command, "WORKER_RESULT_BINDING_MISMATCH", "Adapter returned a result for a different request.");
+            return Failure(command, "WORKER_RESULT_BINDING_MISMATCH", "Adapter returned a result for a different request.", SideEffectState.Unknown);
         }
 
         // The adapter must have seen the project state the caller expected; otherwise the command
