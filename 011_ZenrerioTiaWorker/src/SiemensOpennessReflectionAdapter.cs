@@ -1128,11 +1128,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                 var tags = table is null ? null : GetProperty(table, "Tags");
                 if (tags is not null)
                 {
-                    // If Delete throws, Remove is tried; a failure of both is ignored. Because of
-                    // that, a tag that cannot be removed does not abort a restore that has already
-                    // imported blocks and rewritten tags.
+                    // If Delete throws, Remove is tried. A tag that neither can remove fails the
+                    // restore, rather than staying behind in a restore reported as done.
                     try { InvokeBest(tags, "Delete", tag.Raw); }
-                    catch { try { InvokeBest(tags, "Remove", tag.Raw); } catch { /* best effort */ } }
+                    catch { InvokeBest(tags, "Remove", tag.Raw); }
                 }
             }
         }
