@@ -1184,9 +1184,9 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
     private void EnsureSession(string projectPath, InstalledTiaRuntime runtime)
     {
         var fullPath = ResolveProjectFile(projectPath);
-        // The session is reused only for the same resolved file, compared case-insensitively. A
-        // different path closes the current project first.
-        if (_project is not null && string.Equals(_openedPath, fullPath, StringComparison.OrdinalIgnoreCase)) return;
+        // The session is reused only for the same resolved file, compared case-insensitively, and
+        // only when it found PLC software. Otherwise the current project is closed first.
+        if (_project is not null && _plc is not null && string.Equals(_openedPath, fullPath, StringComparison.OrdinalIgnoreCase)) return;
 
         DisposeSession();
         _engineeringAssembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(runtime.EngineeringDllPath);
