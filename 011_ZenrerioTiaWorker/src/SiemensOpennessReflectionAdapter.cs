@@ -646,6 +646,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         var tags = GetProperty(table, "Tags") ?? throw new InvalidOperationException("PLC tag table has no Tags collection.");
         var existing = Items(tags).FirstOrDefault(item => string.Equals(GetString(GetProperty(item, "Name")), name, StringComparison.OrdinalIgnoreCase));
         if (existing is null && !create) throw new InvalidOperationException($"PLC tag {name} was not found.");
+        // A create for a tag that already exists updates it, and is reported as an update.
+        var created = existing is null;
         if (existing is null)
         {
             // A missing tag is created only on create. Update commands fail if the tag is absent.
@@ -656,7 +658,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         SetIfPresent(existing, "DataTypeName", ReadString(command, "data_type", "datatype"));
         var comment = ReadString(command, "comment");
         if (!string.IsNullOrWhiteSpace(comment)) SetComment(existing, comment);
-        return Values(("created", Bool(create && existing is not null)), ("updated", Bool(!create)), ("table", Text(tableName)), ("name", Text(name)), ("logical_address", Text(GetString(GetProperty(existing, "LogicalAddress")))), ("data_type", Text(GetString(GetProperty(existing, "DataTypeName")))));
+        return Values(("created", Bool(created)), ("updated", Bool(!created)), ("table", Text(tableName)), ("name", Text(name)), ("logical_address", Text(GetString(GetProperty(existing, "LogicalAddress")))), ("data_type", Text(GetString(GetProperty(existing, "DataTypeName")))));
     }
 
     private IReadOnlyDictionary<string, JsonElement> CleanupTags(WorkerCommand command)
