@@ -1477,10 +1477,20 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
     {
         var destination = Path.Combine(Path.GetTempPath(), "zenrerio-tia-restore-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(destination);
-        ZipFile.ExtractToDirectory(path, destination);
-        // An archive without a blocks folder is rejected. Compare and restore both enumerate that
-        // folder.
-        if (!Directory.Exists(Path.Combine(destination, "blocks"))) throw new InvalidDataException("Snapshot does not contain a blocks directory.");
+        try
+        {
+            ZipFile.ExtractToDirectory(path, destination);
+            // An archive without a blocks folder is rejected. Compare and restore both enumerate
+            // that folder.
+            if (!Directory.Exists(Path.Combine(destination, "blocks"))) throw new InvalidDataException("Snapshot does not contain a blocks directory.");
+        }
+        catch
+        {
+            // The callers delete the folder only once it is returned, so a refused archive's
+            // folder is deleted here.
+            Directory.Delete(destination, recursive: true);
+            throw;
+        }
         return destination;
     }
 
