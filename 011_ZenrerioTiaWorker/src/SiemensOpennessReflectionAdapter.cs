@@ -982,54 +982,57 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         Directory.CreateDirectory(Path.GetDirectoryName(snapshot)!);
         var temp = Path.Combine(Path.GetTempPath(), "zenrerio-tia-snapshot-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(temp);
-        var blocksDir = Path.Combine(temp, "blocks");
-        Directory.CreateDirectory(blocksDir);
-        var errors = new List<string>();
-        foreach (var block in EnumerateBlocks())
+        try
         {
-            // Export failures are collected per block instead of aborting. verified is false
-            // whenever any block could not be exported.
-            try { ExportBlockObject(block.Raw, Path.Combine(blocksDir, SafeFileName($"{block.Type}_{block.Number}_{block.Name}.xml"))); }
-            catch (Exception exception) { errors.Add($"{block.Name}: {Unwrap(exception)}"); }
+            var blocksDir = Path.Combine(temp, "blocks");
+            Directory.CreateDirectory(blocksDir);
+            var errors = new List<string>();
+            foreach (var block in EnumerateBlocks())
+            {
+                // Export failures are collected per block instead of aborting. verified is false
+                // whenever any block could not be exported.
+                try { ExportBlockObject(block.Raw, Path.Combine(blocksDir, SafeFileName($"{block.Type}_{block.Number}_{block.Name}.xml"))); }
+                catch (Exception exception) { errors.Add($"{block.Name}: {Unwrap(exception)}"); }
+            }
+            var tagPath = Path.Combine(temp, "tags.json");
+            // Rows are sorted ordinally by table and then name, and use the same anonymous shape as
+            // CompareSnapshot. Changing the order or the fields here breaks tag equality against
+            // existing snapshots.
+            var tagRows = EnumerateTags().OrderBy(item => item.Table, StringComparer.Ordinal).ThenBy(item => item.Name, StringComparer.Ordinal)
+                .Select(item => new { table = item.Table, name = item.Name, data_type = item.DataType, logical_address = item.Address, comment = item.Comment })
+                .ToArray();
+            File.WriteAllText(tagPath, JsonSerializer.Serialize(tagRows));
+            var manifestPath = Path.Combine(temp, "manifest.json");
+            var manifest = new
+            {
+                Format = "zenrerio-tia-snapshot/v1",
+                CreatedAt = DateTimeOffset.UtcNow,
+                SourceProject = _openedPath,
+                ProjectName = GetString(GetProperty(_project!, "Name")),
+                Entries = Directory.EnumerateFiles(blocksDir, "*.xml").Select(path => new
+                {
+                    Relative = Path.GetFileName(path),
+                    Hash = HashTiaExport(path),
+                    Size = new FileInfo(path).Length
+                }).ToArray(),
+                Tags = new
+                {
+                    Hash = HashFile(tagPath),
+                    Count = tagRows.Length
+                },
+                Errors = errors
+            };
+            File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
+            var blockCount = Directory.EnumerateFiles(blocksDir, "*.xml").Count();
+            // An existing zip at the target is deleted first, because CreateFromDirectory refuses to
+            // overwrite.
+            if (File.Exists(snapshot)) File.Delete(snapshot);
+            ZipFile.CreateFromDirectory(temp, snapshot, CompressionLevel.Fastest, includeBaseDirectory: false);
+            // object_manifest_hash is read from the manifest entry inside the written zip. It is a
+            // plain byte hash, not a normalized one.
+            return Values(("snapshot_path", Text(snapshot)), ("snapshot_hash", Text(HashFile(snapshot))), ("snapshot_id", Text(Path.GetFileNameWithoutExtension(snapshot))), ("verified", Bool(errors.Count == 0)), ("object_manifest_hash", Text(HashFileEntry(snapshot, "manifest.json"))), ("block_count", Number(blockCount)));
         }
-        var tagPath = Path.Combine(temp, "tags.json");
-        // Rows are sorted ordinally by table and then name, and use the same anonymous shape as
-        // CompareSnapshot. Changing the order or the fields here breaks tag equality against
-        // existing snapshots.
-        var tagRows = EnumerateTags().OrderBy(item => item.Table, StringComparer.Ordinal).ThenBy(item => item.Name, StringComparer.Ordinal)
-            .Select(item => new { table = item.Table, name = item.Name, data_type = item.DataType, logical_address = item.Address, comment = item.Comment })
-            .ToArray();
-        File.WriteAllText(tagPath, JsonSerializer.Serialize(tagRows));
-        var manifestPath = Path.Combine(temp, "manifest.json");
-        var manifest = new
-        {
-            Format = "zenrerio-tia-snapshot/v1",
-            CreatedAt = DateTimeOffset.UtcNow,
-            SourceProject = _openedPath,
-            ProjectName = GetString(GetProperty(_project!, "Name")),
-            Entries = Directory.EnumerateFiles(blocksDir, "*.xml").Select(path => new
-            {
-                Relative = Path.GetFileName(path),
-                Hash = HashTiaExport(path),
-                Size = new FileInfo(path).Length
-            }).ToArray(),
-            Tags = new
-            {
-                Hash = HashFile(tagPath),
-                Count = tagRows.Length
-            },
-            Errors = errors
-        };
-        File.WriteAllText(manifestPath, JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
-        var blockCount = Directory.EnumerateFiles(blocksDir, "*.xml").Count();
-        // An existing zip at the target is deleted first, because CreateFromDirectory refuses to
-        // overwrite.
-        if (File.Exists(snapshot)) File.Delete(snapshot);
-        ZipFile.CreateFromDirectory(temp, snapshot, CompressionLevel.Fastest, includeBaseDirectory: false);
-        Directory.Delete(temp, recursive: true);
-        // object_manifest_hash is read from the manifest entry inside the written zip. It is a
-        // plain byte hash, not a normalized one.
-        return Values(("snapshot_path", Text(snapshot)), ("snapshot_hash", Text(HashFile(snapshot))), ("snapshot_id", Text(Path.GetFileNameWithoutExtension(snapshot))), ("verified", Bool(errors.Count == 0)), ("object_manifest_hash", Text(HashFileEntry(snapshot, "manifest.json"))), ("block_count", Number(blockCount)));
+        finally { Directory.Delete(temp, recursive: true); }
     }
 
     private IReadOnlyDictionary<string, JsonElement> CompareSnapshot(WorkerCommand command)
