@@ -59,7 +59,7 @@ public sealed class ClientStack : IAsyncLifetime
             File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         var pipe = "zc-" + Guid.NewGuid().ToString("N")[..12];
         var project = Path.Combine(directory, "Example.ap18");
-        _workers.Add(StandInFixture.StartBuilt(Path.Combine("011_ZenrerioTiaWorker", "Zenrerio.TiaWorker"),
+        _workers.Add(StandInFixture.StartBuilt(Path.Combine("src", "Zenrerio.TiaWorker", "Zenrerio.TiaWorker"),
             ["--pipe", pipe, "--adapters", TempDirectory(), "--tia-root", Path.Combine(StandInFixture.Checkout, "stubs", "tia-root"), "--project", project]));
         var status = await new NamedPipeTiaWorkerClient(pipe, TimeSpan.FromSeconds(30), 4 << 20).ExecuteAsync(
             new WorkerCommand(WorkerProtocolVersions.V1, "ready", "t", "s", "tia.session.status", new Dictionary<string, JsonElement>(), null, 30),
