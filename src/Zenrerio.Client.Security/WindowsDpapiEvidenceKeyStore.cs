@@ -32,10 +32,10 @@ public sealed class WindowsDpapiEvidenceKeyStore
         }
         Directory.CreateDirectory(Path.GetDirectoryName(_keyPath) ?? throw new InvalidOperationException("Evidence key path must include a directory."));
         var key = RandomNumberGenerator.GetBytes(32);
-        var offline = ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser);
+        var protectedKey = ProtectedData.Protect(key, Entropy, DataProtectionScope.CurrentUser);
         // A unique temp name keeps concurrent creators from writing the same file.
         var temp = $"{_keyPath}.{Guid.NewGuid():N}.tmp";
-        File.WriteAllBytes(temp, offline);
+        File.WriteAllBytes(temp, protectedKey);
         try
         {
             // overwrite is false so a key created by another process is never replaced; the loser

@@ -33,15 +33,15 @@ public sealed class WindowsDpapiSigningKeyStore
         if (File.Exists(_keyPath))
         {
             var protectedData = File.ReadAllBytes(_keyPath);
-            var offline = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
+            var privateKey = ProtectedData.Unprotect(protectedData, Entropy, DataProtectionScope.CurrentUser);
             try
             {
                 // The buffer holding the exported private key is wiped even if import fails.
-                ecdsa.ImportPkcs8PrivateKey(offline, out _);
+                ecdsa.ImportPkcs8PrivateKey(privateKey, out _);
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(offline);
+                CryptographicOperations.ZeroMemory(privateKey);
             }
             return CreateSigner(ecdsa, GetOrCreateBoundKeyId(ecdsa, keyId));
         }
@@ -50,9 +50,9 @@ public sealed class WindowsDpapiSigningKeyStore
         var plain = ecdsa.ExportPkcs8PrivateKey();
         try
         {
-            var offline = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+            var protectedKey = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
             var temp = $"{_keyPath}.{Guid.NewGuid():N}.tmp";
-            File.WriteAllBytes(temp, offline);
+            File.WriteAllBytes(temp, protectedKey);
             try
             {
                 // If another process created the key first, this one drops its key and loads the
