@@ -13,7 +13,7 @@ public sealed record ClientCompileReport
     /// failing.
     /// </summary>
     [JsonPropertyName("contract_version")]
-    public string ContractVersion { get; init; } = "zenrerio.engineering/v1";
+    public string ContractVersion { get; init; } = ContractVersions.EngineeringV1;
 
     /// <summary>
     /// Like every required member here, a missing key makes System.Text.Json deserialization throw;

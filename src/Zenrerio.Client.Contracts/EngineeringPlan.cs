@@ -15,7 +15,7 @@ public sealed record EngineeringPlan
     /// failing.
     /// </summary>
     [JsonPropertyName("contract_version")]
-    public string ContractVersion { get; init; } = "zenrerio.engineering/v1";
+    public string ContractVersion { get; init; } = ContractVersions.EngineeringV1;
 
     /// <summary>
     /// System.Text.Json rejects JSON that lacks any member marked required, so adding required

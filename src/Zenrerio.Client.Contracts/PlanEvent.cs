@@ -29,7 +29,7 @@ public sealed record PlanEvent
     /// check in Validate.
     /// </summary>
     [JsonPropertyName("contract_version")]
-    public string ContractVersion { get; init; } = "zenrerio.engineering/v1";
+    public string ContractVersion { get; init; } = ContractVersions.EngineeringV1;
 
     [JsonPropertyName("event_id")]
     public required string EventId { get; init; }
@@ -61,7 +61,7 @@ public sealed record PlanEvent
     /// </summary>
     public void Validate()
     {
-        if (!string.Equals(ContractVersion, "zenrerio.engineering/v1", StringComparison.Ordinal))
+        if (!string.Equals(ContractVersion, ContractVersions.EngineeringV1, StringComparison.Ordinal))
         {
             throw new InvalidDataException($"Unsupported Plan Event contract {ContractVersion}.");
         }

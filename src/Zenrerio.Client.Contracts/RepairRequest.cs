@@ -9,7 +9,7 @@ public sealed record RepairRequest
 {
     /// <summary>Envelope contract version.</summary>
     [JsonPropertyName("contract_version")]
-    public string ContractVersion { get; init; } = "zenrerio.engineering/v1";
+    public string ContractVersion { get; init; } = ContractVersions.EngineeringV1;
 
     /// <summary>Unique id for this repair request.</summary>
     [JsonPropertyName("repair_request_id")]
