@@ -456,7 +456,7 @@ public sealed partial class ZenrerioCloudAgentSession
                         // Any parsed next_action resets the continuation flag, and only
                         // CreateContinuation or WaitForCloud set it.
                         ContinuationRequested = nextAction is ToolResultNextAction.CreateContinuation or ToolResultNextAction.WaitForCloud;
-                        if (nextAction == ToolResultNextAction.Terminal)
+                        if (nextAction == ToolResultNextAction.RequireUserReview)
                         {
                             RequiredAction = ReconciliationAction.REQUIRE_USER_REVIEW;
                             TerminalStatus = CloudTaskStatus.RequiresClientReconciliation;

@@ -30,7 +30,7 @@ public enum ToolResultNextAction
 {
     [JsonStringEnumMemberName("CONTINUE_MODEL")] CreateContinuation,
     REQUEST_REPAIR,
-    [JsonStringEnumMemberName("REQUIRE_USER_REVIEW")] Terminal,
+    [JsonStringEnumMemberName("REQUIRE_USER_REVIEW")] RequireUserReview,
     TASK_CANCELLED,
     /// <summary>The Cloud continues on its own; the Client keeps reading the stream.</summary>
     [JsonStringEnumMemberName("WAIT_FOR_CLOUD")] WaitForCloud,
