@@ -81,7 +81,7 @@ public static class ZenrerioArtifactExecutionValidator
         ArtifactType.TiaBlockExportXml => "SIMATICML",
         ArtifactType.LadderLogic => "SIMATICML",
         ArtifactType.FunctionBlockDiagram => "SIMATICML",
-        ArtifactType.GraphML => "SIMATICML",
+        ArtifactType.GraphXml => "SIMATICML",
         _ => "SCL"
     };
     /// <summary>

@@ -55,7 +55,7 @@ public enum ArtifactType
     BLOCK_PATCH,
     COMPILE_REPAIR_PATCH,
     [JsonStringEnumMemberName("FBD_XML")] FunctionBlockDiagram,
-    [JsonStringEnumMemberName("GRAPH_XML")] GraphML,
+    [JsonStringEnumMemberName("GRAPH_XML")] GraphXml,
 }
 /// <summary>
 /// The first seven members match ArtifactType by wire name and position.
