@@ -1,36 +1,64 @@
 using System.Net.Http.Json;
-using System.Text.Json;
 using Zenrerio.Client.Contracts;
 
 namespace Zenrerio.Client.Cloud;
 
 /// <summary>
-/// Holds the plan, context, project and runtime values that an artifact is checked against before
-/// it runs.
+/// Builds requests that carry the six identity headers from the fixed identity given at
+/// construction, so one instance speaks for exactly one tenant, user, project, session, task and
+/// device.
 /// </summary>
-public sealed record ArtifactExecutionExpectation
+public sealed class ZenrerioCloudClient : IZenrerioCloudClient
 {
-    public required ZenrerioRequestIdentity Identity { get; init; }
-    public required ArtifactReference Reference { get; init; }
-    public required string PlanId { get; init; }
-    public required int PlanVersion { get; init; }
-    public required string PlanHash { get; init; }
-    public required ContextReference ContextRef { get; init; }
-    public required string ProjectFingerprint { get; init; }
-    public required TiaRuntimeDescriptor CurrentRuntime { get; init; }
-    public required GenerationTrace PlanGenerationTrace { get; init; }
-    public required bool ApprovalVerified { get; init; }
-    /// <summary>
-    /// Defaults to the UTC time when each instance is created. Set it explicitly to evaluate
-    /// against a fixed moment.
-    /// </summary>
-    public DateTimeOffset Now { get; init; } = DateTimeOffset.UtcNow;
-}
+    public ZenrerioCloudClient(HttpClient httpClient, ZenrerioRequestIdentity identity)
+    {
+        HttpClient = httpClient;
+        Identity = identity;
+    }
 
-public sealed record CloudToolCall(
-    string ResponseId,
-    string ToolCallId,
-    string Tool,
-    IReadOnlyDictionary<string, JsonElement> Arguments,
-    long EventSeq,
-    int ContextVersion);
+    public HttpClient HttpClient { get; }
+
+    public ZenrerioRequestIdentity Identity { get; }
+
+    /// <summary>The native task runtime routes over this client.</summary>
+    public ZenrerioCloudRuntimeClient Runtime => new(this);
+
+    public Task<ToolResultReceipt> SubmitToolResultAsync(ToolResultRequest request, CancellationToken cancellationToken = default) =>
+        Runtime.SubmitToolResultAsync(request, cancellationToken);
+
+    public Task<TaskStateSnapshot> CreateCloudAgentTaskAsync<TRequest>(TRequest request, CancellationToken cancellationToken = default) =>
+        Runtime.CreateCloudAgentTaskAsync(request, cancellationToken);
+
+    /// <summary>
+    /// Serializes with the shared Zenrerio JSON options; a token already cancelled throws before
+    /// any content is built.
+    /// </summary>
+    public Task<JsonContent> CreatePayloadAsync<T>(
+        T payload,
+        CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(JsonContent.Create(payload, options: ZenrerioJson.SerializerOptions));
+    }
+
+    /// <summary>
+    /// Every header is taken from Identity, so a null or changed identity value affects each
+    /// request this instance creates.
+    /// </summary>
+    public HttpRequestMessage CreateRequest(HttpMethod method, string uri)
+    {
+        var request = new HttpRequestMessage(method, uri)
+        {
+            Headers =
+            {
+                { "X-Zenrerio-Tenant-Id", Identity.TenantId },
+                { "X-Zenrerio-User-Id", Identity.UserId },
+                { "X-Zenrerio-Project-Id", Identity.ProjectId },
+                { "X-Zenrerio-Session-Id", Identity.SessionId },
+                { "X-Zenrerio-Task-Id", Identity.TaskId },
+                { "X-Zenrerio-Device-Id", Identity.DeviceId }
+            }
+        };
+        return request;
+    }
+}
