@@ -320,7 +320,7 @@ public sealed partial class ZenrerioCloudAgentSession
                     return;
                 }
 
-                var call2 = new CloudToolCall(responseId, toolCallId, tool, callArguments, sequence, ContextVersion);
+                var toolCall = new CloudToolCall(responseId, toolCallId, tool, callArguments, sequence, ContextVersion);
                 // Once MaxToolCalls calls have run, any further call is answered with a
                 // non-retryable error result and the session ends for reconciliation. For example,
                 // with a limit of 5, the sixth call is refused and reports executed_tool_calls =
@@ -329,10 +329,10 @@ public sealed partial class ZenrerioCloudAgentSession
                 {
                     var limitResult = new ToolResultRequest
                     {
-                        ResponseId = call2.ResponseId,
-                        ToolCallId = call2.ToolCallId,
-                        ToolResultId = "result_" + call2.ToolCallId,
-                        IdempotencyKey = TaskId + ":" + call2.ToolCallId + ":limit",
+                        ResponseId = toolCall.ResponseId,
+                        ToolCallId = toolCall.ToolCallId,
+                        ToolResultId = "result_" + toolCall.ToolCallId,
+                        IdempotencyKey = TaskId + ":" + toolCall.ToolCallId + ":limit",
                         Status = ToolResultStatus.Failed,
                         Result = new Dictionary<string, object?>
                         {
@@ -350,12 +350,12 @@ public sealed partial class ZenrerioCloudAgentSession
                     // The limit result follows the same pending, notify, acknowledge, checkpoint,
                     // then submit order as a normal result, so it can also be resubmitted after a
                     // resume.
-                    PendingResults[call2.ToolCallId] = limitResult;
-                    LastToolCallId = call2.ToolCallId;
+                    PendingResults[toolCall.ToolCallId] = limitResult;
+                    LastToolCallId = toolCall.ToolCallId;
                     LastToolResultId = limitResult.ToolResultId;
                     await NotifyBeforeSubmit(limitResult, cancellationToken);
                     LastAcked = Math.Max(LastAcked, sequence);
-                    HandledToolCalls.Add(call2.ToolCallId);
+                    HandledToolCalls.Add(toolCall.ToolCallId);
                     EmitCheckpoint();
                     await SubmitToolResultAsync(limitResult, cancellationToken);
                     // A Cancelled status already set at this point is kept and not replaced by the
@@ -377,10 +377,10 @@ public sealed partial class ZenrerioCloudAgentSession
                 // stops mid-execution therefore still counts that call towards MaxToolCalls when
                 // it is resumed.
                 ToolCalls += 1;
-                LastToolCallId = call2.ToolCallId;
+                LastToolCallId = toolCall.ToolCallId;
                 EmitCheckpoint();
-                var result = await ExecuteToolAsync(call2, cancellationToken);
-                ValidateResultBinding(result, call2);
+                var result = await ExecuteToolAsync(toolCall, cancellationToken);
+                ValidateResultBinding(result, toolCall);
                 if (ZenrerioJson.CanonicalBytes(result).Length > Settings.MaxToolResultBytes)
                 {
                     throw new InvalidDataException("Tool Result exceeds the configured Client payload limit.");
@@ -389,14 +389,14 @@ public sealed partial class ZenrerioCloudAgentSession
                 // The result is stored as pending and checkpointed before it is submitted. A
                 // resumed run then resubmits it from the checkpoint instead of re-executing the
                 // tool.
-                PendingResults[call2.ToolCallId] = result;
+                PendingResults[toolCall.ToolCallId] = result;
                 LastToolResultId = result.ToolResultId;
                 await NotifyBeforeSubmit(result, cancellationToken);
                 // The sequence is acknowledged only once the result is pending. If acknowledged
                 // earlier, a failure before this point would skip the call on replay and its
                 // result would never be sent.
                 LastAcked = Math.Max(LastAcked, sequence);
-                HandledToolCalls.Add(call2.ToolCallId);
+                HandledToolCalls.Add(toolCall.ToolCallId);
                 EmitCheckpoint();
                 await SubmitToolResultAsync(result, cancellationToken);
                 return;
