@@ -58,14 +58,14 @@ public sealed class EngineeringAgentAccessController
 
     private static EngineeringAgentAccessState UpgradeInitialState(EngineeringAgentAccessState state)
     {
-        if (!string.Equals(state.PolicyVersion, "zenrerio.engineering-agent-access/v1", StringComparison.Ordinal))
+        if (!string.Equals(state.PolicyVersion, EngineeringAgentAccessState.LegacyPolicyVersion, StringComparison.Ordinal))
             return state;
         // A v1 state had no content hashes. If it carried an explicit scope, it is locked with at
         // least one unmetered call, so no new tool can run unbound.
         var hadExplicitScope = (state.ExplicitFilePaths ?? Array.Empty<string>()).Count > 0;
         return state with
         {
-            PolicyVersion = "zenrerio.engineering-agent-access/v2",
+            PolicyVersion = EngineeringAgentAccessState.CurrentPolicyVersion,
             ExplicitFileContentHashes = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase),
             BudgetLocked = state.BudgetLocked || hadExplicitScope,
             UnmeteredToolCalls = hadExplicitScope
@@ -483,7 +483,7 @@ public sealed class EngineeringAgentAccessController
         IReadOnlyList<string> expectedExplicitPaths,
         IReadOnlyDictionary<string, string> expectedExplicitContentHashes)
     {
-        if (!string.Equals(state.PolicyVersion, "zenrerio.engineering-agent-access/v2", StringComparison.Ordinal))
+        if (!string.Equals(state.PolicyVersion, EngineeringAgentAccessState.CurrentPolicyVersion, StringComparison.Ordinal))
             throw new InvalidDataException("Agent access checkpoint uses an unsupported policy version.");
         if (!string.Equals(NormalizeInventoryHash(state.FileInventoryHash), expectedInventoryHash, StringComparison.Ordinal))
             throw new InvalidDataException("Agent access checkpoint is bound to another file inventory.");
