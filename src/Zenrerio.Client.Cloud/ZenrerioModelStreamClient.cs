@@ -92,7 +92,7 @@ public sealed class ZenrerioModelStreamClient : IDisposable
                 response.StatusCode,
                 $"HTTP_{(int)response.StatusCode}",
                 "Zenrerio Cloud stream request failed.",
-                await ZenrerioCloudHttp.ReadResponseTextAsync(response.Content, 65536, cancellationToken));
+                await ZenrerioCloudHttp.ReadResponseTextAsync(response.Content, ZenrerioCloudHttp.MaxErrorResponseBytes, cancellationToken));
         }
 
         await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
