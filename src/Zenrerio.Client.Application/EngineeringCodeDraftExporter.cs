@@ -68,9 +68,9 @@ public sealed class EngineeringCodeDraftExporter
                 exported.Add(new EngineeringCodeDraftFile(fileName, block.Language, bytes.LongLength, "sha256:" + Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), EngineeringCodeDraftValidator.Status(findings), findings));
             }
             var createdAt = DateTimeOffset.UtcNow;
-            var findings2 = exported.SelectMany(f => f.Findings).ToArray();
-            var status = EngineeringCodeDraftValidator.Status(findings2);
-            var manifest = new EngineeringCodeDraftManifest { DraftId = draftId, ProjectId = projectId, ConversationId = conversationId, MessageId = messageId, CreatedAt = createdAt, Files = exported, ValidationStatus = status, Findings = findings2, ManifestHash = string.Empty };
+            var draftFindings = exported.SelectMany(f => f.Findings).ToArray();
+            var status = EngineeringCodeDraftValidator.Status(draftFindings);
+            var manifest = new EngineeringCodeDraftManifest { DraftId = draftId, ProjectId = projectId, ConversationId = conversationId, MessageId = messageId, CreatedAt = createdAt, Files = exported, ValidationStatus = status, Findings = draftFindings, ManifestHash = string.Empty };
             var element = JsonSerializer.SerializeToElement(manifest, ZenrerioJson.SerializerOptions);
             // The hash is computed over the serialized manifest with the "manifest_hash" field
             // excluded, so the empty placeholder set above never affects it and a reader can
