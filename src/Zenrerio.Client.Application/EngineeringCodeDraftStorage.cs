@@ -31,13 +31,13 @@ public static class EngineeringCodeDraftStorage
                 0,
                 Array.Empty<string>());
         }
-        var rootPath = Path.GetPathRoot(canonicalRootPath)?.TrimEnd(
+        var volumeRootPath = Path.GetPathRoot(canonicalRootPath)?.TrimEnd(
             Path.DirectorySeparatorChar,
             Path.AltDirectorySeparatorChar);
         // A volume root or a linked root is never cleaned; every distinct requested id is reported
         // failed instead.
         if (string.IsNullOrEmpty(canonicalRootPath)
-            || PathsEqual(canonicalRootPath, rootPath ?? string.Empty)
+            || PathsEqual(canonicalRootPath, volumeRootPath ?? string.Empty)
             || (File.GetAttributes(canonicalRootPath) & FileAttributes.ReparsePoint) != 0)
         {
             return new EngineeringCodeDraftCleanupResult(
