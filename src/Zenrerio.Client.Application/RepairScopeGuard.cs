@@ -49,16 +49,16 @@ public static class RepairScopeGuard
 
         // Reapproval is only evaluated for accepted repairs, so a rejected decision never lists
         // REAPPROVAL_REQUIRED. Permitted dependency or artifact changes still force reapproval.
-        var highRiskChange = !reject &&
+        var requiresReapproval = !reject &&
             (input.AddedDependencies.Count > 0
              || input.ArtifactStrategyChanged
              || RiskRank(input.EffectiveRisk) > RiskRank(input.BaseRisk));
-        if (highRiskChange)
+        if (requiresReapproval)
         {
             reasons.Add("REAPPROVAL_REQUIRED");
         }
 
-        return new RepairGuardDecision(!reject, highRiskChange, reasons);
+        return new RepairGuardDecision(!reject, requiresReapproval, reasons);
     }
 
     /// <summary>
