@@ -246,7 +246,7 @@ public static partial class EngineeringCodeDraftValidator
             {
                 DtdProcessing = DtdProcessing.Prohibit,
                 XmlResolver = null,
-                MaxCharactersInDocument = 262144,
+                MaxCharactersInDocument = EngineeringCodeDraftExporter.MaxCodeBlockCharacters,
                 IgnoreComments = false,
                 IgnoreWhitespace = false
             });
