@@ -64,8 +64,8 @@ public static class RepairPlanScopeValidator
         var artifactChanged = replacementSteps.Any(step => !step.InputArtifactIds.SequenceEqual(baseSteps[step.StepId].InputArtifactIds));
         // Max is safe because the list was proven non-empty; it compares raw enum values, not
         // RiskRank.
-        var baseRisk = (CapabilityRiskLevel)replacementSteps.Max(step => (int)baseSteps[step.StepId].RiskLevel);
-        var replacementRisk = (CapabilityRiskLevel)replacementSteps.Max(step => (int)step.RiskLevel);
+        var baseRisk = replacementSteps.Max(step => baseSteps[step.StepId].RiskLevel);
+        var replacementRisk = replacementSteps.Max(step => step.RiskLevel);
         var decision = RepairScopeGuard.Evaluate(new RepairGuardInput(
             repairRequest.ImmutableGoalHash,
             basePlan.GoalHash,
