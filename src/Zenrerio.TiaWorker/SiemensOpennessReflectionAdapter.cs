@@ -960,8 +960,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         var messages = new List<object>();
         foreach (var target in targets)
         {
-            var result = CompileObject(target);
-            messages.Add(result);
+            messages.Add(CompileObject(target));
         }
         // The totals add up per-target error and warning counts, each read back through JSON,
         // where missing values count as 0. Success means a total of zero errors.
@@ -1288,11 +1287,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         // The project id comes from the argument, then ZENRERIO_PROJECT_ID, then "local-project".
         // Client and worker must resolve the same id, or every check reports a mismatch.
         var projectId = ReadString(command, "project_id") ?? Environment.GetEnvironmentVariable("ZENRERIO_PROJECT_ID") ?? "local-project";
-        var runtimeFingerprint = runtime.RuntimeFingerprint;
         // The fingerprint is built from the project id, the runtime fingerprint, the fixed mode
         // "attached" and the file path, with a limit of 5000. The open mode is fixed, so attached,
         // primary and secondary sessions produce the same fingerprint for the same inputs.
-        var fingerprint = ProjectFingerprintBuilder.BuildFromProjectPath(projectId, runtimeFingerprint, "attached", projectPath, 5_000);
+        var fingerprint = ProjectFingerprintBuilder.BuildFromProjectPath(projectId, runtime.RuntimeFingerprint, "attached", projectPath, 5_000);
         return fingerprint.Hash;
     }
 
@@ -1346,10 +1344,9 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
 
     private void ExportBlockObject(object block, string path)
     {
-        var blockObject = block;
         // The ExportOptions value 0 is passed as a raw number, so no named member is required.
         var options = _engineeringAssembly!.GetType("Siemens.Engineering.ExportOptions") ?? throw new InvalidOperationException("TIA ExportOptions is unavailable.");
-        InvokeBest(blockObject, "Export", new FileInfo(path), Enum.ToObject(options, 0));
+        InvokeBest(block, "Export", new FileInfo(path), Enum.ToObject(options, 0));
     }
 
     private string HashFileExport(object block)
