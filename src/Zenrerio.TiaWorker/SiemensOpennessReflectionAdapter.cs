@@ -334,8 +334,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                 var after = projectPath is null || _project is null ? before : ComputeProjectFingerprint(command, runtime, projectPath);
                 // In a probe the expected fingerprint is echoed as before. Otherwise the live
                 // before-fingerprint, already checked equal above, is reported.
-                var result = probe ? command.ExpectedProjectFingerprint : before;
-                var success = Success(command, result, after, output);
+                var reportedBefore = probe ? command.ExpectedProjectFingerprint : before;
+                var success = Success(command, reportedBefore, after, output);
                 // In a probe, a project_fingerprint in the output overrides the recomputed
                 // after-value. If that element is not a JSON string, GetString throws.
                 if (probe && output.TryGetValue("project_fingerprint", out var observedFingerprint))
@@ -1090,8 +1090,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
                 InvokeBest(blocks!, "Import", new FileInfo(xml), Enum.Parse(options, "Override"));
                 imported++;
             }
-            var tags = Path.Combine(extracted, "tags.json");
-            if (File.Exists(tags)) RestoreTags(tags);
+            var tagsPath = Path.Combine(extracted, "tags.json");
+            if (File.Exists(tagsPath)) RestoreTags(tagsPath);
         }
         finally { Directory.Delete(extracted, recursive: true); }
         return Values(("restored", Bool(true)), ("imported_blocks", Number(imported)), ("snapshot_path", Text(input)), ("snapshot_hash", Text(HashFile(input))));

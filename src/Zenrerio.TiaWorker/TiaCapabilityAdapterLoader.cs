@@ -19,7 +19,7 @@ public static class TiaCapabilityAdapterLoader
         var adapters = new List<ITiaCapabilityAdapter>();
         // Only the top directory is searched, and only files matching the adapter naming pattern,
         // so unrelated DLLs beside the adapters are never loaded.
-        foreach (var locationText in Directory.EnumerateFiles(
+        foreach (var assemblyPath in Directory.EnumerateFiles(
             directory,
             "Zenrerio.TiaAdapter.*.dll",
             SearchOption.TopDirectoryOnly))
@@ -30,7 +30,7 @@ public static class TiaCapabilityAdapterLoader
                 // Loads into the default context, so adapters share the host's copy of
                 // ITiaCapabilityAdapter; the IsAssignableFrom check below depends on that shared
                 // type identity.
-                assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(locationText));
+                assembly = AssemblyLoadContext.Default.LoadFromAssemblyPath(Path.GetFullPath(assemblyPath));
             }
             catch (Exception exception) when (
                 exception is BadImageFormatException or FileLoadException or FileNotFoundException)
