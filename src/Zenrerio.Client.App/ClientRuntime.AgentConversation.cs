@@ -193,7 +193,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         }
 
         var selectedFileCount = selectedFilePaths?.Count ?? 0;
-        if (selectedFileCount > 12)
+        if (selectedFileCount > EngineeringAgentAccessController.MaxExplicitFilePaths)
         {
             throw new InvalidOperationException("每轮 Agent 上下文最多选择 12 个工程文件。");
         }
@@ -295,7 +295,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 // Without an explicit selection, up to 12 paths named in the message are used.
                 // This is the same cap as for user selections. These are selected without expected
                 // hashes, because the user never saw an inventory for them.
-                var mentioned = fileTools?.FindMentionedPaths(userMessage, 12)
+                var mentioned = fileTools?.FindMentionedPaths(userMessage, EngineeringAgentAccessController.MaxExplicitFilePaths)
                     ?? Array.Empty<string>();
                 if (mentioned.Count > 0)
                 {

@@ -241,7 +241,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     // the same command id. The final argument, 120, is passed to the worker
                     // unchanged.
                     var command = new WorkerCommand(
-                        "zenrerio.tiaworker/v1",
+                        WorkerProtocolVersions.V1,
                         $"agent_{call.ToolCallId}",
                         taskId,
                         call.ToolCallId,

@@ -283,7 +283,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             throw new InvalidDataException("TIA 最终快照对比没有返回确定的 equal 状态。");
         }
 
-        var changedObjects = ReadOutputStringArray(verification, "changed_objects", 500);
+        var changedObjects = ReadOutputStringArray(verification, "changed_objects", LocalFinalDiffEvidence.MaxChangedObjects);
         // The executor's changed_count wins when present, because changed_objects is capped at 500
         // entries and may undercount.
         var changedCount = verification.Output is not null
@@ -357,7 +357,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             SourceReference = "client:" + _settings.DeviceId + ':' + transactionId,
             ReportHash = compileReport.ReportHash,
             SignatureValid = signer.Verify(compileReport, new PayloadSignature(
-                "ECDSA_P256_SHA256_IEEE_P1363",
+                EcdsaP256PayloadSigner.AlgorithmName,
                 signer.KeyId,
                 compileReport.Signature), "signature"),
             VerifiedAt = DateTimeOffset.UtcNow
@@ -464,7 +464,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             TimeSpan.FromSeconds(10),
             maximumResponseBytes);
         return await client.ExecuteAsync(new WorkerCommand(
-            "zenrerio.tiaworker/v1",
+            WorkerProtocolVersions.V1,
             $"request_{Guid.NewGuid():N}",
             transactionId,
             stepId,

@@ -50,7 +50,7 @@ public sealed partial class ClientRuntime
                 TimeSpan.FromSeconds(5),
                 4 * 1024 * 1024)
                 .ExecuteAsync(new WorkerCommand(
-                    "zenrerio.tiaworker/v1",
+                    WorkerProtocolVersions.V1,
                     requestId,
                     "worker_startup",
                     "worker_startup_status",

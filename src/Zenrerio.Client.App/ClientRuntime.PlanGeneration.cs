@@ -86,7 +86,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         using var compatibility = await new ZenrerioCloudEngineeringClient(cloud).ResolveCompatibilityAsync(
             new
             {
-                SchemaVersion = "zenrerio.engineering/v1",
+                SchemaVersion = ContractVersions.EngineeringV1,
                 ManifestId = manifest.ManifestId,
                 ManifestHash = manifest.ManifestHash,
                 RequiredCapabilities = capabilities

@@ -123,7 +123,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         var provisional = Hash(_settings.ProjectId + ":" + projectPath);
         var worker = new NamedPipeTiaWorkerClient(_settings.WorkerPipeName, TimeSpan.FromSeconds(5), 4194304);
         var result = await worker.ExecuteAsync(new WorkerCommand(
-            "zenrerio.tiaworker/v1",
+            WorkerProtocolVersions.V1,
             "probe_" + taskId,
             "probe_" + taskId,
             "probe",
@@ -180,7 +180,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         try
         {
             var summaryResult = await worker.ExecuteAsync(new WorkerCommand(
-                "zenrerio.tiaworker/v1",
+                WorkerProtocolVersions.V1,
                 "project_probe_" + taskId,
                 "probe_" + taskId,
                 "project_probe",
@@ -498,7 +498,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         {
             // Each attempt gets a fresh request id, but the step id and operation id derive from
             // the tool call id, so repeated calls stay tied to the same step.
-            result = await worker.ExecuteAsync(new WorkerCommand("zenrerio.tiaworker/v1", "request_" + Guid.NewGuid().ToString("N"), "tool_" + toolCallId, toolCallId, requestedTool, arguments, projectFingerprint, 30), cancellationToken);
+            result = await worker.ExecuteAsync(new WorkerCommand(WorkerProtocolVersions.V1, "request_" + Guid.NewGuid().ToString("N"), "tool_" + toolCallId, toolCallId, requestedTool, arguments, projectFingerprint, 30), cancellationToken);
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {

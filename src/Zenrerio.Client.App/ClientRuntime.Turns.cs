@@ -303,7 +303,7 @@ public sealed partial class ClientRuntime
         string? fileInventoryHash,
         int unmeteredToolCalls)
     {
-        var paths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? requestedFilePaths ?? fileTools?.FindMentionedPaths(userMessage, 12) ?? [];
+        var paths = initialCheckpoint?.AccessState?.ExplicitFilePaths ?? requestedFilePaths ?? fileTools?.FindMentionedPaths(userMessage, EngineeringAgentAccessController.MaxExplicitFilePaths) ?? [];
         var hashes = initialCheckpoint?.AccessState?.ExplicitFileContentHashes ?? requestedFileContentHashes ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         return (paths, hashes, new Cloud.EngineeringAgentAccessController(
             fileInventoryHash, paths, initialCheckpoint?.AccessState, unmeteredToolCalls, explicitFileContentHashes: hashes));
