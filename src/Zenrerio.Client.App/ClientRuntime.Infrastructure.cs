@@ -297,7 +297,7 @@ public sealed partial class ClientRuntime
     /// Returns the first listed name whose property is a string; properties of other kinds are
     /// skipped, and null is returned if none match.
     /// </summary>
-    private static string? string_value(string[] names, ref readonly JsonElement node)
+    private static string? ReadFirstStringProperty(string[] names, ref readonly JsonElement node)
     {
         foreach (var name in names)
         {
