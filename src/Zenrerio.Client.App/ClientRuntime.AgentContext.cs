@@ -369,11 +369,10 @@ public sealed partial class ClientRuntime : System.IAsyncDisposable
             ? explicitFiles
             : filePage?.Files ?? [];
         const string retrievalStrategy = "zenrerio.engineering-agent/v1";
-        var clientInstanceId = _settings.ProjectId;
-        var pinnedLocalContext = new
+        return new
         {
             retrieval_strategy = retrievalStrategy,
-            client_instance_id = clientInstanceId,
+            client_instance_id = _settings.ProjectId,
             cloud = BuildCloudProjectAgentContext(overview, _cloudHttpClient is not null && ZenrerioCloudTransportSecurity.CanTransmitEngineeringData(_cloudHttpClient)),
             local_progress = BuildLocalProgressAgentContext(workspace, progress, canTransmitEngineeringData),
             tia = new
@@ -414,7 +413,6 @@ public sealed partial class ClientRuntime : System.IAsyncDisposable
             },
             retrieval = new { action_boundary = true, read_only = true, bounded_file_index = true, full_text_scan = true, capability_catalog = true },
         };
-        return pinnedLocalContext;
     }
 
     /// <summary>

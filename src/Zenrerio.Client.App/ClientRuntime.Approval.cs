@@ -435,8 +435,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             document.Plan.Artifacts.Select(item => item.ArtifactId).ToHashSet(StringComparer.Ordinal),
             observedConditionValues);
 
-        var validator = new PlanValidator();
-        return validator.Validate(document, context);
+        return new PlanValidator().Validate(document, context);
     }
 
     private async Task<string> GetCurrentProjectFingerprintAsync(string taskId, CancellationToken cancellationToken)

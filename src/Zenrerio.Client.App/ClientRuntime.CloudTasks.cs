@@ -482,8 +482,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 .ToDictionary(name => name, _ => (object)true, StringComparer.Ordinal),
             idempotency_key = taskId + ":turn_1:model",
         };
-        var result = await RunCloudSessionCoreAsync(taskId, request, cloud, runtime, project.ProjectFingerprint, context, now, checkpoint, cancellationToken);
-        return result;
+        return await RunCloudSessionCoreAsync(taskId, request, cloud, runtime, project.ProjectFingerprint, context, now, checkpoint, cancellationToken);
     }
 
     public async Task<CancelModelResponse> CancelCloudTaskAsync(string taskId)
