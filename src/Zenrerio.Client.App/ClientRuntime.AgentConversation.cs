@@ -77,7 +77,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             // Explicit file selections are re-checked only for checkpoints written under the v2
             // access policy. Older or missing access states resume without re-selecting files.
             if (accessState is not null
-                && string.Equals(accessState.PolicyVersion, "zenrerio.engineering-agent-access/v2", StringComparison.Ordinal)
+                && string.Equals(accessState.PolicyVersion, EngineeringAgentAccessState.CurrentPolicyVersion, StringComparison.Ordinal)
                 && accessState.ExplicitFilePaths.Count > 0)
             {
                 ValidateSelectedFileContentHashes(accessState.ExplicitFilePaths, accessState.ExplicitFileContentHashes);
