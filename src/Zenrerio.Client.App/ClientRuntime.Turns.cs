@@ -284,12 +284,6 @@ public sealed partial class ClientRuntime
     }
 
     /// <summary>
-    /// Runs one agent turn as a native Cloud task: the model asks for tools over the task stream,
-    /// each call passes the access controller and runs locally, and its result is posted back.
-    /// Returns null, with nothing stored, when fallback is allowed and the Cloud offers no native
-    /// task route, so the caller reruns the turn through the legacy session.
-    /// </summary>
-    /// <summary>
     /// The turn's file scope and its access controller. Paths come from the checkpoint first, then
     /// the caller, then paths mentioned in the message (at most 12), then an empty list. A resumed
     /// turn keeps its original file scope.
@@ -309,6 +303,12 @@ public sealed partial class ClientRuntime
             fileInventoryHash, paths, initialCheckpoint?.AccessState, unmeteredToolCalls, explicitFileContentHashes: hashes));
     }
 
+    /// <summary>
+    /// Runs one agent turn as a native Cloud task: the model asks for tools over the task stream,
+    /// each call passes the access controller and runs locally, and its result is posted back.
+    /// Returns null, with nothing stored, when fallback is allowed and the Cloud offers no native
+    /// task route, so the caller reruns the turn through the legacy session.
+    /// </summary>
     private async Task<EngineeringAgentTurnResult?> TryRunNativeEngineeringAgentSessionAsync(
         string taskId,
         string conversationId,
