@@ -3,7 +3,7 @@ using Zenrerio.Client.Contracts;
 namespace Zenrerio.Client.Application;
 
 /// <summary>
-/// Lokální záznam uzavřeného zámku provedení, doplněný o známé závěry po kompilaci a kontrole kódu.
+/// The local record of a closed execution transaction, with what is known of its compile and code check.
 /// </summary>
 public sealed record LocalExecutionHistoryRecord(
     string TransactionId,

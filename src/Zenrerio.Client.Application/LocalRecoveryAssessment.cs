@@ -1,7 +1,7 @@
 namespace Zenrerio.Client.Application;
 
 /// <summary>
-/// Nezávislý audit důkazního snapshotu proti dnešnímu stavu projektu.
+/// An independent check of an evidence snapshot against the project as it is now.
 /// </summary>
 public sealed record LocalRecoveryAssessment(
     string TransactionId,

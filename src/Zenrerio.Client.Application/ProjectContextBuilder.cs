@@ -1,12 +1,12 @@
 using Zenrerio.Client.Contracts;namespace Zenrerio.Client.Application;
 
 /// <summary>
-/// Monta contextos locais de projeto a partir de evidencias ordenadas.
+/// Builds local project contexts from ordered evidence.
 /// </summary>
 public static class ProjectContextBuilder
 {
     /// <summary>
-    /// Monta o <c>LocalContextManifest</c> com hash canonico para binding do snapshot.
+    /// Builds the <c>LocalContextManifest</c> with the canonical hash that binds the snapshot.
     /// </summary>
     public static ComputedLocalContext Build(
         string contextId,
