@@ -316,13 +316,13 @@ public sealed partial class ClientRuntime : IAsyncDisposable
     /// </summary>
     private async Task<object> BuildCompileFailureAgentContextAsync(CancellationToken cancellationToken)
     {
-        IReadOnlyList<LocalExecutionHistoryRecord> failedExecutions = await _workspace.GetExecutionHistoryAsync(
+        IReadOnlyList<LocalExecutionHistoryRecord> recentExecutions = await _workspace.GetExecutionHistoryAsync(
             _settings.ProjectId,
             100,
             cancellationToken);
         var failures = new List<object>();
         // The filters run before Take(10), so skipped records do not use up the 10 slots.
-        foreach (LocalExecutionHistoryRecord execution in failedExecutions
+        foreach (LocalExecutionHistoryRecord execution in recentExecutions
             .Where(item => string.Equals(item.Outcome, "COMPILE_FAILED", StringComparison.Ordinal)
                 && item.EvidenceIntegrityValid
                 && item.CompileReport is not null)

@@ -303,8 +303,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         // The evidence is signed with Signature still unset, then the value is added, so
         // verification must run over the record with that field excluded under the name
         // "signature".
-        var evidenceSignature = signer.Sign(evidence, "signature");
-        return evidence with { Signature = evidenceSignature.Value };
+        return evidence with { Signature = signer.Sign(evidence, "signature").Value };
     }
 
     private async Task<LocalPlanRecord> LoadCurrentPlanForActionAsync(

@@ -348,8 +348,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         // the payload.
         var contentHash = HashBytes(Encoding.UTF8.GetBytes(payload));
         var target = new { object_id = _settings.ProjectId, source = "tia_worker_probe" };
-        var contextClient = new ZenrerioCloudEngineeringClient(cloud);
-        var response = await contextClient.CreateEphemeralContextAsync(new
+        var response = await new ZenrerioCloudEngineeringClient(cloud).CreateEphemeralContextAsync(new
         {
             tenant_id = _settings.TenantId,
             user_id = _settings.UserId,

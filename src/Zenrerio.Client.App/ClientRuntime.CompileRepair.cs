@@ -447,9 +447,9 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         var references = new List<ContextEvidencePointer>();
         // The redacted summary is hashed, stored and referenced, so the stored evidence bytes and
         // the hash sent in the context are the same bytes.
-        var canonical = JsonSerializer.SerializeToUtf8Bytes(RedactProjectSummaryForCloud(project.Summary), ZenrerioJson.SerializerOptions);
+        var summaryBytes = JsonSerializer.SerializeToUtf8Bytes(RedactProjectSummaryForCloud(project.Summary), ZenrerioJson.SerializerOptions);
         var evidenceId = "tia-project-summary-" + taskId;
-        var evidenceHash = HashBytes(canonical);
+        var evidenceHash = HashBytes(summaryBytes);
         // Without an evidence store the context is built with no evidence references at all.
         if (_evidenceStore is not null)
         {
@@ -461,7 +461,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 evidenceHash,
                 JsonSerializer.Serialize(new { project_id = _settings.ProjectId, task_id = taskId }),
                 "engineering_project_metadata",
-                canonical,
+                summaryBytes,
                 now), cancellationToken);
             references.Add(new ContextEvidencePointer(
                 evidenceId,

@@ -148,10 +148,10 @@ public sealed partial class ClientRuntime : IAsyncDisposable
         {
             foreach (var target in targets)
             {
-                var commandName = "compile_" + target;
+                var stepId = "compile_" + target;
                 var result = await ExecuteWorkerCommandAsync(
                     transactionId,
-                    commandName,
+                    stepId,
                     "tia.compile.block",
                     new Dictionary<string, JsonElement>
                     {

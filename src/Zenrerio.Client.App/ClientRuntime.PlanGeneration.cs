@@ -196,7 +196,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                     _shutdown.Token);
             }
             // The whole plan is serialized into the record, not only its step intents.
-            var stepIntentsJson = JsonSerializer.Serialize(
+            var planJson = JsonSerializer.Serialize(
                 planDocument.Plan,
                 ZenrerioJson.SerializerOptions);
             // The plan starts as CANDIDATE; it only becomes REJECTED through the catch block
@@ -206,7 +206,7 @@ public sealed partial class ClientRuntime : IAsyncDisposable
                 taskId,
                 planDocument.Plan.PlanVersion,
                 planDocument.Plan.PlanHash,
-                stepIntentsJson,
+                planJson,
                 "CANDIDATE",
                 now);
             // The task is moved to PLAN_REVIEW before the plan is saved; the catch block moves it

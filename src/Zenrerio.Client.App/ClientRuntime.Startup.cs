@@ -138,8 +138,8 @@ public sealed partial class ClientRuntime
                     }
                     catch (Exception exception) when (exception is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
                     {
-                        var failure = exception is IOutboxDeliveryFailure delivery
-                            ? new OutboxFailure(delivery.ErrorCode ?? exception.GetType().Name, exception.Message, delivery.Retryable)
+                        var failure = exception is IOutboxDeliveryFailure deliveryFailure
+                            ? new OutboxFailure(deliveryFailure.ErrorCode ?? exception.GetType().Name, exception.Message, deliveryFailure.Retryable)
                             : new OutboxFailure(exception.GetType().Name, exception.Message, exception is HttpRequestException or TimeoutException or IOException);
                         await _journal.MarkOutboxAttemptFailedAsync(
                             message.Id,

@@ -82,12 +82,12 @@ public sealed partial class ClientRuntime : IAsyncDisposable
             throw new InvalidDataException("资产候选源码不存在或超过 128 KiB 脱敏扫描限制。");
         }
 
-        var readable = await fileTools.ReadFileAsync(relativePath, _shutdown.Token);
+        var fileContent = await fileTools.ReadFileAsync(relativePath, _shutdown.Token);
         // The file is read a second time here, and its hash must match the hash from the tool
         // read. This catches edits made between the two reads. Only these checked bytes are passed
         // to the builder.
         var sourceBytes = await File.ReadAllBytesAsync(fullPath, _shutdown.Token);
-        if (!string.Equals(readable.ContentHash, HashBytes(sourceBytes), StringComparison.Ordinal))
+        if (!string.Equals(fileContent.ContentHash, HashBytes(sourceBytes), StringComparison.Ordinal))
         {
             throw new EngineeringFileInventoryChangedException("资产候选源码在读取期间发生变化，请重新准备。");
         }
