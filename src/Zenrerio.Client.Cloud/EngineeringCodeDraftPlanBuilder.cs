@@ -258,7 +258,7 @@ public static partial class EngineeringCodeDraftPlanBuilder
             {
                 DtdProcessing = DtdProcessing.Prohibit,
                 XmlResolver = null,
-                MaxCharactersInDocument = 262_144
+                MaxCharactersInDocument = EngineeringCodeDraftExporter.MaxCodeBlockCharacters
             });
             var document = System.Xml.Linq.XDocument.Load(xmlReader, System.Xml.Linq.LoadOptions.None);
             // Namespaces are ignored and any depth is searched. Exactly one element whose local

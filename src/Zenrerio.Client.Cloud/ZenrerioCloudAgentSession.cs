@@ -523,39 +523,39 @@ public sealed partial class ZenrerioCloudAgentSession
                     cancellationToken);
                 // Events are applied in sequence order so that LastAcked never advances past an
                 // event that has not yet been applied.
-                foreach (var envelope in page.Events.OrderBy(item => item.EventSeq))
+                foreach (var logEntry in page.Events.OrderBy(item => item.EventSeq))
                 {
                     // A nested object payload is used as is. Otherwise the whole log entry serves
                     // as the payload.
-                    var payloadSource = envelope.Payload.TryGetValue("payload", out var nestedPayload) &&
+                    var payloadSource = logEntry.Payload.TryGetValue("payload", out var nestedPayload) &&
                                         nestedPayload.ValueKind == JsonValueKind.Object
                         ? nestedPayload
-                        : JsonSerializer.SerializeToElement(envelope.Payload, ZenrerioJson.SerializerOptions);
-                    var responseId = envelope.Payload.TryGetValue("response_id", out var responseValue)
+                        : JsonSerializer.SerializeToElement(logEntry.Payload, ZenrerioJson.SerializerOptions);
+                    var responseId = logEntry.Payload.TryGetValue("response_id", out var responseValue)
                         ? responseValue.GetString()
                         : null;
                     // A missing version falls back to the current value, and ApplyCloudEvent never
                     // lowers a version.
-                    var stateVersion = envelope.Payload.TryGetValue("cloud_state_version", out var stateValue) &&
+                    var stateVersion = logEntry.Payload.TryGetValue("cloud_state_version", out var stateValue) &&
                                         stateValue.TryGetInt64(out var parsedState)
                         ? parsedState
                         : CloudStateVersion;
-                    var contextVersion = envelope.Payload.TryGetValue("context_version", out var contextValue) &&
+                    var contextVersion = logEntry.Payload.TryGetValue("context_version", out var contextValue) &&
                                          contextValue.TryGetInt32(out var parsedContext)
                         ? parsedContext
                         : ContextVersion;
                     using var canonical = JsonDocument.Parse(JsonSerializer.Serialize(new
                     {
-                        event_id = envelope.EventId,
-                        event_seq = envelope.EventSeq,
-                        event_type = envelope.EventType,
-                        task_id = envelope.TaskId,
+                        event_id = logEntry.EventId,
+                        event_seq = logEntry.EventSeq,
+                        event_type = logEntry.EventType,
+                        task_id = logEntry.TaskId,
                         response_id = responseId,
                         cloud_state_version = stateVersion,
                         context_version = contextVersion,
                         payload = payloadSource
                     }, ZenrerioJson.SerializerOptions));
-                    await ApplyCloudEvent(envelope.EventType, canonical.RootElement, cancellationToken);
+                    await ApplyCloudEvent(logEntry.EventType, canonical.RootElement, cancellationToken);
                     if (SessionFinished)
                     {
                         return;

@@ -47,7 +47,7 @@ public sealed class ZenrerioCloudClient : IZenrerioCloudClient
     /// </summary>
     public HttpRequestMessage CreateRequest(HttpMethod method, string uri)
     {
-        var request = new HttpRequestMessage(method, uri)
+        return new HttpRequestMessage(method, uri)
         {
             Headers =
             {
@@ -59,6 +59,5 @@ public sealed class ZenrerioCloudClient : IZenrerioCloudClient
                 { "X-Zenrerio-Device-Id", Identity.DeviceId }
             }
         };
-        return request;
     }
 }

@@ -72,7 +72,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
             // the saved calls instead.
             if (state.PendingToolCalls.Count == 0)
             {
-                var model = await agent.CreateResponseAsync(
+                var cloudResponse = await agent.CreateResponseAsync(
                     new EngineeringAgentPrompt(
                         contextVersion,
                         state.CurrentRequest,
@@ -82,7 +82,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                         BuildCapabilities(tools),
                         $"{idempotencyPrefix}:round_{round}"),
                     cancellationToken);
-                var response = model.Response;
+                var response = cloudResponse.Response;
                 var assistantMessage = BoundModelMessage(response.Message);
                 var modelToolCalls = response.ToolCalls
                     .Select(call => new EngineeringAgentToolCall(call.ToolCallId, call.Tool, call.Arguments))
@@ -104,7 +104,7 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                         : assistantMessage.Trim();
                     state = state with
                     {
-                        LegacyContractUsed = state.LegacyContractUsed || model.LegacyContractUsed,
+                        LegacyContractUsed = state.LegacyContractUsed || cloudResponse.LegacyContractUsed,
                         TerminalResponse = new LegacyEngineeringAgentTerminalResponse(
                             answer,
                             response.ResponseId,
@@ -139,13 +139,13 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                 var boundedCalls = modelToolCalls.Take(settings.MaxCallsPerRound).ToList();
                 var remainingBudget = Math.Max(0, settings.MaxToolCalls - state.ExecutedToolCalls);
                 var executableCalls = boundedCalls.Take(remainingBudget).ToList();
-                var pendingResults = boundedCalls.Skip(executableCalls.Count).Select(ToolLimitResult).ToList();
+                var refusalResults = boundedCalls.Skip(executableCalls.Count).Select(ToolLimitResult).ToList();
                 // Only one refusal is added for all calls beyond the per-round cap, never one per
                 // excess call. This keeps CompletedToolResults within MaxCallsPerRound + 1, which
                 // ValidateState enforces.
                 if (modelToolCalls.Count > boundedCalls.Count)
                 {
-                    pendingResults.Add(ToolLimitResult(modelToolCalls[boundedCalls.Count]));
+                    refusalResults.Add(ToolLimitResult(modelToolCalls[boundedCalls.Count]));
                 }
                 // NextRound stays at the current round until the tool results are fed back, so a
                 // restart re-enters this round with the pending calls.
@@ -153,11 +153,11 @@ public sealed class ZenrerioLegacyEngineeringAgentSession
                 {
                     NextRound = round,
                     Conversation = ZenrerioEngineeringAgentClient.BoundConversation(pendingConversation),
-                    LegacyContractUsed = state.LegacyContractUsed || model.LegacyContractUsed,
+                    LegacyContractUsed = state.LegacyContractUsed || cloudResponse.LegacyContractUsed,
                     PendingAssistantMessage = assistantMessage,
                     PendingToolCalls = executableCalls,
-                    CompletedToolResults = pendingResults,
-                    ToolLimitExceeded = state.ToolLimitExceeded || pendingResults.Count > 0
+                    CompletedToolResults = refusalResults,
+                    ToolLimitExceeded = state.ToolLimitExceeded || refusalResults.Count > 0
                 };
                 EmitState(state);
             }
