@@ -28,8 +28,8 @@ public static class ProjectFingerprintBuilder
             RequireValue(item.StableLocator, "stable locator");
             if (!IsSha256(item.ContentHash)) throw new InvalidDataException($"Object {item.StableLocator} has an invalid content hash.");
         }
-        // The manifest hash covers Version, so changing it changes every fingerprint.
         if (!IsSha256(runtimeFingerprint)) throw new InvalidDataException("Runtime fingerprint is invalid.");
+        // The manifest hash covers Version, so changing it changes every fingerprint.
         var manifest = new ProjectFingerprintManifest(
             Version,
             projectId,

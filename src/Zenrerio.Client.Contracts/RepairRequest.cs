@@ -46,7 +46,7 @@ public sealed record RepairRequest
     [JsonPropertyName("error_fingerprint")]
     public required string ErrorFingerprint { get; init; }
 
-    /// <summary>Current repair attempt number (1-based, capped at <c>max_repair_rounds</c> per hard rule I03).</summary>
+    /// <summary>Current repair attempt number (1-based, capped at <c>max_repair_rounds</c>).</summary>
     [JsonPropertyName("repair_round")]
     public required int RepairRound { get; init; }
 

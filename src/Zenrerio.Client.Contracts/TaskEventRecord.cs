@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace Zenrerio.Client.Contracts;
 
 /// <summary>
-/// Serving shape for GET /v1/tasks/{task_id}/events (Appendix B.15).
+/// Serving shape for GET /v1/tasks/{task_id}/events.
 ///
 /// This is what the endpoint returns to clients: monotonic event_seq per task,
 /// the event_type string the SSE stream uses, and the raw payload forwarded from

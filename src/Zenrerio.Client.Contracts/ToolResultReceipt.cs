@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Zenrerio.Client.Contracts;
 
 /// <summary>
-/// Server response shape for /v1/tool-results (Appendix B.9).
+/// Server response shape for /v1/tool-results.
 ///
 /// duplicate=true is returned when the supplied idempotency_key has already been seen
 /// against this response_id; cloud returns the prior receipt without re-running the

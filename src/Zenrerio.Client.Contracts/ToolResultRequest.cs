@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace Zenrerio.Client.Contracts;
 
 /// <summary>
-/// POST body shape for /v1/tool-results (Appendix B.8).
+/// POST body shape for /v1/tool-results.
 ///
 /// Carried by the native client when a tool call returns positive acknowledgement of
 /// execution. Cloud uses this to persist local mutation context, post a ToolResultMessage
