@@ -221,7 +221,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
             return _bridgeProcess;
 
         ResetBridgeProcess();
-        var start = new ProcessStartInfo
+        var startInfo = new ProcessStartInfo
         {
             FileName = bridgePath,
             Arguments = "--server",
@@ -231,7 +231,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        var process = Process.Start(start) ?? throw new InvalidOperationException("Unable to start the Siemens Openness bridge.");
+        var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start the Siemens Openness bridge.");
         // Stderr is drained as it is written, so a bridge that logs much cannot fill the pipe and
         // block before its reply.
         process.ErrorDataReceived += (_, error) => { if (error.Data is not null) lock (_bridgeErrors) _bridgeErrors.AppendLine(error.Data); };
@@ -551,10 +551,10 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
 
     private IReadOnlyDictionary<string, JsonElement> IoSummary()
     {
-        var result = new List<object>();
+        var ioModules = new List<object>();
         foreach (var device in Items(GetProperty(_project!, "Devices")))
-            WalkIoItems(Items(GetProperty(device, "DeviceItems")), device, result);
-        return Values(("io_modules", JsonSerializer.SerializeToElement(result)), ("io_module_count", Number(result.Count)));
+            WalkIoItems(Items(GetProperty(device, "DeviceItems")), device, ioModules);
+        return Values(("io_modules", JsonSerializer.SerializeToElement(ioModules)), ("io_module_count", Number(ioModules.Count)));
     }
 
     private void WalkIoItems(IEnumerable<object> items, object parent, ICollection<object> result)
@@ -957,16 +957,16 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         if (all) targets = EnumerateBlocks().Select(item => item.Raw).ToArray();
         else targets = new[] { FindBlock(command)?.Raw ?? throw new InvalidOperationException("Requested PLC block was not found.") };
 
-        var messages = new List<object>();
+        var targetResults = new List<object>();
         foreach (var target in targets)
         {
-            messages.Add(CompileObject(target));
+            targetResults.Add(CompileObject(target));
         }
         // The totals add up per-target error and warning counts, each read back through JSON,
         // where missing values count as 0. Success means a total of zero errors.
-        var errors = messages.Sum(item => ReadObjectInt(item, "error_count"));
-        var warnings = messages.Sum(item => ReadObjectInt(item, "warning_count"));
-        var output = Values(("compile_success", Bool(errors == 0)), ("error_count", Number(errors)), ("warning_count", Number(warnings)), ("targets", JsonSerializer.SerializeToElement(messages)));
+        var errors = targetResults.Sum(item => ReadObjectInt(item, "error_count"));
+        var warnings = targetResults.Sum(item => ReadObjectInt(item, "warning_count"));
+        var output = Values(("compile_success", Bool(errors == 0)), ("error_count", Number(errors)), ("warning_count", Number(warnings)), ("targets", JsonSerializer.SerializeToElement(targetResults)));
         // The latest compile output is kept so that tia.compile.read_result can return it later.
         // Before any compile that call returns available=false.
         _lastCompileOutput = output;
@@ -1036,8 +1036,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
 
     private IReadOnlyDictionary<string, JsonElement> CompareSnapshot(WorkerCommand command)
     {
-        var input = ResolveInputPath(RequiredString(command, "snapshot_path", "artifact_path"));
-        var extracted = ExtractSnapshot(input);
+        var snapshotPath = ResolveInputPath(RequiredString(command, "snapshot_path", "artifact_path"));
+        var extracted = ExtractSnapshot(snapshotPath);
         try
         {
             var snapshotBlocks = Directory.EnumerateFiles(Path.Combine(extracted, "blocks"), "*.xml")
@@ -1054,14 +1054,14 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
             var changed = snapshotBlocks.Keys.Union(currentBlocks.Keys, StringComparer.OrdinalIgnoreCase)
                 .Where(name => !snapshotBlocks.TryGetValue(name, out var snapshotHash) || !currentBlocks.TryGetValue(name, out var current) || !string.Equals(snapshotHash, HashFileExport(current.Raw), StringComparison.Ordinal))
                 .ToList();
-            var snapshotTags = Path.Combine(extracted, "tags.json");
-            if (File.Exists(snapshotTags))
+            var snapshotTagsPath = Path.Combine(extracted, "tags.json");
+            if (File.Exists(snapshotTagsPath))
             {
                 // The baseline hash is taken over the raw bytes of tags.json, and the current side
                 // uses HashJson over rows built the same way. The two are equal only while both
                 // sides produce byte-identical JSON: the same row shape, the same ordinal ordering
                 // by table and then name, and the same serializer defaults.
-                var baselineHash = HashFile(snapshotTags);
+                var baselineHash = HashFile(snapshotTagsPath);
                 var currentTagsHash = HashJson(EnumerateTags().OrderBy(item => item.Table, StringComparer.Ordinal).ThenBy(item => item.Name, StringComparer.Ordinal).Select(item => new { table = item.Table, name = item.Name, data_type = item.DataType, logical_address = item.Address, comment = item.Comment }).ToArray());
                 // All tag differences are reported as the single name TAG_TABLES. Individual tags
                 // are not listed.
@@ -1075,8 +1075,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
     private IReadOnlyDictionary<string, JsonElement> RestoreSnapshot(WorkerCommand command)
     {
         if (!ReadBool(command, "confirm")) throw new InvalidOperationException("Snapshot restore requires confirm=true.");
-        var input = ResolveInputPath(RequiredString(command, "snapshot_path", "artifact_path"));
-        var extracted = ExtractSnapshot(input);
+        var snapshotPath = ResolveInputPath(RequiredString(command, "snapshot_path", "artifact_path"));
+        var extracted = ExtractSnapshot(snapshotPath);
         var imported = 0;
         try
         {
@@ -1094,7 +1094,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
             if (File.Exists(tagsPath)) RestoreTags(tagsPath);
         }
         finally { Directory.Delete(extracted, recursive: true); }
-        return Values(("restored", Bool(true)), ("imported_blocks", Number(imported)), ("snapshot_path", Text(input)), ("snapshot_hash", Text(HashFile(input))));
+        return Values(("restored", Bool(true)), ("imported_blocks", Number(imported)), ("snapshot_path", Text(snapshotPath)), ("snapshot_hash", Text(HashFile(snapshotPath))));
     }
 
     private void RestoreTags(string path)
@@ -1246,8 +1246,8 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         }
         catch
         {
-            var projectMode = _engineeringAssembly.GetType("Siemens.Engineering.ProjectOpenMode") ?? throw new InvalidOperationException("TIA ProjectOpenMode type was not found.");
-            _project = InvokeBest(projects, "Open", projectInfo, null!, Enum.Parse(projectMode, "Secondary"));
+            var openModeType = _engineeringAssembly.GetType("Siemens.Engineering.ProjectOpenMode") ?? throw new InvalidOperationException("TIA ProjectOpenMode type was not found.");
+            _project = InvokeBest(projects, "Open", projectInfo, null!, Enum.Parse(openModeType, "Secondary"));
             _openMode = "secondary";
         }
 
@@ -1290,8 +1290,7 @@ public sealed class SiemensOpennessReflectionAdapter : ITiaCapabilityAdapter, IT
         // The fingerprint is built from the project id, the runtime fingerprint, the fixed mode
         // "attached" and the file path, with a limit of 5000. The open mode is fixed, so attached,
         // primary and secondary sessions produce the same fingerprint for the same inputs.
-        var fingerprint = ProjectFingerprintBuilder.BuildFromProjectPath(projectId, runtime.RuntimeFingerprint, "attached", projectPath, 5_000);
-        return fingerprint.Hash;
+        return ProjectFingerprintBuilder.BuildFromProjectPath(projectId, runtime.RuntimeFingerprint, "attached", projectPath, 5_000).Hash;
     }
 
     private string? ReadProjectPath(WorkerCommand command) => ReadString(command, "project_path") ?? _projectPath ?? Environment.GetEnvironmentVariable("ZENRERIO_TIA_PROJECT_PATH");

@@ -20,9 +20,9 @@ public sealed class TiaWorkerService
         // An explicit request wins over the version inferred from the project. If the named major
         // is not installed, _runtime stays null rather than falling back. With neither, the first
         // runtime is used, which is the newest when the list comes from Scan.
-        this._runtime = (requestedRuntime ?? InferRuntimeVersion(projectPath)) is { } inferredRuntime
+        this._runtime = (requestedRuntime ?? InferRuntimeVersion(projectPath)) is { } runtimeVersion
             ? runtimes.FirstOrDefault(item => item.MajorVersion.Equals(
-                inferredRuntime,
+                runtimeVersion,
                 StringComparison.OrdinalIgnoreCase))
             : runtimes.FirstOrDefault();
         // Every project-bound adapter gets the path, including when it is null, before any command
