@@ -66,7 +66,7 @@ public static class CompileRepairRequestBuilder
 
         // Hash inputs include repairRound, so each round gets new ids, while retrying the same
         // report and round gives the same ids.
-        var material = ZenrerioJson.CanonicalSha256(new
+        var materialHash = ZenrerioJson.CanonicalSha256(new
         {
             plan.PlanId,
             plan.PlanVersion,
@@ -75,9 +75,9 @@ public static class CompileRepairRequestBuilder
             compileReport.ReportHash,
             repairRound
         });
-        // material begins with the "sha256:" prefix; the remaining 64 hex chars are split, the
+        // materialHash begins with the "sha256:" prefix; the remaining 64 hex chars are split, the
         // first 32 for the request id and the next 32 for the transaction id.
-        var digest = material["sha256:".Length..];
+        var digest = materialHash["sha256:".Length..];
         var request = new RepairRequest
         {
             RepairRequestId = "repair_" + digest[..32],

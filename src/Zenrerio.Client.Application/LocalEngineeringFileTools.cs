@@ -527,7 +527,7 @@ public sealed class LocalEngineeringFileTools
     private static string ExtractXlsx(byte[] bytes)
     {
         using var archive = OpenPackage(bytes);
-        var shared = new List<string>();
+        var sharedStrings = new List<string>();
         using (var reader = OpenPart(archive, "xl/sharedStrings.xml"))
         {
             StringBuilder? item = null;
@@ -538,12 +538,12 @@ public sealed class LocalEngineeringFileTools
                 {
                     if (reader.LocalName == "si") item = new StringBuilder();
                     inText = item is not null && reader.LocalName == "t" && !reader.IsEmptyElement;
-                    if (reader.LocalName == "si" && reader.IsEmptyElement) { shared.Add(string.Empty); item = null; }
+                    if (reader.LocalName == "si" && reader.IsEmptyElement) { sharedStrings.Add(string.Empty); item = null; }
                 }
                 else if (reader.NodeType == XmlNodeType.EndElement)
                 {
                     inText = false;
-                    if (reader.LocalName == "si" && item is not null) { shared.Add(item.ToString()); item = null; }
+                    if (reader.LocalName == "si" && item is not null) { sharedStrings.Add(item.ToString()); item = null; }
                 }
                 else if (inText && reader.NodeType is XmlNodeType.Text or XmlNodeType.CDATA or XmlNodeType.Whitespace or XmlNodeType.SignificantWhitespace)
                 {
@@ -606,7 +606,7 @@ public sealed class LocalEngineeringFileTools
                     if (reader.LocalName == "c" && (value is not null || formula is { Length: > 0 }))
                     {
                         var text = value?.ToString();
-                        if (type == "s" && int.TryParse(text, out var index) && index >= 0 && index < shared.Count) text = shared[index];
+                        if (type == "s" && int.TryParse(text, out var index) && index >= 0 && index < sharedStrings.Count) text = sharedStrings[index];
                         else if (type == "b") text = text == "1" ? "TRUE" : "FALSE";
                         text = (text ?? string.Empty).ReplaceLineEndings(" ");
                         Append(builder, formula is { Length: > 0 }

@@ -90,7 +90,7 @@ public sealed class PlanValidator
         var issues = new List<ValidationIssue>();
         var riskOverrides = new List<RiskOverride>();
 
-        if (plan.ContractVersion != "zenrerio.engineering/v1")
+        if (plan.ContractVersion != ContractVersions.EngineeringV1)
         {
             issues.Add(new ValidationIssue("CONTRACT_VERSION_UNSUPPORTED", $"Unsupported contract {plan.ContractVersion}.", true));
         }
