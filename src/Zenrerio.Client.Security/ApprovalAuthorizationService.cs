@@ -11,7 +11,7 @@ public sealed class ApprovalAuthorizationService(IPayloadSigner signer)
     {
         // An approval must have a positive validity window.
         if (expiresAt <= approvedAt) throw new InvalidOperationException("Approval expiry must follow approval time.");
-        var payload = new ApprovalPayload("zenrerio.engineering/v1", approvalId, plan.PlanId, plan.PlanVersion, plan.PlanHash, projectFingerprint, "APPROVE", userId, approvedAt.ToUniversalTime(), expiresAt.ToUniversalTime());
+        var payload = new ApprovalPayload(ContractVersions.EngineeringV1, approvalId, plan.PlanId, plan.PlanVersion, plan.PlanHash, projectFingerprint, "APPROVE", userId, approvedAt.ToUniversalTime(), expiresAt.ToUniversalTime());
         var signature = signer.Sign(payload);
         return new LocalApprovalRecord(approvalId, plan.PlanId, plan.PlanVersion, plan.PlanHash, projectFingerprint, payload.Decision, userId, JsonSerializer.Serialize(signature, ZenrerioJson.SerializerOptions), payload.ApprovedAt, payload.ExpiresAt);
     }
@@ -28,7 +28,7 @@ public sealed class ApprovalAuthorizationService(IPayloadSigner signer)
         if (signature is null) return false;
         // The payload is rebuilt with the same fields, order and UTC conversion as CreateApproval;
         // any change to either side stops existing approvals from verifying.
-        var payload = new ApprovalPayload("zenrerio.engineering/v1", approval.ApprovalId, approval.PlanId, approval.PlanVersion, approval.PlanHash, approval.ProjectFingerprint, approval.Decision, approval.SignedBy, approval.ApprovedAt.ToUniversalTime(), approval.ExpiresAt.ToUniversalTime());
+        var payload = new ApprovalPayload(ContractVersions.EngineeringV1, approval.ApprovalId, approval.PlanId, approval.PlanVersion, approval.PlanHash, approval.ProjectFingerprint, approval.Decision, approval.SignedBy, approval.ApprovedAt.ToUniversalTime(), approval.ExpiresAt.ToUniversalTime());
         return signer.Verify(payload, signature);
     }
 }

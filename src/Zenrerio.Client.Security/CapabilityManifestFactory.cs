@@ -34,7 +34,7 @@ public sealed class CapabilityManifestFactory
         // identically regardless of input order.
         var unsigned = new ClientCapabilityManifest
         {
-            ContractVersion = "zenrerio.engineering/v1",
+            ContractVersion = ContractVersions.EngineeringV1,
             ManifestId = input.ManifestId,
             ManifestVersion = input.ManifestVersion,
             GeneratedAt = input.GeneratedAt.ToUniversalTime(),
@@ -72,7 +72,7 @@ public sealed class CapabilityManifestFactory
         var hash = ZenrerioJson.CanonicalSha256(manifest, "manifest_hash", "signature");
         if (!string.Equals(hash, manifest.ManifestHash, StringComparison.Ordinal)) return false;
         // SignedBy must match this signer's key ID, or the signer's Verify returns false.
-        var signature = new PayloadSignature("ECDSA_P256_SHA256_IEEE_P1363", manifest.SignedBy, manifest.Signature);
+        var signature = new PayloadSignature(EcdsaP256PayloadSigner.AlgorithmName, manifest.SignedBy, manifest.Signature);
         return _signer.Verify(manifest, signature, "signature");
     }
 
