@@ -38,7 +38,7 @@ public sealed class TiaWorkerService
         CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (command.ProtocolVersion != "zenrerio.tiaworker/v1")
+        if (command.ProtocolVersion != WorkerProtocolVersions.V1)
         {
             return Failure(command, "PROTOCOL_UNSUPPORTED", "Unsupported Worker protocol.");
         }
